@@ -1,0 +1,61 @@
+using Aitex.Core.Common.DeviceData;
+using Aitex.Core.RT.Device;
+using Aitex.Core.Util;
+using briteDor.Devices.EFEM.ABS;
+using briteDor.Modules;
+using briteDor.Modules.EFEMs;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
+
+namespace briteDor.Devices.EFEM.Task
+{
+    public class DockTask : CheckImp, ITask
+    {
+        public bool Execute(out string result, params string[] args)
+        {
+            string target = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
+            LoadPortServerModule loadport = GetEntity(target) as LoadPortServerModule;
+            if (loadport == null)
+            {
+                result = PARAM_NG;
+                return false;
+            }
+            return Check<NoReadyPolicy>(target, out result)
+                && Check<NoInitCompletedPolicy>(target, out result)
+                && Check<NoOriginCompletedPolicy>(target, out result)
+                && Check<AirPolicy>(target, out result)
+                && Check<EMSPolicy>(target, out result)
+                && Check<ErrorPolicy>(target, out result)
+                && Check<BusyPolicy>(target, out result)
+                && Check<HoldPolicy>(target, out result)
+                && Check<RemovePolicy>(target, out result)
+                && Check<MaintenancePolicy>(target, out result)
+                && Check<LinkPolicy>(target, out result)
+                && Check<ArmExtendPolicy>(target, out result)
+                && Check<PowerDownPolicy>(target, out result)
+                && Check<NoPodPolicy>(target, out result)
+                && loadport.Dock(out result);
+        }
+
+        public bool? Monitor(out string result, params string[] args)
+        {
+            result = string.Empty;
+            string target = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
+            LoadPortBaseDevice device = DEVICE.GetDevice<LoadPortBaseDevice>(target);
+            if (device.IsError) {
+                flag1 = ErrorCheckList1.AIR | ErrorCheckList1.SENSOR | ErrorCheckList1.COMM | ErrorCheckList1.COMM2;
+                flag2 = ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG | ErrorCheckList2.PODMISMATCH | ErrorCheckList2.SAFTY | ErrorCheckList2.LOCKNG;
+                flag3 = ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
+                return CheckError(target, out result);
+            }
+            else if (!device.IsIdle)
+            {
+                return null;
+            }
+            else
+            {
+                Singleton<EfemEntity>.Instance.SendSigStatEvent(MECF.Framework.Common.Equipment.ModuleHelper.Converter(target));
+            }
+            return true;
+        }
+    }
+}

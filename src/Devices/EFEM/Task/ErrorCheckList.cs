@@ -1,0 +1,8 @@
+using System.Threading.Tasks;
+
+namespace briteDor.Devices.EFEM.Task
+{
+    class ErrorCheckList
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace briteDor.Devices.IODevices
+{
+   
+    internal class IOFlipper
+    {   
+        public IOFlipper()
+        {
+             
+        }
+         
+    }
+}

@@ -1,0 +1,27 @@
+using Common.DataCenter;
+using MECF.Framework.Common;
+using MECF.Framework.Common.Equipment;
+using briteDor.Modules;
+using briteDor.Modules.EFEMs;
+using briteDor.Modules.RobotSubModule;
+using briteDor.Devices.EFEM.Task;
+
+namespace briteDor.Devices.EFEM.ABS
+{
+    public class HoldPolicy : CheckImp, IPolicy
+    {
+        public bool Check(string device, out string reason)
+        {
+            reason = string.Empty;
+            if (!(bool)DATA.Poll(ModuleName.System.ToString(), "IsHold"))
+                return true;
+
+            reason = "HOLD";
+            return false;
+          
+
+        }
+
+    }
+
+}

@@ -1,0 +1,154 @@
+using Aitex.Core.RT.DataCenter;
+using Aitex.Core.RT.Device;
+using Aitex.Core.RT.Device.Unit;
+using briteDor.Modules;
+using briteDor.Modules.EFEMs;
+using MECF.Framework.Common.Equipment;
+using Aitex.Core.RT.Device.Module;
+using briteDor.tool;
+using briteDor.Devices.EFEM.ABS;
+using System.Windows;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
+using Aitex.Core.Util;
+using Aitex.Sorter.Common;
+using briteDor.Devices.EFEM.Task;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
+
+namespace briteDor.Devices.EFEM.Task
+{
+    public class WafshTask : CheckImp, ITask
+    {
+        public bool Ack(EfemCommandType type, EfemCommand cmd, params string[] args) => cmd == EfemCommand.WAFSH;
+        public bool Execute(out string result, params string[] args)
+        {
+            string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
+
+            SystemServerModule sev = (SystemServerModule)GetEntity("System");
+            if (sev == null)
+            {
+                result = PARAM_NG;
+                return false;
+            }
+            if (!Check<NoReadyPolicy>(unit, out result))
+                return false;
+
+            if (!Check<NoInitCompletedPolicy>(unit, out result))
+                return false;
+
+            if (!Check<NoOriginCompletedPolicy>(unit, out result))
+                return false;
+            if (!Check<VacPolicy>(unit, out result))
+                return false;
+            if (!Check<AirPolicy>(unit, out result))
+                return false;
+            if (!Check<EMSPolicy>(unit, out result))
+
+                return false;
+            if (Singleton<DeviceDefineManager>.Instance.GetValue<bool>("WAFSHEnable") == false)
+            {
+                if (!Check<ErrorPolicy>("Robot", out result))
+                    return false;
+            }
+            else
+            { 
+                if (!Check<ErrorPolicy>(unit, out result))
+                    return false;
+            }
+            if (!Check<BusyPolicy>(unit, out result))
+                return false;
+            if (Singleton<DeviceDefineManager>.Instance.GetValue<bool>("WAFSHEnable") == false)
+            {
+                if (!Check<BusyPolicy>("Robot", out result))
+                    return false;
+            }
+            if (!Check<HoldPolicy>(unit, out result))
+                return false;
+
+            if (!Check<RemovePolicy>(unit, out result))
+                return false;
+            if (!Check<MaintenancePolicy>(unit, out result))
+                return false;
+            if (!Check<LinkPolicy>(unit, out result))
+                return false;
+            if (Singleton<DeviceDefineManager>.Instance.GetValue<bool>("WAFSHEnable") == false)
+            {
+                if (!Check<ArmExtendPolicy>(unit, out result))
+                    return false;
+            }
+            if (!Check<PowerDownPolicy>(unit, out result))
+                return false;
+            if (!Check<NoPosPolicy>(unit, out result))
+                return false;
+            if (!Check<NoPodPolicy>(unit, out result))
+                return false;
+            if (Singleton<DeviceDefineManager>.Instance.GetValue<bool>("WAFSHEnable") == false)
+            {
+                if (!sev.MapWafer(unit, out result))
+                    return false;
+            }
+            else
+            {
+                LoadPortServerModule loadport = (LoadPortServerModule)GetEntity(unit);
+                if (loadport == null)
+                {
+                    result = PARAM_NG;
+                    return false;
+                }
+                if (loadport.DockState == FoupDockState.LOAD)
+                {
+                    if (!loadport.QueryWaferMap(out result))
+                        return false;
+                }
+                else
+                {
+                    if (!loadport.Open(out result))
+                        return false;
+                }
+               
+            }
+
+            return true;
+        }
+
+        public bool? Monitor(out string result, params string[] args)
+        {
+            result = string.Empty;
+            string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
+            LoadPortBaseDevice device = DEVICE.GetDevice<LoadPortBaseDevice>(unit);
+            RobotBaseDevice robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            if (device.IsError || robot.IsError)
+            {
+                flag1 = ErrorCheckList1.VAC | ErrorCheckList1.AIR | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT |
+                         ErrorCheckList1.SENSOR | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM |
+                         ErrorCheckList1.COMM2 |
+                         ErrorCheckList1.VACON | ErrorCheckList1.VACOFF | ErrorCheckList1.CLAMPON |
+                         ErrorCheckList1.CLAMPOF;
+                flag2 = ErrorCheckList2.RRTWAF | ErrorCheckList2.CRSWAF | ErrorCheckList2.THICKWAF | ErrorCheckList2.THINWAF |
+                        ErrorCheckList2.DBLWAF
+                        | ErrorCheckList2.BAOWAF | ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG |
+                        ErrorCheckList2.PODMISMATCH |
+                        ErrorCheckList2.VAC_S | ErrorCheckList2.CLAMP_S | ErrorCheckList2.SAFTY |
+                        ErrorCheckList2.LOCKNG | ErrorCheckList2.UNLOCKNG
+                        | ErrorCheckList2.L_KEY_LK | ErrorCheckList2.L_KEY_UL;
+                flag3 = ErrorCheckList3.MAP_S | ErrorCheckList3.MAP_S1 | ErrorCheckList3.MAP_S2 | ErrorCheckList3.WAFLOST |
+                        ErrorCheckList3.ALIGNNG |
+                        ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE |
+                        ErrorCheckList3.INTERNAL |
+                        ErrorCheckList3.E84_TIMEOUTx | ErrorCheckList3.E84_CS_VALID | ErrorCheckList3.READFAIL;
+                return CheckError(unit, out result);
+            }
+            SystemServerModule systemServerModule = (SystemServerModule)GetEntity("System");
+            
+           
+            if (!robot.IsBusy && !device.IsBusy && device.IsMapped && Singleton<RouteManager1>.Instance.CheckAcked(26) && Singleton<RouteManager1>.Instance.IsIdle)
+            {
+                Singleton<EfemEntity>.Instance.SendMapEvent(device);
+                return true;
+            }
+
+            return null;
+
+        }
+
+    }
+}

@@ -1,0 +1,112 @@
+using Aitex.Core.RT.Device;
+using Aitex.Core.Util;
+
+using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.SubstrateTrackings;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
+
+using briteDor.Devices.EFEM.ABS;
+using briteDor.Modules;
+using briteDor.Modules.EFEMs;
+
+namespace briteDor.Devices.EFEM.Task
+{
+    public class QueryWaferMappingTask : CheckImp, ITask
+    {
+        public bool Execute(out string result, params string[] args)
+        {
+            string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
+
+            if ((LoadPortServerModule)GetEntity(unit) == null && unit != ModuleName.PMC.ToString())
+            {
+                result = PARAM_NG;
+                return false;
+            }
+
+            if (!Check<NoReadyPolicy>(unit, out result)
+                || !Check<NoInitCompletedPolicy>(unit, out result)
+                || !Check<NoOriginCompletedPolicy>(unit, out result)
+                || !Check<HoldPolicy>(unit, out result)
+                || !Check<EMSPolicy>(unit, out result)
+                || !Check<ErrorPolicy>(unit, out result)
+                || !Check<BusyPolicy>(unit, out result))
+                return false;
+
+            if (!Check<MaintenancePolicy>(unit, out result))
+                return false;
+
+            var module = ModuleHelper.Converter(unit);
+
+            if (ModuleHelper.IsBuffer(module))
+            {
+                result = "";
+                return true;
+            }
+
+            if (!Check<RemovePolicy>(unit, out result)
+                || !Check<LinkPolicy>(unit, out result)
+                || !Check<NoPodPolicy>(unit, out result)
+                || !Check<ClosePolicy>(unit, out result)
+                || !Check<NoWaferMappingCompletedPolicy>(unit, out result))
+                return false;
+
+            return true;
+        }
+
+        public bool? Monitor(out string result, params string[] args)
+        {
+            result = string.Empty;
+
+            string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
+
+            ModuleName module;
+            System.Enum.TryParse(unit, out module);
+
+            if (ModuleHelper.IsBuffer(module))
+            {
+                Singleton<RouteManager1>.Instance.MapBuffer();
+
+                foreach (var waferInfo in WaferManager.Instance.GetWafers(module))
+                {
+                    result += waferInfo.IsEmpty ? "0" : "1";
+                }
+
+                return true;
+            }
+
+            LoadPortBaseDevice device = DEVICE.GetDevice<LoadPortBaseDevice>(unit);
+
+            if (device.IsError)
+            {
+                flag1 = ErrorCheckList1.VAC | ErrorCheckList1.AIR | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT
+                                      | ErrorCheckList1.SENSOR | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM
+                                      | ErrorCheckList1.COMM2 | ErrorCheckList1.VACON | ErrorCheckList1.VACOFF | ErrorCheckList1.CLAMPON
+                                      | ErrorCheckList1.CLAMPOF;
+
+                flag2 = ErrorCheckList2.RRTWAF | ErrorCheckList2.CRSWAF | ErrorCheckList2.THICKWAF
+                                      | ErrorCheckList2.THINWAF | ErrorCheckList2.DBLWAF | ErrorCheckList2.BAOWAF | ErrorCheckList2.COMMAND
+                                      | ErrorCheckList2.PODNG | ErrorCheckList2.PODMISMATCH | ErrorCheckList2.VAC_S | ErrorCheckList2.CLAMP_S
+                                      | ErrorCheckList2.SAFTY | ErrorCheckList2.LOCKNG | ErrorCheckList2.UNLOCKNG | ErrorCheckList2.L_KEY_LK
+                                      | ErrorCheckList2.L_KEY_UL;
+
+                flag3 = ErrorCheckList3.MAP_S | ErrorCheckList3.MAP_S1 | ErrorCheckList3.MAP_S2 | ErrorCheckList3.WAFLOST
+                                      | ErrorCheckList3.ALIGNNG | ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE
+                                      | ErrorCheckList3.INTERNAL | ErrorCheckList3.E84_TIMEOUTx | ErrorCheckList3.E84_CS_VALID | ErrorCheckList3.READFAIL;
+
+                return CheckError(unit, out result);
+            }
+
+            if (device.IsBusy)
+                return null;
+
+            if (!device.IsMapped)
+                return null;
+
+            result = device.SlotMap;
+
+            Singleton<EfemEntity>.Instance.SendMapEvent(device);
+
+            return true;
+        }
+    }
+}

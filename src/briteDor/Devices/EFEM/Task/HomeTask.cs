@@ -1,0 +1,68 @@
+using briteDor.Devices.EFEM.ABS;
+
+namespace briteDor.Devices.EFEM.Task
+{
+    public class HomeTask : CheckImp, ITask
+    {
+        public bool Execute(out string result, params string[] args)
+        {
+            result = string.Empty;
+            string unit = (Args2Unit(args.Length > 0 ? args[0] : string.Empty));
+            if (string.IsNullOrEmpty(unit))
+            {
+                result = PARAM_NG;
+                return false;
+            }
+
+            IServerModule instance = GetEntity(unit);
+            if (!(instance is RobotServerModule || instance is LoadPortServerModule || instance is BufferServerModule))
+            {
+                result = PARAM_NG;
+                return false;
+            }
+
+            if (!Check<NoReadyPolicy>(unit, out result)
+                || !Check<NoInitCompletedPolicy>(unit, out result)
+                || !Check<NoOriginCompletedPolicy>(unit, out result)
+                || !Check<VacPolicy>(unit, out result)
+                || !Check<AirPolicy>(unit, out result)
+                || !Check<EMSPolicy>(unit, out result)
+                || !Check<ErrorPolicy>(unit, out result)
+                || !Check<InitBusyPolicy>(unit, out result)
+                || !Check<HoldPolicy>(unit, out result)
+                || !Check<MaintenancePolicy>(unit, out result)
+                || !Check<LinkPolicy>(unit, out result)
+                || !Check<ArmExtendPolicy>(unit, out result)
+                || !Check<PowerDownPolicy>(unit, out result))
+            {
+                return false;
+            }
+
+            instance.Initialized = false;
+            return instance.Home(out result);
+        }
+
+        public bool? Monitor(out string result, params string[] args)
+        {
+            result = string.Empty;
+            string unit = (Args2Unit(args.Length > 0 ? args[0] : string.Empty));
+            IServerModule instance = GetEntity(unit);
+            if (instance.Error)
+            {
+                flag1 = (ErrorCheckList1.VAC | ErrorCheckList1.AIR | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT | ErrorCheckList1.SENSOR | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.VACON | ErrorCheckList1.VACOFF | ErrorCheckList1.CLAMPON | ErrorCheckList1.CLAMPOF);
+                flag2 = (ErrorCheckList2.RRTWAF | ErrorCheckList2.CRSWAF | ErrorCheckList2.THICKWAF | ErrorCheckList2.THINWAF | ErrorCheckList2.DBLWAF | ErrorCheckList2.BAOWAF | ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG | ErrorCheckList2.PODMISMATCH | ErrorCheckList2.VAC_S | ErrorCheckList2.CLAMP_S | ErrorCheckList2.SAFTY | ErrorCheckList2.LOCKNG | ErrorCheckList2.UNLOCKNG | ErrorCheckList2.L_KEY_LK | ErrorCheckList2.L_KEY_UL);
+                flag3 = (ErrorCheckList3.MAP_S | ErrorCheckList3.MAP_S1 | ErrorCheckList3.MAP_S2 | ErrorCheckList3.WAFLOST | ErrorCheckList3.ALIGNNG | ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL | ErrorCheckList3.E84_TIMEOUTx | ErrorCheckList3.E84_CS_VALID | ErrorCheckList3.READFAIL);
+                return CheckError(unit, out result);
+            }
+            else if (instance.Busy)
+            {
+                return null;
+            }
+            else
+            {
+                instance.Initialized = true;
+                return true;
+            }
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using Aitex.Core.RT.Device;
+using Aitex.Core.Util;
+using briteDor.Devices.EFEM.ABS;
+using briteDor.Modules.EFEMs;
+using briteDor.Modules.EFEMs.Tasks;
+using briteDor.tool;
+using MECF.Framework.Common.DBCore;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
+
+namespace briteDor.Devices.EFEM.Task
+{
+    public class OpenTask : CheckImp, ITask
+    {
+        public bool Execute(out string result, params string[] args)
+        {
+                                 
+            string unit = Args2Unit(args.Length>0?args[0]:string.Empty);
+            SystemServerModule systemServer = GetEntity(EfemUnitName.System) as SystemServerModule;
+            if (systemServer == null)
+            {
+                result = PARAM_NG;
+                return false;
+            }
+
+            if (!(Check<NoReadyPolicy>(unit, out result) && Check<NoInitCompletedPolicy>(unit, out result) &&
+                Check<NoOriginCompletedPolicy>(unit, out result) &&
+                Check<VacPolicy>(unit, out  result) && Check<AirPolicy>(unit, out  result) && Check<EMSPolicy>(unit, out  result) && Check<ErrorPolicy>(unit, out  result) &&
+                Check<BusyPolicy>(unit, out result)))                     
+    {
+    return false;
+    }
+                                                                      
+            if (!(Singleton<DeviceDefineManager>.Instance.GetValue<bool>("WAFSHEnable") != false || Check<BusyPolicy>(EfemUnitName.Robot, out result)) ||                                                       
+                !(Check<HoldPolicy>(unit, out result) && Check<RemovePolicy>(unit, out result) &&
+                Check<MaintenancePolicy>(unit, out result)) ||
+                !Check<LinkPolicy>(unit, out result))
+            {
+                return false;
+            }
+                                                                      
+            if (!(Singleton<DeviceDefineManager>.Instance.GetValue<bool>("WAFSHEnable") != false ||
+                Check<ArmExtendPolicy>(unit, out result)) ||
+                !(Check<PowerDownPolicy>(unit, out result) &&
+                Check<NoPosPolicy>(unit, out result) &&
+                Check<NoPodPolicy>(unit, out result)) ||
+                Check<ClosePolicy>(unit, out result))
+            {
+                return false;
+            }
+
+            if (Singleton<DeviceDefineManager>.Instance.GetValue<bool>("WAFSHEnable") == false)
+            {
+                if (!systemServer.MapWafer(unit, out result))
+                    return false;
+            }
+            else
+            {
+                LoadPortServerModule serverModule = GetEntity(unit) as LoadPortServerModule;
+                if (serverModule == null)
+                {
+                    result = PARAM_NG;
+                    return false;
+                }
+                if (!serverModule.Open(out result))
+                    return false;
+            }
+
+            return true;
+
+        }
+
+        public bool? Monitor(out string result, params string[] args)
+        {
+            result = string.Empty;
+            string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
+            LoadPortBaseDevice device = DEVICE.GetDevice<LoadPortBaseDevice>(unit);
+            RobotBaseDevice robot = DEVICE.GetDevice<RobotBaseDevice>(EfemUnitName.Robot);
+            if (device.IsError || robot.IsError)
+            {
+                flag1 = ErrorCheckList1.VAC | ErrorCheckList1.AIR | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT | ErrorCheckList1.SENSOR | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.VACON | ErrorCheckList1.VACOFF | ErrorCheckList1.CLAMPON | ErrorCheckList1.CLAMPOF;
+                flag2 = ErrorCheckList2.RRTWAF | ErrorCheckList2.CRSWAF | ErrorCheckList2.THICKWAF | ErrorCheckList2.THINWAF | ErrorCheckList2.DBLWAF | ErrorCheckList2.BAOWAF | ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG | ErrorCheckList2.PODMISMATCH | ErrorCheckList2.VAC_S | ErrorCheckList2.CLAMP_S | ErrorCheckList2.SAFTY | ErrorCheckList2.LOCKNG | ErrorCheckList2.UNLOCKNG | ErrorCheckList2.L_KEY_LK | ErrorCheckList2.L_KEY_UL;
+                flag3 = ErrorCheckList3.MAP_S | ErrorCheckList3.MAP_S1 | ErrorCheckList3.MAP_S2 | ErrorCheckList3.WAFLOST | ErrorCheckList3.ALIGNNG | ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL | ErrorCheckList3.E84_TIMEOUTx | ErrorCheckList3.E84_CS_VALID | ErrorCheckList3.READFAIL;
+                return CheckError(unit, out result);
+            }
+            SystemServerModule systemServer = GetEntity(EfemUnitName.System) as SystemServerModule;
+            if (device.IsBusy || !device.IsMapped || systemServer.Busy)
+                return null;
+
+            Singleton<EfemEntity>.Instance.SendMapEvent(device);
+
+            return true;
+        }
+
+        public bool Ack(EfemCommandType type, EfemCommand cmd, params string[] args)
+        {
+            return cmd == EfemCommand.WAFSH;
+        }
+
+
+    }
+}

@@ -1,0 +1,168 @@
+using Aitex.Core.Common;
+using Aitex.Core.RT.Device;
+using Aitex.Core.RT.Fsm;
+using Aitex.Core.RT.SCCore;
+using Aitex.Core.Util;
+using Aitex.Sorter.Common;
+using briteDor.Devices.EFEM.ABS;
+using briteDor.Modules;
+using briteDor.Modules.EFEMs;
+using briteDor.Modules.EFEMs.Tasks;
+using briteDor.tool;
+using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.RecipeCenter;
+using MECF.Framework.Common.SubstrateTrackings;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LifterRotators.LifterRotatorBase;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.AligerBase;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Rotators.RotatorBase;
+using System.Runtime.Remoting.Channels;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace briteDor.Devices.EFEM.Task
+{
+    public class PickTask : CheckImp, ITask
+    {
+        public bool Execute(out string result, params string[] args)
+        {
+
+            string unit = EfemUnitName.Robot;
+            GetEntity(unit);//提前获取KAWASAKIServerModule对象;
+            ModuleName moduleName = default(ModuleName);
+            int slotId = 1;
+
+            if (!ParseMoveTarget(args[0], out moduleName, out slotId))
+            {
+                result = PARAM_NG;
+                return false;
+            }
+
+            Hand arm = Hand.Hand2;
+            if (!ParseMoveArm(args[1], out arm))
+            {
+                EV.PostWarningLog(SystemModule.Server, args[1] + " not valid arm parameter");
+                result = PARAM_NG;
+                return false;
+            }
+
+            if (ModuleHelper.IsLoadLock(moduleName) && !SC.GetValue<bool>("System.IsLoadLockEnableZMotion"))
+            {
+                EV.PostWarningLog(SystemModule.Server, string.Format("not support LL z motion, can not LOAD {0}", moduleName));
+                result = PARAM_NG;
+                return false;
+            }
+
+            if (!(Check<NoReadyPolicy>(unit, out result) && Check<NoInitCompletedPolicy>(unit, out result) &&
+                Check<NoOriginCompletedPolicy>(unit, out result) &&
+                Check<VacPolicy>(unit, out  result) && Check<EMSPolicy>(unit, out  result)) || !Check<ErrorPolicy>(unit, out  result))
+            {
+                return false;
+            }
+
+
+            if (!Check<BusyPolicy>(unit, out result))
+            {
+                LogObject.Warning("PickTask", "PickTask " +unit + " Busy");
+                return false;
+            }
+
+
+            if (!(Check<ClosePolicy>(unit, out result) && Check<NoWaferMappingCompletedPolicy>(unit, out result)) ||
+                !Check<NoPodPolicy>(unit, out result))
+            {
+                return false;
+            }
+
+            if (!ModuleHelper.IsLoadLock(moduleName))
+            {
+                if (!WaferManager.Instance.CheckHasWafer(moduleName, slotId - 1))
+                {
+                    result = "NONWAF";
+                    return false;
+                }
+            }
+
+            if (ModuleHelper.IsLoadPort(moduleName))
+            {
+                if (!Check<ErrorPolicy>(moduleName.ToString(), out result))
+                {
+                    return false;
+                }
+            }
+
+            switch (arm)
+            {
+                case Hand.Hand1WithWafer:
+                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 0))
+                    {
+                        result = "WAFER";
+                        return false;
+                    }
+                    break;
+                case Hand.Hand2:
+                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 1))
+                    {
+                        result = "WAFER";
+
+                        return false;
+                    }
+                    break;
+                default: //BOTH
+                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 0))
+                    {
+                        result = "WAFER";
+                        return false;
+                    }
+                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 1))
+                    {
+                        result = "WAFER";
+
+                        return false;
+                    }
+                    break;
+            }
+
+              if (!(Check<HoldPolicy>(unit, out result) && Check<RemovePolicy>(unit, out result) &&
+                  Check<MaintenancePolicy>(unit, out result) && Check<LinkPolicy>(unit, out result)) ||
+                  !Check<PowerDownPolicy>(unit, out result))
+                  {
+                      return false;
+                  }
+
+                  if (!RouteManager1.Instance.IsIdle)
+                  {
+                      LogObject.Warning("PickTask", "PickTask RouteManager is Busy");
+                      result = "BUSY";
+                      return false;
+                  }
+
+
+                  _token = RouteManager1.Instance.Invoke("Pick", new object[3] { moduleName.ToString(), slotId - 1, arm });
+
+            return true;
+
+        }
+
+        public bool? Monitor(out string result, params string[] args)
+        {
+            result = string.Empty;
+
+
+
+            RobotBaseDevice robot = DEVICE.GetDevice<RobotBaseDevice>(EfemUnitName.Robot);
+            if (robot.IsError)
+            {
+                flag1 = ErrorCheckList1.VAC | ErrorCheckList1.AIR | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT | ErrorCheckList1.SENSOR | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.VACON | ErrorCheckList1.VACOFF | ErrorCheckList1.CLAMPON | ErrorCheckList1.CLAMPOF;
+                flag2 = ErrorCheckList2.RRTWAF | ErrorCheckList2.CRSWAF | ErrorCheckList2.THICKWAF | ErrorCheckList2.THINWAF | ErrorCheckList2.DBLWAF | ErrorCheckList2.BAOWAF | ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG | ErrorCheckList2.PODMISMATCH | ErrorCheckList2.VAC_S | ErrorCheckList2.CLAMP_S | ErrorCheckList2.SAFTY | ErrorCheckList2.LOCKNG | ErrorCheckList2.UNLOCKNG | ErrorCheckList2.L_KEY_LK | ErrorCheckList2.L_KEY_UL;
+                        flag3 = ErrorCheckList3.MAP_S | ErrorCheckList3.MAP_S1 | ErrorCheckList3.MAP_S2 | ErrorCheckList3.WAFLOST | ErrorCheckList3.ALIGNNG | ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL | ErrorCheckList3.E84_TIMEOUTx | ErrorCheckList3.E84_CS_VALID | ErrorCheckList3.READFAIL;
+                return CheckError(EfemUnitName.Robot, out result);
+            }
+
+            if (RouteManager1.Instance.IsIdle && robot.IsReady() && RouteManager1.Instance.CheckAcked(_token))
+                return true;
+            return null;
+        }
+    }
+}

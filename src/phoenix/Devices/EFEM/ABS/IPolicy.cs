@@ -1,0 +1,7 @@
+namespace briteDor.Devices.EFEM.ABS
+{
+    public interface IPolicy
+    {
+        bool Check(string device, out string reason);
+    }
+}

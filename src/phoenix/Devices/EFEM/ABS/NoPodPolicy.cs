@@ -1,0 +1,25 @@
+using briteDor.Devices.EFEM.Task;
+using Aitex.Core.RT.Device;
+using MECF.Framework.Common.Equipment;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
+
+namespace briteDor.Devices.EFEM.ABS
+{
+    public class NoPodPolicy : CheckImp, IPolicy
+    {
+        public bool Check(string device, out string reason)
+        {
+            reason = string.Empty;
+            if (device == "SignalTower")
+                return true;
+            bool flag1 = ModuleHelper.IsLoadPort(ModuleHelper.Converter(device));
+            if (!flag1)
+                return true;
+            LoadPortBaseDevice loadPortBaseDevice = DEVICE.GetDevice<LoadPortBaseDevice>(device);
+            if (loadPortBaseDevice.IsPresent && loadPortBaseDevice.IsPlacement)
+                return true;
+            reason = "NONPOD";
+            return false;
+        }
+    }
+}

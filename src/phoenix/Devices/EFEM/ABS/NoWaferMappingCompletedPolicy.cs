@@ -1,0 +1,20 @@
+using briteDor.Devices.EFEM.Task;
+using Aitex.Core.RT.Device;
+using MECF.Framework.Common.Equipment;
+using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
+
+namespace briteDor.Devices.EFEM.ABS
+{
+    public class NoWaferMappingCompletedPolicy : CheckImp, IPolicy
+    {
+        public bool Check(string device, out string reason)
+        {
+            reason = string.Empty;
+            bool flag = ModuleHelper.IsLoadPort(ModuleHelper.Converter(device));
+            if (!flag || DEVICE.GetDevice<LoadPortBaseDevice>(device).IsMapped)
+                return true;
+            reason = "NOMAPCMPL";
+            return false;
+        }
+    }
+}

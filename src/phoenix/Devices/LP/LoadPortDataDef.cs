@@ -1,0 +1,61 @@
+using briteDor.Devices.Controller;
+
+namespace briteDor.Devices.LP
+{
+	public enum HirataCommand
+	{
+		RSET,
+		RTRY,
+		STPP,
+		PASE,
+		ABOT,
+		RESM,
+		TYP1,
+		TYP2,
+		TYP3,
+		TYP4,
+		TYP5,
+		MAPP,
+		MAP1,
+		MAP2,
+		POSO,
+		STAS,
+		STA1,
+		STA2,
+		MDAT,
+		MAPR,
+		VERN,
+		POSD,
+		MDAH,
+		MDAP,
+		MDTC,
+		MDHS,
+		MDPS,
+		LEST,
+		ORGN,
+		ABGN,
+		FPLD,
+		FPML,
+		FDOC,
+		FDLD,
+		FDML,
+		FCLD,
+		FCML,
+		FPUL,
+		FPMU,
+		FVOF,
+		FVUL,
+		FUDC,
+		FUMD,
+		RMAP,
+		Z_MP
+	}
+	public enum HirataCommandType
+	{
+		SET,
+		MOD,
+		GET,
+		MOV,
+		TCH
+	}
+}

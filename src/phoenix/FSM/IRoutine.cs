@@ -1,0 +1,24 @@
+using Aitex.Core.RT.Log;
+
+using MECF.Framework.Common.DBCore;
+
+namespace briteDor.FSM
+{
+    public interface IRoutine
+    {
+        RState Start(params object[] objs);
+
+        RState Monitor();
+
+        void Abort();
+    }
+
+    //表示底下的状态机是否跑的成功
+    public enum RState {
+        Init,
+        Running,
+        End,
+        Failed,
+        Timeout
+    }
+}
