@@ -9,6 +9,7 @@ using Aitex.Core.RT.Event;
 using Aitex.Core.RT.Log;
 using Aitex.Core.RT.OperationCenter;
 using Aitex.Core.Util;
+using briteDor.tool;
 using MECF.Framework.RT.Core.IoProviders;
 using static MECF.Framework.RT.Core.IoProviders.MCProtocol;
 using MECF.Framework.RT.Core.IoProviders.Mitsubishis;

@@ -19,6 +19,7 @@ namespace briteDor
         {
             InitializeComponent();
             DataContext = new MainWindowViewModel();
+            Loaded += (s, e) => ((MainWindowViewModel)DataContext).OnLoad.Execute(null);
             ShowInTaskbar = false;
             WindowState = WindowState.Minimized;
             Icon icon = Properties.Resources.RT2;

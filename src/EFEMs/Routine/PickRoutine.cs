@@ -13,7 +13,6 @@ using briteDor.Devices.PA;
 using briteDor.FSM;
 using briteDor.Modules.PM;
 using briteDor.tool;
-using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts;

@@ -55,6 +55,8 @@ namespace briteDor.Modules.EFEMs
 
         private Dictionary<ModuleName, EfemModuleStatus> _efemModuleStatus = new Dictionary<ModuleName, EfemModuleStatus>();
 
+        public static EfemEntity Instance => Singleton<EfemEntity>.Instance;
+
         public string Name { get; set; }
 
         public string GetFsmState => fsm.State.ToString();
@@ -452,7 +454,7 @@ namespace briteDor.Modules.EFEMs
                 }
 
                 string msg = string.Empty;
-                EfemStatusType? statusType = activeTask.Monitor(out msg);
+                bool? statusType = activeTask.Monitor(out msg);
 
                 if (statusType != null)
                 {
@@ -812,8 +814,8 @@ namespace briteDor.Modules.EFEMs
 
         private uint GetLlData1()
         {
-            return (uint)(0 | (LoadLockDevice.LoadLockAtmDoorState == Device.LoadLock.VALVE_STATUS.CLOSE ? 0x0010 : 0)
-                   | (LoadLockDevice.LoadLockVtmDoorState == Device.LoadLock.VALVE_STATUS.CLOSE ? 0x0020 : 0));
+            return (uint)(0 | (LoadLockDevice.LoadLockAtmDoorState == LoadLockDoorState.Closed ? 0x0010 : 0)
+                   | (LoadLockDevice.LoadLockVtmDoorState == LoadLockDoorState.Closed ? 0x0020 : 0));
         }
 
         private uint GetLlData2()

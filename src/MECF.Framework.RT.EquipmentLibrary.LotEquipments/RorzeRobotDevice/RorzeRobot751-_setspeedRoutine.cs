@@ -6,7 +6,6 @@ using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using briteDor.FSM;
 using briteDor.tool;
-using MECF.Framework.Common.RouteCtrl;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 using System.Diagnostics;

@@ -1,16 +1,12 @@
 using Aitex.Core.RT.Fsm;
 using Aitex.Core.RT.Log;
-using Aitex.Core.RT.RecipeCenter;
 using Aitex.Core.Util;
-using Aitex.Core.WCF;
 using briteDor.Devices;
 using briteDor.tool;
 using Common.DataCenter;
 using Common.OP;
 using MECF.Framework.Common.Device.Bases;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Metrics.CLog;
-using MECF.Framework.Common.SubJobs;
 using MECF.Framework.Common.SubstrateTrackings;
 using SuperSocket.Common;
 using System;

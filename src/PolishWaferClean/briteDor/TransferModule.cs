@@ -1,6 +1,4 @@
-using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Job;
 using MECF.Framework.Common.SubstrateTrackings;
 
 namespace briteDor.Modules

@@ -1,11 +1,8 @@
-using Aitex.Common.Util.DryRun;
 using Aitex.Core.Common.DeviceData;
 using Aitex.Core.RT.Log;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using Aitex.Sorter.Common;
-using Aitex.Sorter.RT;
-using Aitex.Sorter.RT.DataCenter;
 using System.Windows;
 
 namespace briteDor

@@ -19,7 +19,6 @@ using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.CarrierIdReaders.OmronBar
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.CarrierIdReaders.OmronRFID;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using LoadPortType = MECF.Framework.Common.Equipment.LoadPortType;
 
 namespace briteDor.Devices
 {
@@ -34,7 +33,7 @@ namespace briteDor.Devices
 
         private readonly string[] _carrierIdReader = { "CarrierIdReader", "CarrierIdReader", "CarrierIdReader", "CarrierIdReader", "CarrierIdReader", "CarrierIdReader", "CarrierIdReader", "CarrierIdReader", "CarrierIdReader", "CarrierIdReader" };
         private readonly string[] _carrierRfidReader = { "RFID", "RFID", "RFID", "RFID", "RFID", "RFID", "RFID", "RFID", "RFID", "RFID" };
-        private readonly ModuleName[] _lpNames = { ModuleName.LoadPort1, ModuleName.LoadPort2, ModuleName.LoadPort3, ModuleName.LoadPort4, ModuleName.LoadPort5, ModuleName.LoadPort6, ModuleName.LoadPort7, ModuleName.LoadPort8, ModuleName.LoadPort9, ModuleName.LoadPort10 };
+        private readonly ModuleName[] _lpNames = { ModuleName.LP1, ModuleName.LP2, ModuleName.LP3, ModuleName.LP4, ModuleName.LP5, ModuleName.LP6, ModuleName.LP7, ModuleName.LP8, ModuleName.LP9, ModuleName.LP10 };
         private readonly string[] _carrierIdReaderPortScName = { "LoadPort.LoadPort1CarrierIdReaderPortName", "LoadPort.LoadPort2CarrierIdReaderPortName", "LoadPort.LoadPort3CarrierIdReaderPortName", "LoadPort.LoadPort4CarrierIdReaderPortName", "LoadPort.LoadPort5CarrierIdReaderPortName", "LoadPort.LoadPort6CarrierIdReaderPortName", "LoadPort.LoadPort7CarrierIdReaderPortName", "LoadPort.LoadPort8CarrierIdReaderPortName", "LoadPort.LoadPort9CarrierIdReaderPortName", "LoadPort.LoadPort10CarrierIdReaderPortName" };
         private readonly string[] _rfidReaderAddress = { "LoadPort.LoadPort1CarrierIdReaderAddress", "LoadPort.LoadPort2CarrierIdReaderAddress", "LoadPort.LoadPort3CarrierIdReaderAddress", "LoadPort.LoadPort4CarrierIdReaderAddress", "LoadPort.LoadPort5CarrierIdReaderAddress", "LoadPort.LoadPort6CarrierIdReaderAddress", "LoadPort.LoadPort7CarrierIdReaderAddress", "LoadPort.LoadPort8CarrierIdReaderAddress", "LoadPort.LoadPort9CarrierIdReaderAddress", "LoadPort.LoadPort10CarrierIdReaderAddress" };
         private readonly string[] _rfidReaderPages = { "LoadPort.LoadPort1CarrierIdReaderPage", "LoadPort.LoadPort2CarrierIdReaderPage", "LoadPort.LoadPort3CarrierIdReaderPage", "LoadPort.LoadPort4CarrierIdReaderPage", "LoadPort.LoadPort5CarrierIdReaderPage", "LoadPort.LoadPort6CarrierIdReaderPage", "LoadPort.LoadPort7CarrierIdReaderPage", "LoadPort.LoadPort8CarrierIdReaderPage", "LoadPort.LoadPort9CarrierIdReaderPage", "LoadPort.LoadPort10CarrierIdReaderPage" };

@@ -11,7 +11,6 @@ using Aitex.Core.RT.Fsm;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using Aitex.Sorter.Common;
-using athosCore;
 using briteDor.Devices;
 using briteDor.Devices.PA;
 using briteDor.FSM;
@@ -73,6 +72,10 @@ namespace briteDor.Modules
             Debug,
             Align,
             Swap,
+            PICK_EFEM_WAFER,
+            PLACE_EFEM_WAFER,
+            HOME_ROBOT,
+            GOTO_TARGET,
         }
         
 

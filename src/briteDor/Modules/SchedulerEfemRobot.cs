@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots;
-using MECF.Framework.RT.Core.ToolBox;
 using briteDor.tool;
 using Aitex.Core.RT.Log;
 

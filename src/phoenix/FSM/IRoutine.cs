@@ -1,6 +1,5 @@
 using Aitex.Core.RT.Log;
 
-using MECF.Framework.Common.DBCore;
 
 namespace briteDor.FSM
 {

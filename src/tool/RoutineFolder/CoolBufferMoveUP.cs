@@ -1,13 +1,9 @@
 using Aitex.Core.RT.Device.Unit;
 using Aitex.Core.Common;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.Common.WaferTrackings.LogicalComp;
-using MECF.Framework.Common.Routine.ValueCheckers;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Routine.Engine;
 using Aitex.Core.RT.Fsm;
 using Aitex.Core.Util;
-using MECF.Framework.RT.EquipmentLibrary.LogicalComp.ChamberComp;
 using static Aitex.Core.Common.Switch;
 using briteDor.FSM;
 using briteDor.tool;

@@ -1,8 +1,8 @@
 using MECF.Framework.Common.Equipment;
+using Aitex.Core.RT.Device;
 using Aitex.Core.RT.Fsm;
 using briteDor.FSM;
 using Aitex.Sorter.Common;
-using system;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 using briteDor.tool;

@@ -7,7 +7,6 @@ using MECF.Framework.Common.Equipment;
 using Aitex.Core.RT.Device;
 
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using system;
 using static MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.Robot.TransferRobotDevice;
 using briteDor.tool;
 

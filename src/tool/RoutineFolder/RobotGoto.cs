@@ -8,7 +8,6 @@ using Aitex.Core.RT.Device;
 
 using Aitex.Sorter.Common;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using system;
 
 using static MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot.CoolChamberBase;
 using briteDor.tool;

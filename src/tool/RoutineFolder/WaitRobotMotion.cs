@@ -8,7 +8,6 @@ using MECF.Framework.Common.Equipment;
 using Aitex.Core.RT.Device;
 
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using system;
 
 using briteDor.tool;
 

@@ -2,6 +2,8 @@ namespace briteDor.Devices.EFEM
 {
     public class EntityFactory
     {
+        public static EntityFactory Instance => Aitex.Core.Util.Singleton<EntityFactory>.Instance;
+
         SystemServerModule _system = null;
         AlignerServerModule _aligner = null;
         RobotServerModule _robot = null;

@@ -3,7 +3,6 @@ using Aitex.Core.Common;
 using Aitex.Core.RT.IOCore;
 using Aitex.Core.RT.SCCore;
 using Aitex.Sorter.Common;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.IODevices;
 namespace briteDor.Devices.FLP
 {
     public class JetFlipper : FlipperBase

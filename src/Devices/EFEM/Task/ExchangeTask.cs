@@ -8,8 +8,6 @@ using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 using Aitex.Core.Common;
 using Aitex.Sorter.Common;
-using MECF.Framework.Common.CommonData;
-using MECF.Framework.RT.EquipmentLibrary.LPMApp.WCHmicro;
 
 namespace briteDor.Devices.EFEM.Task
 {

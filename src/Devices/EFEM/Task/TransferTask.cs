@@ -11,12 +11,8 @@ using briteDor.Modules;
 using briteDor.tool;
 using MECF.Framework.Common.Device.Bases;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Message;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.RT.Core.SubstrateTrackings;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadLocks;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.OpenStage;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 
 namespace briteDor.Devices.EFEM.Task
@@ -133,7 +129,7 @@ namespace briteDor.Devices.EFEM.Task
                     Check<ClosePolicy>(armTarget.ToString(), out result)
                     )
                 {
-                    Singleton<RouteManager1>.Instance.InvokeMoveWafer("MoveWafer", MoveType.Move, MoveOption.none, wafType, armSource, slotSource - 1, armTarget, slotTarget - 1);
+                    Singleton<RouteManager1>.Instance.InvokeMoveWafer("MoveWafer", new object[] { MoveType.Move, MoveOption.none, wafType, armSource, slotSource - 1, armTarget, slotTarget - 1 });
                    
                     return true;
                 }

@@ -4,7 +4,6 @@ using briteDor.Devices.EFEM.ABS;
 using briteDor.Modules.EFEMs;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.OpenStage;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
 
 namespace briteDor.Devices.EFEM.Task

@@ -14,23 +14,12 @@ using briteDor.FSM;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.Robot8RR;
 using MECF.Framework.Common.SubstrateTrackings;
 using System.Reflection;
 using System.Threading;
-using MECF.Framework.Common.DBCore;
-using MECF.Framework.Common.Database;
-using MECF.Framework.Common.Equipment.Routines;
-using MECF.Framework.RT.EquipmentLibrary.LoadPortModule;
-using briteDor.Modules.FLP.FlipperEntity;
+using static briteDor.Modules.FLP.FlipperEntity;
 using briteDor.Modules.FLP;
-using Touch.CCore.Common;
-using briteDor.Modules.EFEMs.Common;
-using briteDor.Modules.EFEMs.WaferSupply;
 using briteDor.tool;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.Robot4RR;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.Robot8RRAL;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotL614A;
 using EV = briteDor.tool.EV;
 
 

@@ -1,8 +1,6 @@
 using Aitex.Core.Common.DeviceData;
-using Aitex.Core.Common.DeviceData.Calibration;
 using Aitex.Core.RT.Device;
 using Aitex.Core.RT.Device.Unit;
-using Aitex.Core.RT.Routine;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using Aitex.Sorter.Common;
@@ -167,12 +165,12 @@ namespace briteDor.Modules.EFEMs.Routine
         {
             if (PlaceBlade == Hand.Blade1)
             {
-                if (!CheckSensorNoWafer((ModuleName)Robot.RobotSource, 0))
+                if (!CheckSensorNoWafer(ModuleName.Robot, 0))
                 {
                     return false;
                 }
 
-                if (!CheckSeneorHasWafer((ModuleName)Robot.RobotSource, 1))
+                if (!CheckSeneorHasWafer(ModuleName.Robot, 1))
                 {
                     EV.PostMessage($"{ModuleName.System}", EventEnum.RobotSwapWaferError);
                     return false;
@@ -180,12 +178,12 @@ namespace briteDor.Modules.EFEMs.Routine
             }
             else
             {                
-                if (!CheckSensorNoWafer((ModuleName)Robot.RobotSource, 1))
+                if (!CheckSensorNoWafer(ModuleName.Robot, 1))
                 {
                     return false;
                 }
 
-                if (!CheckSeneorHasWafer((ModuleName)Robot.RobotSource, 0))
+                if (!CheckSeneorHasWafer(ModuleName.Robot, 0))
                 {
                     return false;
                 }
@@ -344,23 +342,23 @@ namespace briteDor.Modules.EFEMs.Routine
                     return false;
                 }
 
-                if (WaferManager.Instance.CheckWafer((ModuleName)Robot.RobotSource, 0, WaferStatus.Absent))
+                if (WaferManager.Instance.CheckWafer(ModuleName.Robot, 0, WaferStatus.Absent))
                 {
                     return false;
                 }
 
-                if (CheckSeneorHasWafer((ModuleName)Robot.RobotSource, 0))
+                if (CheckSeneorHasWafer(ModuleName.Robot, 0))
                 {
                     return false;
                 }
 
 
-                if (!WaferManager.Instance.CheckWafer((ModuleName)Robot.RobotSource, 1, WaferStatus.Absent))
+                if (!WaferManager.Instance.CheckWafer(ModuleName.Robot, 1, WaferStatus.Absent))
                 {
                     return false;
                 }
 
-                if (CheckSensorNoWafer((ModuleName)Robot.RobotSource, 1))
+                if (CheckSensorNoWafer(ModuleName.Robot, 1))
                 {
                     return false;
                 }
@@ -374,23 +372,23 @@ namespace briteDor.Modules.EFEMs.Routine
                     return false;
                 }
 
-                if (WaferManager.Instance.CheckWafer((ModuleName)Robot.RobotSource, 1, WaferStatus.Absent))
+                if (WaferManager.Instance.CheckWafer(ModuleName.Robot, 1, WaferStatus.Absent))
                 {
                     return false;
                 }
 
-                if (CheckSeneorHasWafer((ModuleName)Robot.RobotSource, 1))
+                if (CheckSeneorHasWafer(ModuleName.Robot, 1))
                 {
                     return false;
                 }
 
 
-                if (!WaferManager.Instance.CheckWafer((ModuleName)Robot.RobotSource, 0, WaferStatus.Absent))
+                if (!WaferManager.Instance.CheckWafer(ModuleName.Robot, 0, WaferStatus.Absent))
                 {
                     return false;
                 }
 
-                if (CheckSensorNoWafer((ModuleName)Robot.RobotSource, 0))
+                if (CheckSensorNoWafer(ModuleName.Robot, 0))
                 {
                     return false;
                 }

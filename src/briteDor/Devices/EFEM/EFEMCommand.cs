@@ -1,4 +1,3 @@
-using Aitex.Core.RT.ScheduleManager;
 using Aitex.Sorter.Common;
 using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Equipment;

@@ -1,12 +1,10 @@
 using Aitex.Core.RT.Log;
 using Aitex.Core.RT.SCCore;
-using briteDor.events;
 using briteDor.FSM;
 using briteDor.Modules.EFEMs.Routine;
 using briteDor.Modules.LPs;
 using briteDor.tool;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.RT.Core.SC;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 using System;
@@ -14,8 +12,6 @@ using System.Collections.Generic;
 using Aitex.Core.Common;
 using Aitex.Core.RT.Event;
 using Aitex.Core.RT.Device;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Workarm.WorkarmBase;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Workarm;
 
 
 

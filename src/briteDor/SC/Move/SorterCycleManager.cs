@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Aitex.Core.RT.SCCore;
-using Aitex.Sorter.RT.SC;
 using System.Diagnostics;
 using Aitex.Core.Util;
 using Aitex.Core.RT.DataCenter;
@@ -10,8 +9,6 @@ using Aitex.Core.RT.Log;
 using static Aitex.Sorter.Common.ProcessModuleCollection;
 using static Aitex.Sorter.Common.ProcessJobCollection;
 using Aitex.Core.RT.Event;
-using Aitex.Sorter.Common.Extension;
-using Aitex.Core.RT.Alarm;
 
 public class MoveErrorArgument
 {

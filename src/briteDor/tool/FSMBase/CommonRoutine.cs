@@ -11,10 +11,8 @@ using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 
 using Aitex.Core.RT.SCCore;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders;
-using briteDor.Devices.LoadPort;
 using briteDor.Devices.PA;
 using briteDor.Devices;
-using system;
 
 
 namespace briteDor.tool

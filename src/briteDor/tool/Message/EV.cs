@@ -1,5 +1,4 @@
 using Aitex.Core.RT.Event;
-using Aitex.Core.RT.Message;
 using Aitex.Core.Util;
 using MECF.Framework.Common.Equipment;
 

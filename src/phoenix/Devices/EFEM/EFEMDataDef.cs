@@ -19,32 +19,12 @@ namespace briteDor.Devices
 }
 namespace briteDor.Devices.EFEM
 {
-	public interface IFunction
-	{
-        bool Init(out string reason);
-        bool Home(out string reason);
-	}
-	public interface IData
-	{
-        bool Error { get; }
-        bool IsLinkOk { get; }
-        bool Busy { get; }
-        bool Disabled { get; set; }
-        bool Initialized { get; set; }
-        bool OriginSearched { get; set; }
-        bool InUsed { get; set; }
-    }
 	public interface IServerCallback
 	{
         void OnConnected(string sessionId);
         void OnDisconnected(string sessionId);
         void OnReceived(string msg);
 	}
-	public interface IServerModule : IData, IFunction
-	{
-		string Name { get; set; }
-
-    }
 }
 namespace briteDor.Devices.EFEM.Task
 {
@@ -182,24 +162,4 @@ namespace briteDor.Devices.EFEM.Task
 
         bool HasInfoMessage { get; set; }
     }
-	public interface ITaskT
-	{
-		bool Execute(out string result, string cmd, params string[] args);
-
-		bool? Monitor(out string result, params string[] args);
-
-		bool HasInfoMessage { get; }
-
-		bool IsAcked { get; }
-
-		bool IsWaitAck { get; }
-
-		bool Ack(EfemCommandType type, EfemCommand cmd, params string[] args);
-
-		EfemCommandType CommandType { get; }
-
-		EfemCommand CommandName { get; }
-
-		string CommandData { get; set; }
-	}
 }

@@ -1,4 +1,3 @@
-using briteDor.Devices.Controller;
 using briteDor.FSM;
 using Common;
 
@@ -20,5 +19,6 @@ namespace briteDor.Devices.FLP
 		EndTransfer,
 		TurnOverJog,
 		TurnOverJogStop,
+		TrunOver,
 	}
 }

@@ -1,4 +1,3 @@
-using briteDor.Devices.Controller;
 
 namespace briteDor.Devices.IODevices
 {
@@ -6,6 +5,7 @@ namespace briteDor.Devices.IODevices
     {
         Idle = 0,
         Busy = 1,
+        Expanded = 2,
     }
     
 }

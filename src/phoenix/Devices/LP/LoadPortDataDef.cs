@@ -1,4 +1,3 @@
-using briteDor.Devices.Controller;
 
 namespace briteDor.Devices.LP
 {

@@ -5,21 +5,15 @@ using Aitex.Core.Util;
 using briteDor.FSM;
 using briteDor.tool;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.RT.EquipmentLibrary.LogicalParts.Dispatchers;
-using MECF.Framework.RT.EquipmentLibrary.LogicalParts.Events;
 using System;
 using System.Diagnostics;
 using static MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase.LoadPortBaseDevice;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
-using MECF.Framework.RT.EquipmentLibrary.LogicalParts.Events.EventArg;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.RFIDReaders;
 using briteDor;
 using static briteDor.Modules.LPs.LoadPortEntity;
 using Aitex.Core.RT.Log;
 using Aitex.Core.RT.Device.Unit;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.ValveAdapters;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Valves.VLV.VLVBase;
 using Aitex.Sorter.Common;
 
 namespace briteDor.Modules.LPs

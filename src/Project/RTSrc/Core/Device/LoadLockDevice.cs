@@ -3,7 +3,6 @@ using System;
 using Aitex.Core.Common.DeviceData;
 using Aitex.Core.RT.Device;
 using Aitex.Core.RT.Device.Unit;
-using MECF.Framework.Common.Wafer;
 using Aitex.Core.RT.DataCenter;
 using Aitex.Core.RT.Log;
 using Aitex.Core.Util;
@@ -11,7 +10,6 @@ using Aitex.Core.Util;
 using MECF.Framework.Common.SubstrateTrackings;
 using Aitex.Core.RT.IOCore;
 using Aitex.Core.RT.SCCore;
-using MECF.Framework.RT.Core.Constants;
 using briteDor.tool;
 
 namespace briteDor.Devices

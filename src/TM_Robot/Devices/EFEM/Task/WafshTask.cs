@@ -4,7 +4,6 @@ using Aitex.Core.RT.Device.Unit;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
 using MECF.Framework.Common.Equipment;
-using Aitex.Core.RT.Device.Module;
 using briteDor.tool;
 using briteDor.Devices.EFEM.ABS;
 using System.Windows;

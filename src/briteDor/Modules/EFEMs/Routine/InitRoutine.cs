@@ -11,7 +11,7 @@ using briteDor.Devices.FLP;
 using briteDor.Devices.PA;
 using briteDor.FSM;
 using briteDor.Modules.FLP;
-using briteDor.Modules.FLP.FlipperEntity;
+using static briteDor.Modules.FLP.FlipperEntity;
 using briteDor.tool;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;

@@ -1,6 +1,5 @@
 using Aitex.Core.Common;
 using Aitex.Core.RT.Device;
-using Aitex.Core.RT.Recipe;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using Aitex.Sorter.Common;
@@ -12,11 +11,8 @@ using briteDor.tool;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Schedulers;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.EMOs.RodEMO;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.AligerBase;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Rotators.RotatorBase;
 using System.Threading.Tasks;
 
 namespace briteDor.Devices.EFEM.Task

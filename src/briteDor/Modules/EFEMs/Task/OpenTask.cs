@@ -4,7 +4,6 @@ using briteDor.Devices.EFEM.ABS;
 using briteDor.Modules.EFEMs;
 using briteDor.Modules.EFEMs.Tasks;
 using briteDor.tool;
-using MECF.Framework.Common.DBCore;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 

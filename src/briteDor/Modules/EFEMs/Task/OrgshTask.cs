@@ -1,13 +1,10 @@
 using System.Threading.Tasks;
 using Aitex.Core.RT.Device;
-using Aitex.Core.Utilities;
 using briteDor.Devices.EFEM.ABS;
 using briteDor.Modules.EFEMs;
 using briteDor.Modules.EFEMs.Tasks;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Equipments.VacBotEquipment;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Rotators.RotatorBase;
 
 namespace briteDor.Devices.EFEM.Task
 {

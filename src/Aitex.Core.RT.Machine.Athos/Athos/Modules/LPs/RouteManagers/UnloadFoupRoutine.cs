@@ -5,11 +5,7 @@ using briteDor.FSM;
 using briteDor.tool;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Aligners;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.ValveAdapters;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Valves.VLV.VLVBase;
-using MECF.Framework.RT.EquipmentLibrary.LogicalParts.Dispatchers;
 
 
 namespace briteDor.Modules.LPs

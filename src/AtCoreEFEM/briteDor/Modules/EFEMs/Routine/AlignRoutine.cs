@@ -4,12 +4,10 @@ using Aitex.Core.Util;
 using Aitex.Sorter.Common;
 using briteDor.FSM;
 using briteDor.tool;
-using MECF.Framework.Common.DataCenter;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using MECF.Framework.RT.EquipmentLibrary.LPModules;
 using System;
 
 namespace briteDor.Modules.EFEMs.Routine

@@ -4,7 +4,6 @@ using Aitex.Core.RT.Device.Unit;
 using briteDor.Devices.EFEM.Task;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
-using briteDor.Modules.RobotSubModule;
 using MECF.Framework.Common.Equipment;
 using briteDor.tool;
 

@@ -1,6 +1,5 @@
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
-using briteDor.Modules.RobotSubModule;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 using briteDor.Devices.EFEM.Task;

@@ -1,7 +1,6 @@
 using MECF.Framework.Common;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
-using briteDor.Modules.RobotSubModule;
 using briteDor.tool;
 using briteDor.Devices.EFEM.Task;
 

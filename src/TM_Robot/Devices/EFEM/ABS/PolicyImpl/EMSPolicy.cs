@@ -2,7 +2,6 @@ using MECF.Framework.Common;
 using Aitex.Core.Util;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
-using briteDor.Modules.RobotSubModule;
 using briteDor.Devices.EFEM.Task;
 
 namespace briteDor.Devices.EFEM.ABS

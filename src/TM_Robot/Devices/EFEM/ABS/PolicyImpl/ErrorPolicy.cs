@@ -2,7 +2,6 @@ using MECF.Framework.Common;
 using Aitex.Core.Util;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
-using briteDor.Modules.RobotSubModule;
 using MECF.Framework.Common.Equipment;
 using briteDor.Devices.EFEM.Task;
 

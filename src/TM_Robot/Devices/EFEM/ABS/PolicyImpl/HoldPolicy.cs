@@ -3,7 +3,6 @@ using MECF.Framework.Common;
 using MECF.Framework.Common.Equipment;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
-using briteDor.Modules.RobotSubModule;
 using briteDor.Devices.EFEM.Task;
 
 namespace briteDor.Devices.EFEM.ABS

@@ -2,7 +2,6 @@ using Aitex.Core.RT.Device;
 using Common.DataCenter;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
-using briteDor.Modules.RobotSubModule;
 using briteDor.Devices.EFEM.Task;
 
 namespace briteDor.Devices.EFEM.ABS

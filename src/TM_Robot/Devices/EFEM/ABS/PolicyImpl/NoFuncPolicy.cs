@@ -1,7 +1,6 @@
 using Aitex.Core.Util;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
-using briteDor.Modules.RobotSubModule;
 using briteDor.Devices.EFEM.Task;
 
 namespace briteDor.Devices.EFEM.ABS

@@ -9,7 +9,6 @@ using Aitex.Sorter.Common;
 using briteDor.Devices;
 using briteDor.FSM;
 using briteDor.Modules.EFEMs.Tasks;
-using briteDor.Routine.OtherRoutine;
 using briteDor.tool;
 using log4net;
 using MECF.Framework.Common.Equipment;
@@ -17,12 +16,11 @@ using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
-using MECF.Framework.RT.EquipmentLibrary.LotOperations.WaferJobs;
 using System;
 using System.Threading;
 using System.Xml.Serialization;
-using static MECF.Framework.Common.Utilities.Log;
 using EV = briteDor.tool.EV;
+using LoadPortBase = MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
 
 namespace briteDor.Modules.EFEMs.Routine
 {

@@ -2,7 +2,6 @@ using Aitex.Core.RT.Device;
 using Aitex.Core.Util;
 using briteDor.Devices.EFEM.ABS;
 using briteDor.Modules.EFEMs;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.OpenStage;
 
 namespace briteDor.Devices.EFEM.Task
 {

@@ -1,7 +1,6 @@
 using Aitex.Core.RT.Log;
 using Aitex.Core.RT.SCCore;
 using briteDor.Devices.EFEM.ABS;
-using briteDor.Vehicles.Entity;
 
 namespace briteDor.Devices.EFEM.Task
 {

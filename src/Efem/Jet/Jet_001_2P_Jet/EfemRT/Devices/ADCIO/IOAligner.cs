@@ -2,7 +2,6 @@ using Aitex.Core.RT.Device;
 using System;
 using Aitex.Core.RT.IOCore;
 using Aitex.Core.Util;
-using Motion;
 using Common.DataCenter;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;

@@ -7,10 +7,7 @@ using Aitex.Core.Util;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Persistent.TagManager;
-using MECF.Framework.RT.Core.Net;
 using Aitex.Sorter.Common;
-using MECF.Framework.RT.Core.TagManager;
 
 namespace briteDor.Devices.EFEM
 {

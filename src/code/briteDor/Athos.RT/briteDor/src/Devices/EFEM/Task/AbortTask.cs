@@ -4,7 +4,6 @@ using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 using Aitex.Core.Util;
 using briteDor.Modules.EFEMs;
 using briteDor.Devices.EFEM.ABS;
-using MECF.Framework.Common.Logger;
 
 
 namespace briteDor.Devices.EFEM.Task

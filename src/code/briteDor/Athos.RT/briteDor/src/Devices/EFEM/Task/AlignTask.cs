@@ -4,7 +4,6 @@ using Aitex.Core.RT.Device;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using briteDor.Modules.EFEMs;
-using MECF.Framework.Common.Logger;
 using briteDor.Devices.EFEM.ABS;
 using MECF.Framework.Common.Equipment;
 using Aitex.Core.RT.IOCore;

@@ -1,0 +1,122 @@
+// 替身 (占位): 外部设备 OcrReader / OmronRfidReader / OmronBarcodeReader / Ffu / EquipmentMonitor / SimpleBuffer 的简易替代.
+// 手头没有这些设备的协议资料, 只写调用方用到的成员; 需要硬件的动作返回 false 并给出原因, 不伪造结果.
+using Aitex.Core.RT.Log;
+using MECF.Framework.Common.SubstrateTrackings;
+
+namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders
+{
+    /// <summary>晶圆 ID 读码器 (占位, 无驱动)</summary>
+    public class OcrReader
+    {
+        const string NoDriver = "OcrReader stand-in has no driver";
+
+        public bool Busy { get; protected set; }
+
+        public bool Read(out string reason)
+        {
+            reason = NoDriver;
+            return false;
+        }
+
+        public bool Read(bool isLaserMark1, out string reason)
+        {
+            reason = NoDriver;
+            return false;
+        }
+
+        public bool LoadJob(string jobName, out string reason)
+        {
+            reason = NoDriver;
+            return false;
+        }
+
+        public bool Online(bool online, out string reason)
+        {
+            reason = NoDriver;
+            return false;
+        }
+    }
+}
+
+
+namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.CarrierIdReaders.OmronRFID
+{
+    /// <summary>载具 RFID 读写器 (占位, 无驱动)</summary>
+    public class OmronRfidReader
+    {
+        const string NoDriver = "OmronRfidReader stand-in has no driver";
+
+        public bool Read(out string reason)
+        {
+            reason = NoDriver;
+            return false;
+        }
+
+        public bool Write(string carrierId, out string reason)
+        {
+            reason = NoDriver;
+            return false;
+        }
+    }
+}
+
+namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.CarrierIdReaders.OmronBarcode
+{
+    /// <summary>载具条码读码器 (占位; src 只作 GetDevice 的类型)</summary>
+    public class OmronBarcodeReader
+    {
+    }
+}
+
+namespace Aitex.Core.RT.Device.Unit
+{
+    /// <summary>风机过滤单元 (占位, 无 MemoBus 协议资料): 设定速度不会成功, SpeedSet1/2 保持 false</summary>
+    public class Ffu
+    {
+        public static bool SpeedSet1 { get; protected set; }
+
+        public static bool SpeedSet2 { get; protected set; }
+
+        public string Module { get; }
+
+        public string Name { get; }
+
+        public string DeviceId { get; }
+
+        public string PortName { get; }
+
+        public Ffu(string module, string name, string deviceId, string portName)
+        {
+            Module = module;
+            Name = name;
+            DeviceId = deviceId;
+            PortName = portName;
+        }
+
+        public bool StartAndSetSpeed(int speed)
+        {
+            LOG.Write($"{Name}: FFU stand-in has no driver, speed {speed} not set");
+            return false;
+        }
+    }
+
+    /// <summary>设备监视 (占位; src 只创建并登记)</summary>
+    public class EquipmentMonitor
+    {
+    }
+}
+
+namespace Aitex.Core.RT.Device
+{
+    /// <summary>简易缓存位: 在 WaferManager 中登记同名位置, 槽数取 DeviceDefine 的 BufferSlot</summary>
+    public class SimpleBuffer
+    {
+        public string Name { get; }
+
+        public SimpleBuffer(string name)
+        {
+            Name = name;
+            WaferManager.Instance.SubscribeLocation(name, DeviceDefineManager.Instance.GetValue<int>("BufferSlot") ?? 0);
+        }
+    }
+}

@@ -1,0 +1,147 @@
+// 替身: 外部库 Automation.BDaq (研华 DAQ 卡驱动) 的替代实现; 这里没有卡: 各控件读写一张静态的内存位映像 (按设备描述区分), 测试借 DeviceImage 设输入、读输出
+using System;
+using System.Collections.Generic;
+
+namespace Automation.BDaq
+{
+    public enum ErrorCode
+    {
+        Success = 0,
+    }
+
+    public class DeviceInformation
+    {
+        public DeviceInformation(string description)
+        {
+            Description = description;
+        }
+
+        public string Description { get; }
+    }
+
+    /// <summary>
+    /// 卡的位映像: 每个设备 (描述串) 一组输入位与一组输出位, 位号 = 端口 * 8 + 位
+    /// </summary>
+    public static class DeviceImage
+    {
+        static readonly Dictionary<string, Dictionary<int, byte>> _inputs = new Dictionary<string, Dictionary<int, byte>>();
+        static readonly Dictionary<string, Dictionary<int, byte>> _outputs = new Dictionary<string, Dictionary<int, byte>>();
+
+        public static void SetInput(string device, int index, bool value) => Set(_inputs, device, index, (byte)(value ? 1 : 0));
+
+        public static bool GetInput(string device, int index) => Get(_inputs, device, index) != 0;
+
+        public static bool GetOutput(string device, int index) => Get(_outputs, device, index) != 0;
+
+        internal static byte ReadInput(string device, int index) => Get(_inputs, device, index);
+
+        internal static void WriteOutput(string device, int index, byte value) => Set(_outputs, device, index, value);
+
+        static void Set(Dictionary<string, Dictionary<int, byte>> image, string device, int index, byte value)
+        {
+            lock (image)
+            {
+                if (!image.TryGetValue(device, out var bits))
+                    image[device] = bits = new Dictionary<int, byte>();
+                bits[index] = value;
+            }
+        }
+
+        static byte Get(Dictionary<string, Dictionary<int, byte>> image, string device, int index)
+        {
+            lock (image)
+                return image.TryGetValue(device, out var bits) && bits.TryGetValue(index, out var value) ? value : (byte)0;
+        }
+    }
+
+    public class InstantDiCtrl : IDisposable
+    {
+        public DeviceInformation SelectedDevice { get; set; }
+
+        public bool Initialized => SelectedDevice != null;
+
+        public ErrorCode ReadBit(int port, int bit, out byte data)
+        {
+            data = DeviceImage.ReadInput(SelectedDevice.Description, port * 8 + bit);
+            return ErrorCode.Success;
+        }
+
+        public void Cleanup()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class InstantDoCtrl : IDisposable
+    {
+        public DeviceInformation SelectedDevice { get; set; }
+
+        public bool Initialized => SelectedDevice != null;
+
+        public ErrorCode WriteBit(int port, int bit, byte data)
+        {
+            DeviceImage.WriteOutput(SelectedDevice.Description, port * 8 + bit, data);
+            return ErrorCode.Success;
+        }
+
+        public void Cleanup()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>单独的输入卡 (AdvantecIoCard 类型 "di"): 设备名即映像键</summary>
+    public class DICard
+    {
+        const int Bits = 256;
+        readonly string _device;
+
+        public DICard(string name, int deviceId)
+        {
+            _device = name;
+        }
+
+        public byte[] DI
+        {
+            get
+            {
+                var data = new byte[Bits];
+                for (int i = 0; i < Bits; i++)
+                    data[i] = DeviceImage.ReadInput(_device, i);
+                return data;
+            }
+        }
+
+        public void Open()
+        {
+        }
+    }
+
+    /// <summary>单独的输出卡 (AdvantecIoCard 类型 "do"): 设备名即映像键</summary>
+    public class DOCard
+    {
+        readonly string _device;
+
+        public DOCard(string name, int deviceId)
+        {
+            _device = name;
+        }
+
+        public void Open()
+        {
+        }
+
+        public bool Write(byte[] data)
+        {
+            for (int i = 0; i < data.Length; i++)
+                DeviceImage.WriteOutput(_device, i, data[i]);
+            return true;
+        }
+    }
+}

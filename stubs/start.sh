@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# 替身启动脚本: 启动设备替身 (机械手, 两个 Hirata 载入口, 三菱 PLC), 再用 mono 启动主窗口替身 (程序本身).
+# 载入口上的载具: /tmp/jetefem/LP1.map 与 LP2.map (25 个字符, 每槽一个: 0 空, 1 有片); 文件不存在表示没有载具.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dir=/tmp/jetefem
+mkdir -p "$dir"
+dotnet build stubs/Window/Window.csproj -nologo -v q
+trap 'kill $(jobs -p) 2>/dev/null' EXIT
+python3 stubs/devices/robot.py --port 6740 --map-dir "$dir" --fail-file "$dir/robot.fail" &
+python3 stubs/devices/plc.py --port 6731 --ctl-port 6732 --wiring stubs/devices/plc_wiring.json &
+for lp in LP1 LP2; do
+    socat pty,link=$dir/$lp,raw,echo=0 EXEC:"python3 stubs/devices/loadport.py --map $dir/$lp.map --fail-file $dir/$lp.fail",pty,raw,echo=0 &
+done
+sleep 1
+cd stubs/Window/bin/Debug/net48
+mono briteDor.Window.exe
