@@ -210,7 +210,7 @@ namespace Aitex.Core.RT.Device.Unit
 
     /// <summary>
     /// 冷却缓冲台: 升降 (doLiftUp/doLiftDown, 反馈 diLiftUp/diLiftDown) 与 3/4 寸定位 (do3Inch/do4Inch, 反馈 di3Inch/di4Inch);
-    /// Move 置输出, 反馈跟上时动作结束, 超过 timeout 秒 (默认 10) 报错
+    /// Move 置输出, 反馈跟上时动作结束, 超过 timeout 秒 (默认 10) 报错; 在 WaferManager 中登记同名的一槽位置
     /// </summary>
     public class IoCoolingBuffer : IoUnit, IDevice
     {
@@ -231,6 +231,7 @@ namespace Aitex.Core.RT.Device.Unit
             _do3Inch = ParseDoNode("do3Inch", node, ioModule);
             _do4Inch = ParseDoNode("do4Inch", node, ioModule);
             _timeoutMs = (int.TryParse(node.GetAttribute("timeout"), out int seconds) ? seconds : 10) * 1000;
+            MECF.Framework.Common.SubstrateTrackings.WaferManager.Instance.SubscribeLocation(Name, 1);
         }
 
         public bool Moving { get; private set; }

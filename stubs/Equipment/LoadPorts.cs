@@ -60,7 +60,7 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
     /// Clamp/Unclamp/Dock/Undock/OpenDoor/CloseDoor/QueryWaferMap: fStartExecute({命令名}) → Running, 每个周期 fMonitorExecuting({命令名}) 为 true → Idle;
     /// ClearError/LoadportReset (任何状态): fStartReset → Resetting, ReceiveResetEvent → fMonitorReset → Idle;
     /// ReadCarrierID/WriteCarrierID: Idle 下调用 fStartRead/fStartWrite, 不改变状态, 读到的 ID 经 OnCarrierIdRead 送回;
-    /// ErrorEvent (任何状态) → Error; DelayMessage 只记日志. 进入 Idle 时 IsBusy/IsError 清除, 进入 Error 时 IsError 置位.
+    /// ErrorEvent (任何状态) → Error; DelayMessage (驱动报告一个单条动作做完, 如 "Clamp over") 记日志并让驱动查询状态 (fStartExecute("QueryState")), 状态不变. 进入 Idle 时 IsBusy/IsError 清除, 进入 Error 时 IsError 置位.
     /// </summary>
     public abstract class LoadPortBaseDevice : Entity, IDevice
     {
@@ -171,7 +171,7 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
             AnyStateTransition(LoadPortMsg.DelayMessage, Touch(param =>
             {
                 LOG.Write($"{Name}: {(param != null && param.Length > 0 ? param[0] : "")}");
-                return true;
+                return fStartExecute(new object[] { "QueryState" });
             }), FSM_STATE.SAME);
 
             EnterExitTransition<LoadPortStateEnum, FSM_MSG>(LoadPortStateEnum.Idle, param =>

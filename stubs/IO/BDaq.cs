@@ -1,6 +1,8 @@
-// 替身: 外部库 Automation.BDaq (研华 DAQ 卡驱动) 的替代实现; 这里没有卡: 各控件读写一张静态的内存位映像 (按设备描述区分), 测试借 DeviceImage 设输入、读输出
+// 替身: 外部库 Automation.BDaq (研华 DAQ 卡驱动) 的替代实现; 这里没有卡: 各控件读写一张静态的内存位映像 (按设备描述区分),
+// 输入在选中设备时取自文件 /tmp/jetefem/advantech.di (见 DeviceImage.InputFile), 测试借 DeviceImage 改输入、读输出
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace Automation.BDaq
 {
@@ -24,6 +26,10 @@ namespace Automation.BDaq
     /// </summary>
     public static class DeviceImage
     {
+        /// <summary>卡的输入 (机台传感器的状态): 每行 "位号 0|1", '#' 后为注释; 控件选中设备时读入该设备的输入</summary>
+        public const string InputFile = "/tmp/jetefem/advantech.di";
+
+        static readonly HashSet<string> _loaded = new HashSet<string>();
         static readonly Dictionary<string, Dictionary<int, byte>> _inputs = new Dictionary<string, Dictionary<int, byte>>();
         static readonly Dictionary<string, Dictionary<int, byte>> _outputs = new Dictionary<string, Dictionary<int, byte>>();
 
@@ -32,6 +38,26 @@ namespace Automation.BDaq
         public static bool GetInput(string device, int index) => Get(_inputs, device, index) != 0;
 
         public static bool GetOutput(string device, int index) => Get(_outputs, device, index) != 0;
+
+        internal static void LoadInputs(string device)
+        {
+            lock (_loaded)
+            {
+                if (!_loaded.Add(device) || !File.Exists(InputFile))
+                    return;
+            }
+            int count = 0;
+            foreach (var raw in File.ReadAllLines(InputFile))
+            {
+                var fields = raw.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 2 && int.TryParse(fields[0], out int index) && int.TryParse(fields[1], out int value))
+                {
+                    SetInput(device, index, value != 0);
+                    count++;
+                }
+            }
+            Aitex.Core.RT.Log.LOG.Write($"{device}: {count} inputs read from {InputFile}");
+        }
 
         internal static byte ReadInput(string device, int index) => Get(_inputs, device, index);
 
@@ -56,7 +82,17 @@ namespace Automation.BDaq
 
     public class InstantDiCtrl : IDisposable
     {
-        public DeviceInformation SelectedDevice { get; set; }
+        DeviceInformation _device;
+
+        public DeviceInformation SelectedDevice
+        {
+            get => _device;
+            set
+            {
+                _device = value;
+                DeviceImage.LoadInputs(value.Description);
+            }
+        }
 
         public bool Initialized => SelectedDevice != null;
 

@@ -154,7 +154,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
         if (ReceiveMsg.Substring(1, 2) != "00")
         {
             string text = string.Empty;
-            switch (ReceiveMsg.Substring(0, 2))
+            switch (ReceiveMsg.Substring(1, 2))
             {
                 case "01":
                     text = "Check sum error";
@@ -608,6 +608,12 @@ internal class HirataLoadPort : LoadPortBaseDevice
             case "FCCL":
                 CheckToPostMessage(LoadPortMsg.DelayMessage, "Clamp over");
                 break;
+            case "FDOC":
+                CheckToPostMessage(LoadPortMsg.DelayMessage, "Dock over");
+                break;
+            case "FUDC":
+                CheckToPostMessage(LoadPortMsg.DelayMessage, "Undock over");
+                break;
             default:
                 break;
         }
@@ -861,6 +867,18 @@ internal class HirataLoadPort : LoadPortBaseDevice
                     lock (_locker)
                     {
                         SendMessage("MOV:FCCL;");
+                    }
+                    break;
+                case "Dock":
+                    lock (_locker)
+                    {
+                        SendMessage("MOV:FDOC;");
+                    }
+                    break;
+                case "Undock":
+                    lock (_locker)
+                    {
+                        SendMessage("MOV:FUDC;");
                     }
                     break;
                 case "MapWafer":

@@ -105,10 +105,10 @@ namespace briteDor.Modules.EFEMs
                 ModuleName.System,
                 (ModuleName)82,
                 (ModuleName)46,
-                ModuleName.Loadport1,
-                ModuleName.Loadport2,
-                ModuleName.Loadport3,
-                ModuleName.Loadport4,
+                ModuleName.LP1,
+                ModuleName.LP2,
+                ModuleName.LP3,
+                ModuleName.LP4,
                 ModuleName.LoadLockA,
                 ModuleName.LoadLockB,
             };
@@ -518,7 +518,7 @@ namespace briteDor.Modules.EFEMs
 
         public Dictionary<string, Tuple<uint, uint>> GetSigStatData()
         {
-            var lps = new[] { ModuleName.System, ModuleName.Loadport1, ModuleName.Loadport2 };
+            var lps = new[] { ModuleName.System, ModuleName.LP1, ModuleName.LP2 };
               var dict = new Dictionary<string, Tuple<uint, uint>>();
             foreach (var m in lps)
             {
@@ -534,8 +534,8 @@ namespace briteDor.Modules.EFEMs
 
             var coll = new Dictionary<string, ModuleName>
             {
-                {"P1", ModuleName.Loadport1},
-                {"P2", ModuleName.Loadport2},
+                {"P1", ModuleName.LP1},
+                {"P2", ModuleName.LP2},
                 {"SYS", ModuleName.System},
             };
             if (coll.ContainsKey(protocol))
@@ -882,37 +882,37 @@ namespace briteDor.Modules.EFEMs
 
         private string ModuleName2ProtocolName(ModuleName module)
         {
-            string ret = "System";
+            string ret = "SYS";
             switch (module)
             {
-                case ModuleName.Loadport1:
+                case ModuleName.LP1:
                     ret = "P1";
                     break;
-                case ModuleName.Loadport2:
+                case ModuleName.LP2:
                     ret = "P2";
                     break;
-                case ModuleName.Loadport3:
+                case ModuleName.LP3:
                     ret = "P3";
                     break;
-                case ModuleName.Loadport4:
+                case ModuleName.LP4:
                     ret = "P4";
                     break;
-                case ModuleName.Loadport5:
+                case ModuleName.LP5:
                     ret = "P5";
                     break;
-                case ModuleName.Loadport6:
+                case ModuleName.LP6:
                     ret = "P6";
                     break;
-                case ModuleName.Loadport7:
+                case ModuleName.LP7:
                     ret = "P7";
                     break;
-                case ModuleName.Loadport8:
+                case ModuleName.LP8:
                     ret = "P8";
                     break;
-                case ModuleName.Loadport9:
+                case ModuleName.LP9:
                     ret = "P9";
                     break;
-                case ModuleName.Loadport10:
+                case ModuleName.LP10:
                     ret = "P10";
                     break;
                 case ModuleName.LoadLockA:

@@ -75,7 +75,7 @@ namespace briteDor.Modules.LPs
                     LogObject.Info(GetName.GetCurrentName(), "robot Extend to LP2.");
             }
                 Trace.WriteLine("执行home start结束");
-                return Runner.Start(ModuleName.LP1, "LP1");
+                return Runner.Start(_chamber, _chamber.ToString());
         }
 
         public bool LoadportReset()

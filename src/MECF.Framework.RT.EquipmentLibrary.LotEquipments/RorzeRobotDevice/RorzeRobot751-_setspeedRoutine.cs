@@ -37,7 +37,7 @@ namespace briteDor.Modules.Robot
         public RState Start(params object[] objs)
         {
             Reset();
-            _timeout = _scItemTimeout.IntValue;
+            _timeout = _scItemTimeout.IntValue * 1000;
             Speed = SC.GetValue<int>("Robot.Robot.SpeedLevel");
             return Runner.Start(ModuleName.Robot, "SetSpeed");
         }

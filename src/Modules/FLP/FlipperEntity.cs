@@ -143,6 +143,7 @@ namespace briteDor.Modules.FLP
             Transition(FlipperState.EndTransfer, FSM_MSG.TIMER, fGripTimout, FlipperState.Idle);
 
 
+            AnyStateTransition(FlipperMSG.Error, null, FlipperState.Error);
             Transition(FlipperState.Error, FlipperMSG.Reset, fReset, FlipperState.Idle);
             Transition(FlipperState.Idle, FlipperMSG.Reset, fReset, FlipperState.Idle);
 
@@ -239,6 +240,7 @@ namespace briteDor.Modules.FLP
             {
                 case FlipperState.TrunOver:
                 case FlipperState.Turning:
+                case FlipperState.Homing:
                     return false;
                 
                 case FlipperState.Idle:

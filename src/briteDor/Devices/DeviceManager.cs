@@ -121,11 +121,13 @@ namespace briteDor.Devices
             {
                 // Aligner1 id scanner associate
                 WaferManager.Instance.SubscribeLocation(ModuleName.Ctc01AlignerModule1, 1);
+                AddCustomDevice(new PA.TcpPreAligner(ModuleName.System.ToString(), "Aligner1", SC.GetStringValue("Aligner1.Address")), "Aligner", typeof(PA.PreAligner));
             }
             if (SC.GetValue<bool>("Aligner2.IsEnable"))
             {
                 // Aligner2 id scanner associate
                 WaferManager.Instance.SubscribeLocation(ModuleName.Ctc01AlignerModule2, 1);
+                AddCustomDevice(new PA.TcpPreAligner(ModuleName.System.ToString(), "Aligner2", SC.GetStringValue("Aligner2.Address")), "Aligner", typeof(PA.PreAligner));
             }
 
             var value = DeviceDefineManager.Instance.GetValue<bool>("FfuMemoBusControl");
@@ -148,6 +150,8 @@ namespace briteDor.Devices
             AddCustomDevice(new EquipmentMonitor(), "EquipmentMonitor", typeof(EquipmentMonitor));
 
             AddCustomDevice(new SimpleBuffer("Buffer"), "Buffer", typeof(SimpleBuffer));
+            AddCustomDevice(new MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders.OcrReader(), "WIDReader", typeof(MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders.OcrReader));
+            _rfidNames.Take(LoadPortQuantity).ToList().ForEach(rfid => AddCustomDevice(new OmronRfidReader(), rfid, typeof(OmronRfidReader)));
 
             #region OP Subscribe
             OP.Subscribe(OperationName.ResetDevice, InvokeResetDevice);

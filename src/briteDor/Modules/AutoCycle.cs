@@ -204,6 +204,8 @@ namespace briteDor.Modules
         {
             if (m_Robot.IsReady())
             {
+                var placed = WaferManager.Instance.GetWafer(m_placeRoutine.Station, m_placeRoutine.Slot);
+                if (placed != null && placed.DestinationStation == (int)m_placeRoutine.Station && placed.DestinationSlot == m_placeRoutine.Slot) placed.SubstE90Status = EnumE90Status.COMPLETED;
                 WaferInfo[] destWafers = WaferManager.Instance.GetWafers(_destination);
                 if (destWafers.ToList().FindAll(wafer => !wafer.IsEmpty && wafer.SubstE90Status == EnumE90Status.COMPLETED).Count() == cyclewafernum)
                 {
@@ -347,7 +349,7 @@ namespace briteDor.Modules
                     if (IsRobotFull())//机械手上有两片
                     {
                         LogObject.Info("cycle", "手臂全满");
-                        var wafer = WaferManager.Instance.GetWafer(ModuleName.Robot1UpperBlade, 0);
+                        var wafer = WaferManager.Instance.GetWafer(ModuleName.Robot, 0);
                         if (WaferManager.Instance.CheckHasWafer((ModuleName)wafer.NextStation, wafer.NextStationSlot))
                         {
                             LogObject.Error("System", "下一步有wafer 而手臂全满");
@@ -389,7 +391,7 @@ namespace briteDor.Modules
                     else//机械手上有一片
                     {
                         LogObject.Info("cycle", "手臂一只手wafer 一只手空");
-                        var moveSource = GetFirstWafer(new List<ModuleName>() { ModuleName.Robot1UpperBlade }, EnumE90Status.INPROCESS);
+                        var moveSource = GetFirstWafer(new List<ModuleName>() { ModuleName.Robot }, EnumE90Status.INPROCESS);
                         if (moveSource == null)
                         {
                             LogObject.Error(_name, "未能获取手臂wafer信息");
@@ -491,13 +493,13 @@ namespace briteDor.Modules
         #region efem private
         bool IsRobotEmpty()
         {
-            return WaferManager.Instance.CheckNoWafer(ModuleName.Robot1UpperBlade, 0) && WaferManager.Instance.CheckNoWafer(ModuleName.Robot1UpperBlade, 1);
+            return WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0) && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 1);
         }
 
 
         bool IsRobotFull()
         {
-            return WaferManager.Instance.CheckHasWafer(ModuleName.Robot1UpperBlade, 0) && WaferManager.Instance.CheckHasWafer(ModuleName.Robot1UpperBlade, 1);
+            return WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0) && WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 1);
         }
 
         WaferInfo GetFirstWafer(List<ModuleName> modules, EnumE90Status estatus)
@@ -652,9 +654,9 @@ namespace briteDor.Modules
 
         public void RunOtherTask()
         {
-            if(_lstPass.Contains(ModuleName.FlipStn1) && Singleton<RouteManager1>.Instance.GetFlipper().State == FlipperState.Idle && WaferManager.Instance.CheckHasWafer(ModuleName.FlipStn1,0))
+            if(_lstPass.Contains(ModuleName.Flipper1) && Singleton<RouteManager1>.Instance.GetFlipper().State == FlipperState.Idle && WaferManager.Instance.CheckHasWafer(ModuleName.Flipper1,0))
             {
-                var wafer = WaferManager.Instance.GetWafer(ModuleName.FlipStn1, 0);
+                var wafer = WaferManager.Instance.GetWafer(ModuleName.Flipper1, 0);
                 if(_flippertimes[wafer.OriginSlot] < 1 && _hasFlipper[wafer.OriginSlot] ==false)
                 {
 
@@ -666,17 +668,17 @@ namespace briteDor.Modules
 
 
 
-            if(Singleton<RouteManager1>.Instance.GetFlipper().State == FlipperState.Turning && WaferManager.Instance.CheckHasWafer(ModuleName.FlipStn1, 0))
+            if(Singleton<RouteManager1>.Instance.GetFlipper().State == FlipperState.Turning && WaferManager.Instance.CheckHasWafer(ModuleName.Flipper1, 0))
             {
-                var wafer = WaferManager.Instance.GetWafer(ModuleName.FlipStn1, 0);
+                var wafer = WaferManager.Instance.GetWafer(ModuleName.Flipper1, 0);
                 _hasFlipper[wafer.OriginSlot] = true;
                 
 
             }
 
-            if(Singleton<RouteManager1>.Instance.GetFlipper().State == FlipperState.Idle && WaferManager.Instance.CheckHasWafer(ModuleName.FlipStn1, 0))
+            if(Singleton<RouteManager1>.Instance.GetFlipper().State == FlipperState.Idle && WaferManager.Instance.CheckHasWafer(ModuleName.Flipper1, 0))
             {
-                var wafer = WaferManager.Instance.GetWafer(ModuleName.FlipStn1, 0);
+                var wafer = WaferManager.Instance.GetWafer(ModuleName.Flipper1, 0);
                 if(_hasFlipper[wafer.OriginSlot]==true && _flippertimes[wafer.OriginSlot]==0)
                 {
                     _flippertimes[wafer.OriginSlot] = 1;

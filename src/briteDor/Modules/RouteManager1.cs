@@ -251,27 +251,27 @@ namespace briteDor.Modules
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.LOAD}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.LOAD);
+                PostMsg(MSG.LOAD, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.ReadAndLoad}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.ReadAndLoad);
+                PostMsg(MSG.ReadAndLoad, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.UNLOAD}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.UNLOAD);
+                PostMsg(MSG.UNLOAD, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.ReadID}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.ReadID);
+                PostMsg(MSG.ReadID, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.WriteID}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.WriteID);
+                PostMsg(MSG.WriteID, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.SetSpeed}", (string cmd, object[] args) =>
@@ -281,12 +281,12 @@ namespace briteDor.Modules
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.MapWafer}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.MapWafer);
+                PostMsg(MSG.MapWafer, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.ChangeCassette}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.ChangeCassette);
+                PostMsg(MSG.ChangeCassette, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.MoveWafer}", (string cmd, object[] args) =>
@@ -331,12 +331,12 @@ namespace briteDor.Modules
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.MPNTPick}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.MPNTPick);
+                PostMsg(MSG.MPNTPick, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.MPNTPlace}", (string cmd, object[] args) =>
             {
-                PostMsg(MSG.MPNTPlace);
+                PostMsg(MSG.MPNTPlace, args);
                 return true;
             });
             OP.Subscribe($"{ModuleName.EFEM}.{MSG.Align}", (string cmd, object[] args) =>
@@ -351,7 +351,7 @@ namespace briteDor.Modules
                 var mod = (ModuleName)args[0];
                 var slot = (int)args[1];
                 var type = (WaferSize)args[2];
-                if (mod == ModuleName.LoadPort1 || mod == ModuleName.LoadPort2)
+                if (mod == ModuleName.LP1 || mod == ModuleName.LP2)
                 {
                     for (int i = 0; i < slot; i++)
                     {
@@ -783,7 +783,6 @@ namespace briteDor.Modules
         private bool fStartTransfer(object[] param)
         {
             _staticTransfer.Clear();
-            _taskState.Remove("MoveWafer");
             Running = true;
             if (_staticTransfer.Start(param))
             {
@@ -938,7 +937,7 @@ namespace briteDor.Modules
             }
             _placeRoutine.Station = ((string)param[0]).Converter();
             _placeRoutine.Slot = (int)param[1];
-            _placeRoutine.Blade = ((Hand)Enum.Parse(typeof(Hand), (string)param[2]));
+            _placeRoutine.Blade = ((Hand)Enum.Parse(typeof(Hand), param[2].ToString()));
             var state = _placeRoutine.Start(param);
 
             if (state == RState.Running)
@@ -972,7 +971,7 @@ namespace briteDor.Modules
             }
             _pickRoutine.Source = ((string)param[0]).Converter();
             _pickRoutine.Slot = (int)param[1];
-            _pickRoutine.Blade = (Hand)Enum.Parse(typeof(Hand), (string)param[2]);
+            _pickRoutine.Blade = (Hand)Enum.Parse(typeof(Hand), param[2].ToString());
             var state = _pickRoutine.Start(param);
 
             if (state == RState.Running)
@@ -1006,7 +1005,7 @@ namespace briteDor.Modules
             }
             _swapRoutine.Source = ((string)param[0]).Converter();
             _swapRoutine.Slot = ((int)param[1]);
-            _swapRoutine.PlaceBlade = ((Hand)Enum.Parse(typeof(Hand), (string)param[2]));
+            _swapRoutine.PlaceBlade = ((Hand)Enum.Parse(typeof(Hand), param[2].ToString()));
             var state = _swapRoutine.Start(param);
 
             if (state == RState.Running)
@@ -1072,7 +1071,7 @@ namespace briteDor.Modules
         private bool fWriteID(object[] param)
         {
             LogObject.Info(Name, "LP WriteRFID 开始");
-            PostToLP((ModuleName)param[0], LoadPortEntity.MSG.WriteRFID);
+            PostToLP((ModuleName)param[0], LoadPortEntity.MSG.WriteRFID, param[1]);
             return true;
         }
 
@@ -1141,7 +1140,9 @@ namespace briteDor.Modules
                 case briteDor.FSM.RState.End:
                     return true;
                 case briteDor.FSM.RState.Failed:
-                    return true;
+                case briteDor.FSM.RState.Timeout:
+                    PostMsg(MSG.ERROR);
+                    return false;
             }
             return false;
         }
@@ -1196,7 +1197,7 @@ namespace briteDor.Modules
         {
             switch (function)
             {
-                case "RESET":
+                case "Reset":
 
                     CheckToPostMsg(MSG.RESET);
                     return (int)MSG.RESET;
@@ -1224,16 +1225,16 @@ namespace briteDor.Modules
             _flipper = new FlipperEntity(ModuleName.Flipper1);
             _flipper.Initialize();
             Robot = DEVICE.GetDevice<RobotBaseDevice>(ModuleName.Robot.ToString());
-            _lp1 = new LoadPortEntity(ModuleName.LoadPort1.ToString(), Robot);
-            _lp2 = new LoadPortEntity(ModuleName.LoadPort2.ToString(), Robot);
-            _lp3 = new LoadPortEntity(ModuleName.LoadPort3.ToString(), Robot);
-            _lp4 = new LoadPortEntity(ModuleName.LoadPort4.ToString(), Robot);
-            _lp5 = new LoadPortEntity(ModuleName.LoadPort5.ToString(), Robot);
-            _lp6 = new LoadPortEntity(ModuleName.LoadPort6.ToString(), Robot);
-            _lp7 = new LoadPortEntity(ModuleName.LoadPort7.ToString(), Robot);
-            _lp8 = new LoadPortEntity(ModuleName.LoadPort8.ToString(), Robot);
-            _lp9 = new LoadPortEntity(ModuleName.LoadPort9.ToString(), Robot);
-            _lp10 = new LoadPortEntity(ModuleName.LoadPort10.ToString(), Robot);
+            _lp1 = new LoadPortEntity(ModuleName.LP1.ToString(), Robot);
+            _lp2 = new LoadPortEntity(ModuleName.LP2.ToString(), Robot);
+            _lp3 = new LoadPortEntity(ModuleName.LP3.ToString(), Robot);
+            _lp4 = new LoadPortEntity(ModuleName.LP4.ToString(), Robot);
+            _lp5 = new LoadPortEntity(ModuleName.LP5.ToString(), Robot);
+            _lp6 = new LoadPortEntity(ModuleName.LP6.ToString(), Robot);
+            _lp7 = new LoadPortEntity(ModuleName.LP7.ToString(), Robot);
+            _lp8 = new LoadPortEntity(ModuleName.LP8.ToString(), Robot);
+            _lp9 = new LoadPortEntity(ModuleName.LP9.ToString(), Robot);
+            _lp10 = new LoadPortEntity(ModuleName.LP10.ToString(), Robot);
 
             _loadportEntities = new[] { _lp1, _lp2, _lp3, _lp4, _lp5, _lp6, _lp7, _lp8, _lp9, _lp10 };
             Trace.WriteLine(LoadPortQuantity);

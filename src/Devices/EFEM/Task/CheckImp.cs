@@ -58,7 +58,7 @@ namespace briteDor.Devices.EFEM.Task
             }
 
             reason = "UNDEFINITION";
-            return true;
+            return false;
         }
 
         public bool Check<T>(string device, out string reason) where T : class, IPolicy, new()
@@ -109,13 +109,13 @@ namespace briteDor.Devices.EFEM.Task
             else if (args.Equals(MsgHelper.P10) && this.LoadPortQuantity > 9)
                 target = "LP10";
             else if ((args.Equals(MsgHelper.LLA) || args.StartsWith(MsgHelper.LLLA)) && this.LoadLockQuantity > 0)
-                target = "LoadlockA";
+                target = "LoadLockA";
             else if ((args.Equals(MsgHelper.LLB) || args.StartsWith(MsgHelper.LLLB)) && this.LoadLockQuantity > 1)
-                target = "LoadlockB";
+                target = "LoadLockB";
             else if (args.Equals(MsgHelper.LLC) && this.LoadLockQuantity > 2)
-                target = "LoadlockC";
+                target = "LoadLockC";
             else if (args.Equals(MsgHelper.LLD) && this.LoadLockQuantity > 3)
-                target = "LoadlockD";
+                target = "LoadLockD";
             else if (args.Equals(MsgHelper.STOWER))
                 target = "SignalTower";
             return target;
@@ -151,22 +151,22 @@ namespace briteDor.Devices.EFEM.Task
                 return true;
             }
             if (args.StartsWith(MsgHelper.P1) && this.LoadPortQuantity > 0) {
-                target = ModuleName.LoadPort1;
+                target = ModuleName.LP1;
                 if (int.TryParse(args.Replace(MsgHelper.P1, ""), out slot))
                     return true;
             }
             else if (args.StartsWith(MsgHelper.P2) && this.LoadPortQuantity > 1) {
-                target = ModuleName.LoadPort2;
+                target = ModuleName.LP2;
                 if (int.TryParse(args.Replace(MsgHelper.P2, ""), out slot))
                     return true;
             }
             else if (args.StartsWith(MsgHelper.P3) && this.LoadPortQuantity > 2) {
-                target = ModuleName.LoadPort3;
+                target = ModuleName.LP3;
                 if (int.TryParse(args.Replace(MsgHelper.P3, ""), out slot))
                     return true;
             }
             else if (args.StartsWith(MsgHelper.P4) && this.LoadPortQuantity > 3) {
-                target = ModuleName.LoadPort4;
+                target = ModuleName.LP4;
                 if (int.TryParse(args.Replace(MsgHelper.P4, ""), out slot))
                     return true;
             }
@@ -261,7 +261,7 @@ namespace briteDor.Devices.EFEM.Task
             IServerModule unit = EntityFactory.Instance.GetEntity(name);
 
             // 没有配置Aligner
-            if (unit.Name == "Aligner" && !AlignerInstalled) {
+            if (unit != null && unit.Name == "Aligner" && !AlignerInstalled) {
                 return null;
             }
             return unit;

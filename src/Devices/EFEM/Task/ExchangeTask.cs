@@ -51,7 +51,7 @@ namespace briteDor.Devices.EFEM.Task
                 || !Check<PowerDownPolicy>(robot, out result))
                 return false;
             RobotBaseDevice device = DEVICE.GetDevice<RobotBaseDevice>(robot);
-            return true;
+            return device.Swap(src, target.ToString(), slot - 1);
         }
 
         public bool? Monitor(out string result, params string[] args)

@@ -183,7 +183,7 @@ namespace briteDor.Modules.EFEMs.Routine
             switch (Blade)
             {
                 case Hand.Blade1:
-                    if (!CheckSensorNoWafer(ModuleName.Robot8RRAL, (int)Blade))
+                    if (!CheckSensorNoWafer(ModuleName.Robot, (int)Blade))
                     {
                         LogObject.Error("Robot", "Wafer Is Still Detected on blade1 After Place!");
                         if (ModuleHelper.IsLoadPort(Station))
@@ -196,7 +196,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 case Hand.Blade2:
                     for (int s = 0; s < robot.Blade2Slots; s++)
                     {
-                        if (!CheckSensorNoWafer(ModuleName.Robot8RRAL, (int)Blade + s))
+                        if (!CheckSensorNoWafer(ModuleName.Robot, (int)Blade + s))
                         {
                             LogObject.Error("Robot", "Wafer Is Still Detected on blade2 After Place!");
                             if (ModuleHelper.IsLoadPort(Station))
@@ -210,7 +210,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 default:
                     for (int s = 0; s < robot.Blade2Slots + 1; s++)
                     {
-                        if (!CheckSensorNoWafer(ModuleName.Robot8RRAL, s))
+                        if (!CheckSensorNoWafer(ModuleName.Robot, s))
                         {
                             if (ModuleHelper.IsLoadPort(Station))
                                 Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(268435443);
@@ -262,7 +262,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         private bool CheckSensorNoWafer(ModuleName chamber, int slot)
         {
-            return SC.GetValue<bool>("System.IsSimulatorMode") || chamber != ModuleName.Robot8RRAL
+            return SC.GetValue<bool>("System.IsSimulatorMode") || chamber != ModuleName.Robot
                 ? Singleton<WaferManager>.Instance.CheckNoWafer(chamber, slot)
                 : slot == 0 ? !robot.IsWaferPresenceOnBlade1 : !robot.IsWaferPresenceOnBlade2;
         }
@@ -345,11 +345,11 @@ namespace briteDor.Modules.EFEMs.Routine
                     {
                         return false;
                     }
-                    if (!Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot8RRAL, (int)Blade, WaferStatus.Normal))
+                    if (!Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, (int)Blade, WaferStatus.Normal))
                     {
                         return false;
                     }
-                    if (!CheckSeneorHasWafer(ModuleName.Robot8RRAL, (int)Blade))
+                    if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade))
                     {
                         return false;
                     }
@@ -364,8 +364,8 @@ namespace briteDor.Modules.EFEMs.Routine
                         {
                             return false;
                         }
-                        bl2 &= Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot8RRAL, (int)Blade + s, WaferStatus.Normal);
-                        if (!CheckSeneorHasWafer(ModuleName.Robot8RRAL, (int)Blade + s))
+                        bl2 &= Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, (int)Blade + s, WaferStatus.Normal);
+                        if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade + s))
                         {
                             return false;
                         }
@@ -385,7 +385,7 @@ namespace briteDor.Modules.EFEMs.Routine
         }
         private bool CheckSeneorHasWafer(ModuleName robot, int slot)
         {
-            if (SC.GetValue<bool>("System.IsSimulatorMode") || robot != ModuleName.Robot8RRAL)
+            if (SC.GetValue<bool>("System.IsSimulatorMode") || robot != ModuleName.Robot)
                 return Singleton<WaferManager>.Instance.CheckHasWafer(robot, slot);
             return slot == 0 ? this.robot.IsWaferPresenceOnBlade1 : this.robot.IsWaferPresenceOnBlade2;
         }

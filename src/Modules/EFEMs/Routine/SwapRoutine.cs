@@ -337,12 +337,12 @@ namespace briteDor.Modules.EFEMs.Routine
             if (_pickHand == Hand.Blade1)
             {
                 #region check wafer and sensor
-                if (!WaferManager.Instance.CheckWafer(Source, Slot, WaferStatus.Absent))
+                if (!WaferManager.Instance.CheckWafer(Source, Slot, WaferStatus.Normal))
                 {
                     return false;
                 }
 
-                if (WaferManager.Instance.CheckWafer(ModuleName.Robot, 0, WaferStatus.Absent))
+                if (WaferManager.Instance.CheckWafer(ModuleName.Robot, 0, WaferStatus.Normal))
                 {
                     return false;
                 }
@@ -353,7 +353,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 }
 
 
-                if (!WaferManager.Instance.CheckWafer(ModuleName.Robot, 1, WaferStatus.Absent))
+                if (!WaferManager.Instance.CheckWafer(ModuleName.Robot, 1, WaferStatus.Normal))
                 {
                     return false;
                 }
@@ -367,12 +367,12 @@ namespace briteDor.Modules.EFEMs.Routine
             else
             {
                 #region check wafer and sensor
-                if (!WaferManager.Instance.CheckWafer(Source, Slot, WaferStatus.Absent))
+                if (!WaferManager.Instance.CheckWafer(Source, Slot, WaferStatus.Normal))
                 {
                     return false;
                 }
 
-                if (WaferManager.Instance.CheckWafer(ModuleName.Robot, 1, WaferStatus.Absent))
+                if (WaferManager.Instance.CheckWafer(ModuleName.Robot, 1, WaferStatus.Normal))
                 {
                     return false;
                 }
@@ -383,7 +383,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 }
 
 
-                if (!WaferManager.Instance.CheckWafer(ModuleName.Robot, 0, WaferStatus.Absent))
+                if (!WaferManager.Instance.CheckWafer(ModuleName.Robot, 0, WaferStatus.Normal))
                 {
                     return false;
                 }

@@ -76,7 +76,7 @@ namespace briteDor
             set
             {
                 _selectedMsg = value;
-                NotifyOfPropertyChange(() => RTMsg);
+                NotifyOfPropertyChange(() => SelectedMsg);
             }
         }
 
@@ -174,6 +174,8 @@ namespace briteDor
             InitCommonModules();
 
             GetIOCard();
+            Debug();
+            lp = DEVICE.GetDevice<HirataLoadPort>("LP1");
 
             #endregion
         }
@@ -694,7 +696,7 @@ namespace briteDor
             LoadLockDevice ll = DEVICE.GetDevice<LoadLockDevice>("LL1");
             if (ll == null) { Trace.WriteLine("暂无此设备"); } else { Trace.WriteLine("LL1设备获取完毕"); }
 
-            IoCoolingBuffer cb = DEVICE.GetDevice<IoCoolingBuffer>("buffer");
+            IoCoolingBuffer cb = DEVICE.GetDevice<IoCoolingBuffer>("CoolingBuffer1");
             if (cb == null) { Trace.WriteLine("暂无此设备"); } else { Trace.WriteLine("coolingBuffer1设备获取完毕"); }
 
 
@@ -702,7 +704,7 @@ namespace briteDor
 
         public void StartCycle()
         {
-            Singleton<RouteManager1>.Instance.PostMsg(RouteManager1.MSG.StartCycle);
+            Singleton<RouteManager1>.Instance.PostMsg(RouteManager1.MSG.StartCycle, "LP1", "LP2", "");
         }
 
         #endregion

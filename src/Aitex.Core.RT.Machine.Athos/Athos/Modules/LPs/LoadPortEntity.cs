@@ -68,7 +68,7 @@ namespace briteDor.Modules.LPs
 
             
             AnyStateTransition<STATE, MSG>(MSG.ERROR, new FsmFunc(fError), LoadPortEntity.STATE.ERROR);
-            AnyStateTransition(MSG.ABORT, new FsmFunc(fError), LoadPortEntity.STATE.IDLE);
+            AnyStateTransition(MSG.ABORT, new FsmFunc(fAbort), LoadPortEntity.STATE.IDLE);
             AnyStateTransition(FSM_MSG.TIMEOUT, new FsmFunc(fError), LoadPortEntity.STATE.ERROR);
             AnyStateTransition(MSG.RESET, new FsmFunc(fInit), LoadPortEntity.STATE.IDLE);
             Transition(STATE.INIT, FSM_MSG.TIMER, new FsmFunc(fInit), STATE.IDLE);
@@ -87,6 +87,9 @@ namespace briteDor.Modules.LPs
 
             Transition<STATE, MSG>(STATE.IDLE, MSG.ReadAndLoad, new FsmFunc(fStartReadAndLoad), STATE.ReadAndLoad);
             Transition(STATE.ReadAndLoad, FSM_MSG.TIMER, new FsmFunc(fReadAndLoad), STATE.IDLE);
+
+            Transition<STATE, MSG>(STATE.IDLE, MSG.ReadRFID, new FsmFunc(fReadRFID), STATE.IDLE);
+            Transition<STATE, MSG>(STATE.IDLE, MSG.WriteRFID, new FsmFunc(fWriteRFID), STATE.IDLE);
 
             Running = true;
             _robot = robot;
@@ -198,6 +201,7 @@ namespace briteDor.Modules.LPs
                     Running = true;
                     return true;
                 case RState.Failed:
+                case RState.Timeout:
                     PostMsg(LoadPortEntity.MSG.ERROR);
                     return true;
             }
@@ -225,6 +229,7 @@ namespace briteDor.Modules.LPs
                     Running = true;
                     return true;
                 case RState.Failed:
+                case RState.Timeout:
                     PostMsg(LoadPortEntity.MSG.ERROR);
                     return true;
             }
@@ -252,10 +257,21 @@ namespace briteDor.Modules.LPs
                     Running = true;
                     return true;
                 case RState.Failed:
+                case RState.Timeout:
                     PostMsg(MSG.ERROR);
                     return false;
             }
             return false;
+        }
+
+        private bool fReadRFID(object[] objs)
+        {
+            return _lp.ReadCarrierID(0, 16);
+        }
+
+        private bool fWriteRFID(object[] objs)
+        {
+            return _lp.WriteCarrierID((string)objs[0], 0, 16);
         }
 
         private bool fInit(object[] objs)
@@ -272,7 +288,7 @@ namespace briteDor.Modules.LPs
         }
 
        
-        private bool fAbort()
+        private bool fAbort(object[] objs)
         {
             return true;
         }

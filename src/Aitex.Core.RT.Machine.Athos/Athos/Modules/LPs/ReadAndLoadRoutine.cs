@@ -17,11 +17,15 @@ namespace briteDor.Modules.LPs
 
         LoadFoupRoutine _loadfouproutine = null;
 
+        ReadWaferIDRoutine _readwaferidroutine = null;
+
         LoadPortBaseDevice _device = null;
 
         public ReadAndLoadRoutine(ModuleName module) : base(module)
         {
+            Chamber = module;
             _loadfouproutine = new LoadFoupRoutine(module);
+            _readwaferidroutine = new ReadWaferIDRoutine(module);
             _timeoutload = SC.GetConfigItem("LoadPort.TimeLimitLoadportLoad").IntValue;
         }
 
@@ -29,14 +33,20 @@ namespace briteDor.Modules.LPs
         {
             Reset();
             _loadfouproutine._chamber = Chamber;
+            _readwaferidroutine.Reset();
 
             _device = DEVICE.GetDevice<LoadPortBaseDevice>(Chamber.ToString());
-            return Runner.Start(Chamber, $"Start ReadAndLoad");
+            Runner.Start(Chamber, $"Start ReadAndLoad");
+            return _loadfouproutine.Start(objs);
         }
 
         public RState Monitor()
         {
-            return _loadfouproutine.Monitor();
+            var ret = _loadfouproutine.Monitor();
+            if (ret != RState.End)
+                return ret;
+            ret = _readwaferidroutine.Monitor();
+            return ret == RState.Init ? _readwaferidroutine.Start() : ret;
         }
 
         public void Abort()

@@ -99,7 +99,7 @@ namespace briteDor.Modules.EFEMs
                 case MoveType.OneAccess:
                     #region 一个机械手一次取放
                     //是否需要添加Pick
-                    if (sourceName != ModuleName.Robot1)
+                    if (sourceName != ModuleName.Robot)
                     {
                         pickRoutine[0].Source = sourceName;
                         pickRoutine[0].Slot = sourceSlot;
@@ -132,7 +132,7 @@ namespace briteDor.Modules.EFEMs
                         {
                             case ModuleName.Aligner:
                                 break;
-                            case ModuleName.Robot1:
+                            case ModuleName.Robot:
                                 pickRoutine[1].Source = ModuleName.Aligner;
                                 pickRoutine[1].Slot = 0;
                                 pickRoutine[1].Blade = (Hand)targetSlot;
@@ -150,7 +150,7 @@ namespace briteDor.Modules.EFEMs
                                 break;
                         }
                     }
-                    else if (target != ModuleName.Robot1)
+                    else if (target != ModuleName.Robot)
                     {
                         placeRoutine[1].Station = target;
                         placeRoutine[1].Slot = targetSlot;
@@ -170,34 +170,34 @@ namespace briteDor.Modules.EFEMs
 
                     if (type == MoveType.AllAccess || type == MoveType.OneArm)
                     {
-                        if (sourceName != ModuleName.Robot1 && sourceName1 != ModuleName.Robot1)
+                        if (sourceName != ModuleName.Robot && sourceName1 != ModuleName.Robot)
                         {
                             pickRoutine[0].Source = sourceName;
                             pickRoutine[0].Slot = sourceSlot;
-                            pickRoutine[0].Blade = Hand.Blade0;
+                            pickRoutine[0].Blade = Hand.Blade1;
                             steps.Enqueue(pickRoutine[0]);
                             //blade 2 mark source State
                             pickRoutine[1].Source = sourceName1;
                             pickRoutine[1].Slot = sourceSlot1;
-                            pickRoutine[1].Blade = Hand.Blade1;
+                            pickRoutine[1].Blade = Hand.Blade2;
                             steps.Enqueue(pickRoutine[1]);
                         }
-                        else if (sourceName == ModuleName.Robot1)
+                        else if (sourceName == ModuleName.Robot)
                         {
                             pickRoutine[1].Source = sourceName1;
                             pickRoutine[1].Slot = sourceSlot1;
-                            pickRoutine[1].Blade = sourceSlot == 0 ? Hand.Blade1 : Hand.Blade0;
+                            pickRoutine[1].Blade = sourceSlot == 0 ? Hand.Blade2 : Hand.Blade1;
                             steps.Enqueue(pickRoutine[1]);
                         }
                         else
                         {
                             pickRoutine[0].Source = sourceName;
                             pickRoutine[0].Slot = sourceSlot;
-                            pickRoutine[0].Blade = sourceSlot1 == 0 ? Hand.Blade1 : Hand.Blade0;
+                            pickRoutine[0].Blade = sourceSlot1 == 0 ? Hand.Blade2 : Hand.Blade1;
                             steps.Enqueue(pickRoutine[0]);
                         }
                     }
-                    else if (sourceName != ModuleName.Robot1)
+                    else if (sourceName != ModuleName.Robot)
                     {
                         pickRoutine[0].Source = sourceName;
                         pickRoutine[0].Slot = sourceSlot;
@@ -207,34 +207,34 @@ namespace briteDor.Modules.EFEMs
 
                     if (type == MoveType.AllAccess || type == MoveType.TwoArm)
                     {
-                        if (target != ModuleName.Robot1 && target1 != ModuleName.Robot1)
+                        if (target != ModuleName.Robot && target1 != ModuleName.Robot)
                         {
                             placeRoutine[1].Station = target;
                             placeRoutine[1].Slot = targetSlot;
-                            placeRoutine[1].Blade = Hand.Blade0;
+                            placeRoutine[1].Blade = Hand.Blade1;
                             steps.Enqueue(placeRoutine[1]);
                             //blade 2 mark source State
                             placeRoutine[2].Station = target1;
                             placeRoutine[2].Slot = targetSlot1;
-                            placeRoutine[2].Blade = Hand.Blade1;
+                            placeRoutine[2].Blade = Hand.Blade2;
                             steps.Enqueue(placeRoutine[2]);
                         }
-                        else if (target == ModuleName.Robot1)
+                        else if (target == ModuleName.Robot)
                         {
                             placeRoutine[2].Station = target1;
                             placeRoutine[2].Slot = targetSlot1;
-                            placeRoutine[2].Blade = sourceSlot1 == 0 ? Hand.Blade1 : Hand.Blade0;
+                            placeRoutine[2].Blade = targetSlot == 0 ? Hand.Blade2 : Hand.Blade1;
                             steps.Enqueue(placeRoutine[2]);
                         }
                         else
                         {
                             placeRoutine[1].Station = target;
                             placeRoutine[1].Slot = targetSlot;
-                            placeRoutine[1].Blade = sourceSlot == 0 ? Hand.Blade1 : Hand.Blade0;
+                            placeRoutine[1].Blade = targetSlot1 == 0 ? Hand.Blade2 : Hand.Blade1;
                             steps.Enqueue(placeRoutine[1]);
                         }
                     }
-                    else if (target != ModuleName.Robot1)
+                    else if (target != ModuleName.Robot)
                     {
                         placeRoutine[1].Station = target;
                         placeRoutine[1].Slot = targetSlot;
@@ -299,7 +299,7 @@ namespace briteDor.Modules.EFEMs
             var station = ModuleName.LP1;
             var slot = 0;
 
-            if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot1, (int)Hand.Blade0))
+            if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot, (int)Hand.Blade1))
             {
                 if (!FindEmptySlot(ref station, ref slot))
                 {
@@ -308,13 +308,13 @@ namespace briteDor.Modules.EFEMs
                 }
                 placeRoutine[0].Station = station;
                 placeRoutine[0].Slot = slot;
-                placeRoutine[0].Blade = Hand.Blade0;
+                placeRoutine[0].Blade = Hand.Blade1;
                 steps.Enqueue(placeRoutine[0]);
             }
 
-            if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot1, 1) ||
-                Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot1, 2) ||
-                Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot1, 3))
+            if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot, 1) ||
+                Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot, 2) ||
+                Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot, 3))
             {
                 slot++;
                 if (!FindEmptySlotForMultiBlade(ref station, ref slot))
@@ -324,7 +324,7 @@ namespace briteDor.Modules.EFEMs
                 }
                 placeRoutine[1].Station = station;
                 placeRoutine[1].Slot = slot;
-                placeRoutine[1].Blade = Hand.Blade1;
+                placeRoutine[1].Blade = Hand.Blade2;
                 steps.Enqueue(placeRoutine[1]);
             }
 
@@ -338,12 +338,12 @@ namespace briteDor.Modules.EFEMs
                 }
                 pickRoutine[0].Source = ModuleName.Aligner;
                 pickRoutine[0].Slot = 0;
-                pickRoutine[0].Blade = Hand.Blade0;
+                pickRoutine[0].Blade = Hand.Blade1;
                 steps.Enqueue(pickRoutine[0]);
 
                 placeRoutine[2].Station = station;
                 placeRoutine[2].Slot = slot;
-                placeRoutine[2].Blade = Hand.Blade0;
+                placeRoutine[2].Blade = Hand.Blade1;
                 steps.Enqueue(placeRoutine[2]);
             }
 

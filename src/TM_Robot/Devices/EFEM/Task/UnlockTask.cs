@@ -18,7 +18,7 @@ namespace briteDor.Devices.EFEM.Task
         {
             string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
 
-            LoadPortServerModule sev = (LoadPortServerModule)GetEntity(unit);
+            LoadPortServerModule sev = GetEntity(unit) as LoadPortServerModule;
             if (sev == null)
             {
                 result = PARAM_NG;

@@ -87,7 +87,7 @@ namespace briteDor.Devices.EFEM.Task
             }
             else
             {
-                LoadPortServerModule loadport = (LoadPortServerModule)GetEntity(unit);
+                LoadPortServerModule loadport = GetEntity(unit) as LoadPortServerModule;
                 if (loadport == null)
                 {
                     result = PARAM_NG;

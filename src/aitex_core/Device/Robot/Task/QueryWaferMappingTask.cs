@@ -17,7 +17,7 @@ namespace briteDor.Devices.EFEM.Task
         {
             string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
 
-            if ((LoadPortServerModule)GetEntity(unit) == null && unit != ModuleName.PMC.ToString())
+            if (GetEntity(unit) as LoadPortServerModule == null && unit != ModuleName.PMC.ToString())
             {
                 result = PARAM_NG;
                 return false;

@@ -17,7 +17,7 @@ namespace briteDor.Devices.EFEM.Task
             string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
 
             IServerModule module = GetEntity(unit);
-            if (module == null || (module is LoadPortServerModule))
+            if (module == null || !(module is LoadPortServerModule))
             {
                 result = PARAM_NG;
                 return false;
@@ -34,7 +34,7 @@ namespace briteDor.Devices.EFEM.Task
             var e84 = DEVICE.GetDevice<E84Passiver>(Singleton<EfemEntity>.Instance.GetE84LpName(unit));
             if (e84 == null)
                 return false;
-            return bool.Parse(args[0]) ? e84.SetAMHS(out result) : e84.SetManual(out result);
+            return bool.Parse(args[1]) ? e84.SetAMHS(out result) : e84.SetManual(out result);
         }
 
         public bool? Monitor(out string result, params string[] args)

@@ -70,6 +70,7 @@ namespace briteDor.Devices.EFEM.Task
                 {
                     GetEntity(string.Format("LP{0}", i + 1)).Initialized = true;
                     GetEntity(string.Format("LP{0}", i + 1)).OriginSearched = true;
+                    Singleton<EfemEntity>.Instance.SetInitialize(ModuleHelper.Converter(string.Format("LP{0}", i + 1)), true);
                     Singleton<EfemEntity>.Instance.SendSigStatEvent(ModuleHelper.Converter(string.Format("LP{0}", i + 1)));
                 }
                 if (AlignerInstalled)

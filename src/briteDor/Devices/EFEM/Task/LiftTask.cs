@@ -7,7 +7,7 @@ namespace briteDor.Devices.EFEM.Task
         public bool Execute(out string result, params string[] args)
         {
             string unit = (Args2Unit(args.Length > 0 ? args[0] : string.Empty));
-            BufferServerModule instance = (BufferServerModule)GetEntity(unit);
+            BufferServerModule instance = GetEntity(unit) as BufferServerModule;
             if (instance == null)
             {
                 result = PARAM_NG;

@@ -12,7 +12,7 @@ namespace briteDor.Devices.EFEM.Task
         public bool Execute(out string result, params string[] args)
         {
             var unit = (Args2Unit(args.Length > 0 ? args[0] : string.Empty));
-            var instance = (LoadPortServerModule)GetEntity(unit);
+            var instance = GetEntity(unit) as LoadPortServerModule;
             if (instance == null)
             {
                 result = PARAM_NG;

@@ -145,26 +145,26 @@ namespace briteDor.Devices.EFEM.Task
                     switch (arm)
                     {
                         case Hand.Hand1WithWafer:
-                            if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 0))
+                            if (!WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0))
                             {
                                 result = "WAFER";
                                 return false;
                             }
                             break;
                         case Hand.Hand2:
-                            if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 1))
+                            if (!WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 1))
                             {
                                 result = "WAFER";
                                 return false;
                             }
                             break;
                         default: //BOTH
-                            if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 0))
+                            if (!WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0))
                             {
                                 result = "WAFER";
                                 return false;
                             }
-                            if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 1))
+                            if (!WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 1))
                             {
                                 result = "WAFER";
                                 return false;
@@ -181,26 +181,26 @@ namespace briteDor.Devices.EFEM.Task
                 switch (arm)
                 {
                     case Hand.Hand1WithWafer:
-                        if (!WaferManager.Instance.CheckHasWafer(ModuleName.PA, 0))
+                        if (!WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0))
                         {
                             result = "NONWAF";
                             return false;
                         }
                         break;
                     case Hand.Hand2:
-                        if (!WaferManager.Instance.CheckHasWafer(ModuleName.PA, 1))
+                        if (!WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 1))
                         {
                             result = "NONWAF";
                             return false;
                         }
                         break;
                     default: //BOTH
-                        if (!WaferManager.Instance.CheckHasWafer(ModuleName.PA, 0))
+                        if (!WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0))
                         {
                             result = "NONWAF";
                             return false;
                         }
-                        if (!WaferManager.Instance.CheckHasWafer(ModuleName.PA, 1))
+                        if (!WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 1))
                         {
                             result = "NONWAF";
                             return false;

@@ -65,8 +65,8 @@ namespace briteDor.Devices.EFEM.Task
             }
 
 
-            if (!(Check<ClosePolicy>(unit, out result) && Check<NoWaferMappingCompletedPolicy>(unit, out result)) ||
-                !Check<NoPodPolicy>(unit, out result))
+            if (!(Check<ClosePolicy>(moduleName.ToString(), out result) && Check<NoWaferMappingCompletedPolicy>(moduleName.ToString(), out result)) ||
+                !Check<NoPodPolicy>(moduleName.ToString(), out result))
             {
                 return false;
             }
@@ -91,14 +91,14 @@ namespace briteDor.Devices.EFEM.Task
             switch (arm)
             {
                 case Hand.Hand1WithWafer:
-                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 0))
+                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0))
                     {
                         result = "WAFER";
                         return false;
                     }
                     break;
                 case Hand.Hand2:
-                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 1))
+                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 1))
                     {
                         result = "WAFER";
 
@@ -106,12 +106,12 @@ namespace briteDor.Devices.EFEM.Task
                     }
                     break;
                 default: //BOTH
-                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 0))
+                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0))
                     {
                         result = "WAFER";
                         return false;
                     }
-                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.PA, 1))
+                    if (!WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 1))
                     {
                         result = "WAFER";
 

@@ -2,6 +2,7 @@ using Aitex.Core.RT.Device;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using Aitex.Sorter.Common;
+using briteDor.Devices.PA;
 using briteDor.FSM;
 using briteDor.tool;
 using MECF.Framework.Common.Equipment;
@@ -27,7 +28,7 @@ namespace briteDor.Modules.EFEMs.Routine
             AlignerMoveUp1,
         }
 
-        private Aligner aligner;
+        private PreAligner aligner;
         private bool flag;
 
         public double Notch { get; set; }
@@ -57,7 +58,7 @@ namespace briteDor.Modules.EFEMs.Routine
             _scAlignTimeout = SC.GetConfigItem("Aligner.TimeLimitForAlignWafer");
             _scReaderTimeout = SC.GetConfigItem("OcrReader.TimeLimitForWID");
             _scReadLaserNotch = SC.GetConfigItem("Aligner.AlignerReadAngle");
-            aligner = DEVICE.GetDevice<Aligner>("Aligner");
+            aligner = DEVICE.GetDevice<PreAligner>("Aligner1");
             flag = false;
         }
 

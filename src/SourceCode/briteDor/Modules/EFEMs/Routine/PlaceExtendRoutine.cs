@@ -123,7 +123,7 @@ namespace briteDor.Modules.EFEMs.Routine
             switch (Blade)
             {
                 case Hand.Blade1:
-                    if (!CheckSensorNoWafer(ModuleName.RobotStage, (int)Blade))
+                    if (!CheckSensorNoWafer(ModuleName.Robot, (int)Blade))
                     {
                         return false;
                     }
@@ -131,7 +131,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 case Hand.Blade2:
                     for (int i = 0; i < robot.Blade2Slots; i++)
                     {
-                        if (!CheckSensorNoWafer(ModuleName.RobotStage, (int)Blade + i))
+                        if (!CheckSensorNoWafer(ModuleName.Robot, (int)Blade + i))
                         {
                             return false;
                         }
@@ -141,7 +141,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 default:
                     for (int i = 0; i < robot.Blade2Slots+1; i++)
                     {
-                        if (!CheckSensorNoWafer(ModuleName.RobotStage, i))
+                        if (!CheckSensorNoWafer(ModuleName.Robot, i))
                         {
                             return false;
                         }
@@ -191,12 +191,12 @@ namespace briteDor.Modules.EFEMs.Routine
                     {
                         return false;
                     }
-                    if (!WaferManager.Instance.CheckWafer(ModuleName.RobotStage, (int)Blade, WaferStatus.Normal))
+                    if (!WaferManager.Instance.CheckWafer(ModuleName.Robot, (int)Blade, WaferStatus.Normal))
                     {
                         return false;
                     }
                     //检查机械手光纤
-                    if (!CheckSeneorHasWafer(ModuleName.RobotStage, (int)Blade))
+                    if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade))
                     {
                         return false;
                     }
@@ -210,9 +210,9 @@ namespace briteDor.Modules.EFEMs.Routine
                         {
                             return false;
                         }
-                        t &= WaferManager.Instance.CheckWafer(ModuleName.RobotStage, (int)Blade + i, WaferStatus.Normal);
+                        t &= WaferManager.Instance.CheckWafer(ModuleName.Robot, (int)Blade + i, WaferStatus.Normal);
                         //检查机械手光纤
-                        if (!CheckSeneorHasWafer(ModuleName.RobotStage, (int)Blade + i))
+                        if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade + i))
                         {
                             return false;
                         }
@@ -236,7 +236,7 @@ namespace briteDor.Modules.EFEMs.Routine
             {
                 if (MultiWaferSize)
                 {
-                    if (WaferManager.Instance.GetWaferSize(ModuleName.RobotStage, 0) != ((LoadPort)DEVICE.GetDevice<OpenStageWithWaferSizeLoadPort>(Station.ToString())).Size)
+                    if (WaferManager.Instance.GetWaferSize(ModuleName.Robot, 0) != ((LoadPort)DEVICE.GetDevice<OpenStageWithWaferSizeLoadPort>(Station.ToString())).Size)
                     {
                         return false;
                     }
@@ -261,7 +261,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         protected bool CheckSensorNoWafer(ModuleName chamber, int slot)
         {
-            if (SC.GetValue<bool>("System.IsSimulatorMode") || (chamber != ModuleName.RobotStage))
+            if (SC.GetValue<bool>("System.IsSimulatorMode") || (chamber != ModuleName.Robot))
             {
                 return WaferManager.Instance.CheckNoWafer(chamber, slot);
             }
@@ -394,7 +394,7 @@ namespace briteDor.Modules.EFEMs.Routine
         }
         protected bool CheckSeneorHasWafer(ModuleName chamber, int slot)
         {
-            if (SC.GetValue<bool>("System.IsSimulatorMode") || chamber != ModuleName.RobotStage)
+            if (SC.GetValue<bool>("System.IsSimulatorMode") || chamber != ModuleName.Robot)
             {
                 return WaferManager.Instance.CheckHasWafer(chamber, slot);
             }

@@ -98,7 +98,7 @@ namespace briteDor.Devices.EFEM.Task
                         }
                         if (state == LightState.ON)
                             state = LightState.BLINK;
-                        tower.SetLight(LightType.BUZZER1, state, flickTimeMs);
+                        tower.SetLight(LightType.BUZZER2, state, flickTimeMs);
                         break;
                     default:
                         result = PARAM_NG;

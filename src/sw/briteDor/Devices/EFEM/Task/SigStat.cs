@@ -37,6 +37,8 @@ namespace briteDor.Devices.EFEM.Task
         {
             result = string.Empty;
             string unit = Args2Unit(0 < args.Length ? args[0] : string.Empty);
+            if (CheckIsPort(unit))
+                unit = unit.Substring(1);
             if (0 < args.Length)
             {
                 uint data = Singleton<EfemEntity>.Instance.GetSigStatData1(unit);

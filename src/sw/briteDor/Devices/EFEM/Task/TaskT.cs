@@ -27,7 +27,6 @@ namespace briteDor.Devices.EFEM.Task
             _commandType = type;
             _commandName = cmd;
             _imp = new T();
-            _deley = 6000;
         }
 
         public bool Ack(EfemCommandType type, EfemCommand cmd, params string[] args) { return true; }
