@@ -116,11 +116,9 @@ namespace briteDor.Tests
             var dev = HomedLoadPort(ModuleName.LP1, "1100000000000000000000000");
             RmIdle();
             Assert.True(OP.DoOperation("EFEM.ReadAndLoad", ModuleName.LP1));
-            // 读码器替身没有驱动: 装载完成后读 ID 一步失败, 载入口与系统进入 Error
-            WaitState(ModuleName.LP1, LoadPortEntity.STATE.ERROR);
-            Assert.Equal(FoupDockState.Docked, dev.DockState);
+            ProgramFixture.WaitFor(() => dev.DockState == FoupDockState.Docked && State(ModuleName.LP1) == LoadPortEntity.STATE.IDLE);
             Assert.Equal("1100000000000000000000000", Map(ModuleName.LP1));
-            ProgramFixture.WaitFor(() => Rm.IsError);
+            Assert.True(Rm.IsIdle);
         }
 
         [Fact]
@@ -271,11 +269,12 @@ namespace briteDor.Tests
         }
 
         [Fact]
-        public void FoupRfidOperationsFailWithoutReaderDriver()
+        public void FoupRfidOperationsWriteThenReadTheCarrierId()
         {
-            Assert.False(OP.DoOperation("ReadFoupRFID", "LP1"));
-            Assert.False(OP.DoOperation("WriteFoupRFID", "LP1", "FOUP0042"));
-            Assert.False(OP.DoOperation("Write", "LP1", "FOUP0042"));
+            Assert.False(OP.DoOperation("ReadFoupRFID", "LP2"));
+            Assert.True(OP.DoOperation("WriteFoupRFID", "LP2", "FOUP0042"));
+            Assert.True(OP.DoOperation("ReadFoupRFID", "LP2"));
+            Assert.True(OP.DoOperation("Write", "LP1", "FOUP0043"));
         }
     }
 }

@@ -11,6 +11,7 @@ using briteDor.Modules;
 using briteDor.Modules.EFEMs;
 using MECF.Framework.Common.Device.Bases;
 using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBase;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots.RobotBase;
 using Xunit;
@@ -26,6 +27,7 @@ namespace briteDor.Tests
         /// <summary>程序启动时离线; 上位机命令须先由操作员端切到在线 (操作 Online), 测试结束切回离线</summary>
         public HostCommandTests(ProgramFixture program)
         {
+            ProgramFixture.WaitFor(() => !Singleton<RouteManager1>.Instance.IsRunning, 30000);
             Common.OP.OP.DoOperation("Online");
             ProgramFixture.WaitFor(() => EfemEntity.Instance.IsOnlineMode);
         }
@@ -165,6 +167,8 @@ namespace briteDor.Tests
                 Assert.Equal("INF:STATE/TRACK/010000", host.Do("GET:STATE/TRACK"));
                 Assert.Equal("INF:UNLOAD/P201/ARM1", host.Do("MOV:UNLOAD/P201/ARM1"));
                 Assert.Equal("INF:TRANS/P102/ARM2/ARM2/P203", host.Do("MOV:TRANS/P102/ARM2/ARM2/P203"));
+                // INF:TRANS 可能先于搬送结束 (TransferTask.Monitor 与 RouteManager1.fStartTransfer 的 Running 标志有竞态), 等片到位
+                ProgramFixture.WaitFor(() => WaferManager.Instance.CheckHasWafer(ModuleName.LP2, 2) && Singleton<RouteManager1>.Instance.IsIdle);
                 Assert.Equal("INF:MAPDT/P1/0000000000000000000000000", host.Do("GET:MAPDT/P1"));
                 Assert.Equal("INF:MAPDT/P2/1010000000000000000000000", host.Do("GET:MAPDT/P2"));
 

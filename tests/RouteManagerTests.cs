@@ -8,6 +8,7 @@ using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using Aitex.Sorter.Common;
 using Automation.BDaq;
+using briteDor.Devices;
 using briteDor.FSM;
 using briteDor.Modules;
 using briteDor.Modules.EFEMs.Tasks;
@@ -72,6 +73,14 @@ namespace briteDor.Tests
 
         static void Load(ModuleName lp, string map)
         {
+            var dev = Place(lp, map);
+            Assert.True(dev.Load(out string reason), reason);
+            ProgramFixture.WaitFor(() => dev.IsIdle && dev.IsLoaded && dev.IsMapped && Map(lp) == map);
+        }
+
+        /// <summary>载台上放一个按 map 装片的 FOUP, 载入口归零 (未装载)</summary>
+        static LoadPortBaseDevice Place(ModuleName lp, string map)
+        {
             int bit = lp == ModuleName.LP1 ? 41 : 43;
             DeviceImage.SetInput(Card, bit, true);
             DeviceImage.SetInput(Card, bit + 1, true);
@@ -84,8 +93,7 @@ namespace briteDor.Tests
             ProgramFixture.WaitFor(() => dev.IsIdle);
             Assert.True(dev.Home(out string reason), reason);
             ProgramFixture.WaitFor(() => dev.IsIdle && dev.IsHomed && !dev.IsLoaded);
-            Assert.True(dev.Load(out reason), reason);
-            ProgramFixture.WaitFor(() => dev.IsIdle && dev.IsLoaded && dev.IsMapped && Map(lp) == map);
+            return dev;
         }
 
         [Fact]
@@ -291,9 +299,11 @@ namespace briteDor.Tests
         }
 
         [Fact]
-        public void CycleRunsCycleCountRoundsThroughTheFlipper()
+        public void CycleLoadsThePortsAndRunsCycleCountRoundsThroughTheFlipper()
         {
-            Ready("1100000000000000000000000", "0000000000000000000000000");
+            Ready("0000000000000000000000000");
+            Place(ModuleName.LP1, "1100000000000000000000000");
+            Place(ModuleName.LP2, "0000000000000000000000000");
             OP.DoOperation("Flipper1.Home");
             ProgramFixture.WaitFor(() => Rt.GetFlipper().IsIdle);
             var enable = SC.GetValue<bool>("Process.CycleEnable");
@@ -379,10 +389,14 @@ namespace briteDor.Tests
                 DeviceImage.SetInput(Card, 22, true);
                 ProgramFixture.WaitFor(() => safetyPmb.Value && !busySmif1.Value);
 
+                var leak = DeviceModel.SensorWaterLeakSW;
                 DeviceImage.SetInput(Card, 0, false);
-                Thread.Sleep(300);
+                ProgramFixture.WaitFor(() => !leak.Value);
+                Thread.Sleep(200);
                 Assert.False(pause.Value);
                 DeviceImage.SetInput(Card, 0, true);
+                ProgramFixture.WaitFor(() => leak.Value);
+                Thread.Sleep(200);
 
                 File.WriteAllText(RobotFail, "WCHK\n");
                 OP.DoOperation("EFEM.Pick", "LP1", 0, "Blade1");

@@ -1,39 +1,28 @@
 // 替身 (占位): 外部设备 OcrReader / OmronRfidReader / OmronBarcodeReader / Ffu / EquipmentMonitor / SimpleBuffer 的简易替代.
-// 手头没有这些设备的协议资料, 只写调用方用到的成员; 需要硬件的动作返回 false 并给出原因, 不伪造结果.
+// 手头没有这些设备的协议资料, 只写调用方用到的成员; 读码器接受命令但不产生 ID, RFID 读出写入过的 ID, FFU 设定不会成功.
 using Aitex.Core.RT.Log;
 using MECF.Framework.Common.SubstrateTrackings;
 
 namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders
 {
-    /// <summary>晶圆 ID 读码器 (占位, 无驱动)</summary>
+    /// <summary>晶圆 ID 读码器 (占位, 无协议资料): 接受命令, 立即完成, 不产生 ID</summary>
     public class OcrReader
     {
-        const string NoDriver = "OcrReader stand-in has no driver";
-
         public bool Busy { get; protected set; }
 
-        public bool Read(out string reason)
-        {
-            reason = NoDriver;
-            return false;
-        }
+        public bool Read(out string reason) => Accept("Read", out reason);
 
-        public bool Read(bool isLaserMark1, out string reason)
-        {
-            reason = NoDriver;
-            return false;
-        }
+        public bool Read(bool isLaserMark1, out string reason) => Accept("Read", out reason);
 
-        public bool LoadJob(string jobName, out string reason)
-        {
-            reason = NoDriver;
-            return false;
-        }
+        public bool LoadJob(string jobName, out string reason) => Accept("LoadJob " + jobName, out reason);
 
-        public bool Online(bool online, out string reason)
+        public bool Online(bool online, out string reason) => Accept("Online " + online, out reason);
+
+        bool Accept(string command, out string reason)
         {
-            reason = NoDriver;
-            return false;
+            reason = string.Empty;
+            LOG.Write($"WIDReader stand-in: {command}");
+            return true;
         }
     }
 }
@@ -41,21 +30,22 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders
 
 namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.CarrierIdReaders.OmronRFID
 {
-    /// <summary>载具 RFID 读写器 (占位, 无驱动)</summary>
+    /// <summary>载具 RFID 读写器 (占位, 无协议资料): 记住写入的 ID, 读出写入过的 ID</summary>
     public class OmronRfidReader
     {
-        const string NoDriver = "OmronRfidReader stand-in has no driver";
+        string _carrierId;
 
         public bool Read(out string reason)
         {
-            reason = NoDriver;
-            return false;
+            reason = _carrierId ?? "no carrier ID written";
+            return _carrierId != null;
         }
 
         public bool Write(string carrierId, out string reason)
         {
-            reason = NoDriver;
-            return false;
+            reason = string.Empty;
+            _carrierId = carrierId;
+            return true;
         }
     }
 }

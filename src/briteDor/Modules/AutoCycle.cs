@@ -116,12 +116,14 @@ namespace briteDor.Modules
                     return RState.Failed;
                 }
                 m_sourceLoadRoutine = new LoadFoupRoutine(_source);
+                m_sourceLoadRoutine.Start();
                 if (!m_destlp.IsPlacement)
                 {
                     LogObject.Error(_name, string.Format("{0} is not Placed", m_destlp));
                     return RState.Failed;
                 }
                 m_destLoadRoutine = new LoadFoupRoutine(_destination);
+                m_destLoadRoutine.Start();
                 _taskQueue = new List<MovingStatus>();
 
                 _taskQueue.Add(MovingStatus.Waiting);

@@ -54,8 +54,8 @@ namespace briteDor.tool
         /// </summary>
         public RState Monitor()
         {
-            Runner.Run(RobotResetStep.RobotReset, fRobotReset, timeout)
-                                  .End(RobotResetStep.CheckRobotState, fCheckRobotState, timeout);
+            Runner.Run(RobotResetStep.RobotReset, fCheckRobotState, timeout)
+                                  .End(RobotResetStep.CheckRobotState, fRobotReset, timeout);
             return Runner.Status;
         }
 

@@ -675,10 +675,10 @@ namespace briteDor.Modules.EFEMs.Routine
         {
             switch (coolbufferName)
             {
-                case ModuleName.PM1:
+                case ModuleName.CoolingBuffer1:
                     _ioCoolBuffer = buffer1;
                     break;
-                case ModuleName.PM2:
+                case ModuleName.CoolingBuffer2:
                     _ioCoolBuffer = buffer2;
                     break;
             }

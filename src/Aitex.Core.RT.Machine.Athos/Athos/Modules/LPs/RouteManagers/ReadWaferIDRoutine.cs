@@ -46,7 +46,7 @@ namespace briteDor.Modules.LPs
                 .Run(ReadWaferIDStep.Offline, Offline, ReaderBusy, _timeoutReadID)
                 .Run(ReadWaferIDStep.LoadJob, LoadJob, ReaderBusy, _timeoutReadID)
                 .Run(ReadWaferIDStep.Online, Online, ReaderBusy, _timeoutReadID)
-                .End(ReadWaferIDStep.ReadWaferID, ReadWaferID, ReaderBusy, _timeoutReadID);
+                .End(ReadWaferIDStep.ReaderBusy, ReadWaferID, ReaderBusy, _timeoutReadID);
             return Runner.Status;
         }
 
