@@ -179,16 +179,8 @@ namespace briteDor.Tests
                 Assert.Equal("INF:UNLOAD/P210/ARM2", host.Do("MOV:UNLOAD/P210/ARM2"));
                 Assert.Equal("INF:STATE/TRACK/000000", host.Do("GET:STATE/TRACK"));
 
-                SC.SetItemValue("Robot.Robot.EnableGotoReady", true);
-                try
-                {
-                    Assert.Equal("INF:GOTO/P205/ARM2", host.Do("MOV:GOTO/P205/ARM2"));
-                    Assert.Equal(ModuleName.LP2, DEVICE.GetDevice<RobotBaseDevice>("Robot").Blade2Target);
-                }
-                finally
-                {
-                    SC.SetItemValue("Robot.Robot.EnableGotoReady", false);
-                }
+                Assert.Equal("INF:GOTO/P205/ARM2", host.Do("MOV:GOTO/P205/ARM2"));
+                Assert.Equal(ModuleName.LP2, DEVICE.GetDevice<RobotBaseDevice>("Robot").Blade2Target);
             }
         }
 
@@ -197,6 +189,9 @@ namespace briteDor.Tests
         {
             using (var host = InitializedHost())
             {
+                Assert.Equal("INF:INIT/ALIGN1", host.Do("MOV:INIT/ALIGN1"));
+                Assert.Equal("INF:LIFT/ALIGN1/UP", host.Do("MOV:LIFT/ALIGN1/UP"));
+                Assert.True(IO.GetDo("DO_CoolingBuffer1LiftUp").Value);
                 Assert.Equal("INF:ALIGN/Wafer300", host.Do("MOV:ALIGN/Wafer300"));
                 Assert.True(IO.GetDo("DO_CoolingBuffer1LiftDown").Value);
                 Assert.True(IO.GetDo("DO_CoolingBuffer1Pos4Inch").Value);
@@ -213,7 +208,6 @@ namespace briteDor.Tests
             using (var host = InitializedHost())
             {
                 Open(host, "P1", "1100000000000000000000000");
-                SC.SetItemValue("Robot.Robot.EnableGotoReady", true);
                 try
                 {
                     Assert.Equal("CAN:HOLD|NOTINMOTION", host.Ask("MOV:HOLD"));
@@ -230,7 +224,6 @@ namespace briteDor.Tests
                 }
                 finally
                 {
-                    SC.SetItemValue("Robot.Robot.EnableGotoReady", false);
                     Singleton<RouteManager1>.Instance.IsEMSStop = false;
                     EfemEntity.Instance.SetSystemUnHold();
                 }
@@ -259,7 +252,6 @@ namespace briteDor.Tests
             using (var host = InitializedHost())
             {
                 Open(host, "P1", "1100000000000000000000000");
-                SC.SetItemValue("Robot.Robot.EnableGotoReady", true);
                 File.WriteAllText(Path.Combine(ProgramFixture.Dir, "robot.fail"), "GOTO\n");
                 try
                 {
@@ -268,7 +260,6 @@ namespace briteDor.Tests
                 finally
                 {
                     File.Delete(Path.Combine(ProgramFixture.Dir, "robot.fail"));
-                    SC.SetItemValue("Robot.Robot.EnableGotoReady", false);
                 }
                 Assert.Equal("INF:INIT/ROB", host.Do("MOV:INIT/ROB"));
             }
