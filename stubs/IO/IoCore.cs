@@ -8,13 +8,13 @@ using MECF.Framework.RT.Core.IoProviders;
 
 namespace Aitex.Core.RT.IOCore
 {
-    /// <summary>一个数字输入点: 读 IO 映像中提供者写入的位</summary>
-    public class DIAccessor
+    /// <summary>一个数字 IO 点: IO 映像中的一位</summary>
+    public abstract class IoAccessor
     {
-        readonly bool[] _bits;
-        readonly int _pos;
+        protected readonly bool[] _bits;
+        protected readonly int _pos;
 
-        internal DIAccessor(string name, int index, string description, string addr, bool[] bits, int pos)
+        internal IoAccessor(string name, int index, string description, string addr, bool[] bits, int pos)
         {
             Name = name;
             Index = index;
@@ -31,27 +31,22 @@ namespace Aitex.Core.RT.IOCore
         public bool Value => _bits[_pos];
     }
 
-    /// <summary>一个数字输出点: 写入 IO 映像, 由提供者周期送出</summary>
-    public class DOAccessor
+    /// <summary>一个数字输入点: 读 IO 映像中提供者写入的位</summary>
+    public class DIAccessor : IoAccessor
     {
-        readonly bool[] _bits;
-        readonly int _pos;
-
-        internal DOAccessor(string name, int index, string description, string addr, bool[] bits, int pos)
+        internal DIAccessor(string name, int index, string description, string addr, bool[] bits, int pos)
+            : base(name, index, description, addr, bits, pos)
         {
-            Name = name;
-            Index = index;
-            Description = description;
-            Addr = addr;
-            _bits = bits;
-            _pos = pos;
         }
+    }
 
-        public string Name { get; }
-        public int Index { get; }
-        public string Description { get; }
-        public string Addr { get; }
-        public bool Value => _bits[_pos];
+    /// <summary>一个数字输出点: 写入 IO 映像, 由提供者周期送出</summary>
+    public class DOAccessor : IoAccessor
+    {
+        internal DOAccessor(string name, int index, string description, string addr, bool[] bits, int pos)
+            : base(name, index, description, addr, bits, pos)
+        {
+        }
 
         public bool SetValue(bool value, out string reason)
         {
