@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# 替身启动脚本: 启动设备替身 (机械手, 两个 Hirata 载入口, 三菱 PLC, 预对准器), 再用 mono 启动主窗口替身 (程序本身).
+# 替身启动脚本: 启动设备替身 (机械手, 两个 Hirata 载入口, 三菱 PLC, 预对准器), 再用 mono 启动主窗口替身 (程序本身; 标准输入每行一个操作, 如 Online).
 # 载入口上的载具: /tmp/jetefem/LP1.map 与 LP2.map (25 个字符, 每槽一个: 0 空, 1 有片); 文件不存在表示没有载具.
 # 研华卡的输入 (传感器): /tmp/jetefem/advantech.di, 没有时复制健康空闲机台的值 stubs/devices/advantech_healthy.di.
 set -euo pipefail

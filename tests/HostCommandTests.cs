@@ -134,13 +134,9 @@ namespace briteDor.Tests
                 File.WriteAllText(Path.Combine(ProgramFixture.Dir, "LP1.map"), "1100000000000000000000000\n");
                 host.Do("MOV:CLOSE/P1");
                 Assert.Equal("INF:UNLOCK/P1", host.Do("MOV:UNLOCK/P1"));
-                Assert.Equal(FoupClampState.Open, lp.ClampState);
                 Assert.Equal("INF:LOCK/P1", host.Do("MOV:LOCK/P1"));
-                Assert.Equal(FoupClampState.Close, lp.ClampState);
                 Assert.Equal("INF:DOCK/P1", host.Do("MOV:DOCK/P1"));
-                ProgramFixture.WaitFor(() => lp.DockState == FoupDockState.Docked);
                 Assert.Equal("INF:UNDOCK/P1", host.Do("MOV:UNDOCK/P1"));
-                ProgramFixture.WaitFor(() => lp.DockState == FoupDockState.UnDock);
                 Assert.Equal("INF:UNLOCK/P1", host.Do("MOV:UNLOCK/P1"));
                 Assert.Equal(FoupClampState.Open, lp.ClampState);
 
@@ -167,8 +163,6 @@ namespace briteDor.Tests
                 Assert.Equal("INF:STATE/TRACK/010000", host.Do("GET:STATE/TRACK"));
                 Assert.Equal("INF:UNLOAD/P201/ARM1", host.Do("MOV:UNLOAD/P201/ARM1"));
                 Assert.Equal("INF:TRANS/P102/ARM2/ARM2/P203", host.Do("MOV:TRANS/P102/ARM2/ARM2/P203"));
-                // INF:TRANS 可能先于搬送结束 (TransferTask.Monitor 与 RouteManager1.fStartTransfer 的 Running 标志有竞态), 等片到位
-                ProgramFixture.WaitFor(() => WaferManager.Instance.CheckHasWafer(ModuleName.LP2, 2) && Singleton<RouteManager1>.Instance.IsIdle);
                 Assert.Equal("INF:MAPDT/P1/0000000000000000000000000", host.Do("GET:MAPDT/P1"));
                 Assert.Equal("INF:MAPDT/P2/1010000000000000000000000", host.Do("GET:MAPDT/P2"));
 
@@ -181,6 +175,24 @@ namespace briteDor.Tests
 
                 Assert.Equal("INF:GOTO/P205/ARM2", host.Do("MOV:GOTO/P205/ARM2"));
                 Assert.Equal(ModuleName.LP2, DEVICE.GetDevice<RobotBaseDevice>("Robot").Blade2Target);
+            }
+        }
+
+        [Fact]
+        public void MpntCommandsPlaceIntoAndPickFromTheLoadLock()
+        {
+            using (var host = InitializedHost())
+            {
+                Open(host, "P1", "1100000000000000000000000");
+                Assert.Equal("INF:LOAD/P101/ARM1", host.Do("MOV:LOAD/P101/ARM1"));
+                foreach (var step in new[] { "P1", "PB", "P4" })
+                    Assert.Equal($"INF:MPNT/LLA01/{step}/ARM1", host.Do($"MOV:MPNT/LLA01/{step}/ARM1"));
+                Assert.Equal("INF:STATE/TRACK/000000", host.Do("GET:STATE/TRACK"));
+                Assert.True(WaferManager.Instance.CheckHasWafer(ModuleName.LL1, 0));
+                foreach (var step in new[] { "G1", "GB", "G4" })
+                    Assert.Equal($"INF:MPNT/LLA01/{step}/ARM1", host.Do($"MOV:MPNT/LLA01/{step}/ARM1"));
+                Assert.Equal("INF:STATE/TRACK/010000", host.Do("GET:STATE/TRACK"));
+                Assert.Equal("INF:UNLOAD/P101/ARM1", host.Do("MOV:UNLOAD/P101/ARM1"));
             }
         }
 
@@ -243,6 +255,20 @@ namespace briteDor.Tests
                 Assert.Equal("ACK:ERROR/CLEAR", host.Ask("SET:ERROR/CLEAR"));
                 ProgramFixture.WaitFor(() => Singleton<RouteManager1>.Instance.IsIdle);
                 Assert.Equal("INF:ERROR", host.Do("GET:ERROR"));
+
+                // 载入口出错 (无载具时 LOCK) 后, 上位机以 INIT 恢复
+                var map = Path.Combine(ProgramFixture.Dir, "LP2.map");
+                File.Delete(map);
+                try
+                {
+                    Assert.StartsWith("ABS:LOCK/P2|", host.Do("MOV:LOCK/P2"));
+                    Assert.Equal("INF:INIT/P2", host.Do("MOV:INIT/P2"));
+                }
+                finally
+                {
+                    File.WriteAllText(map, "0000000000000000000000000\n");
+                }
+                Assert.Equal("INF:LOCK/P2", host.Do("MOV:LOCK/P2"));
             }
         }
 

@@ -54,16 +54,20 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
 
     /// <summary>
     /// LoadPort 基类: 公开动作经状态机 (在状态机线程上) 调用子类钩子, 驱动投递 LoadPortMsg 完成动作:
-    /// Home: fStartInit → Initializing, HomeComplete → fCompleteInit → Idle;
+    /// Home (Initializing/Idle/Error): fStartInit → Initializing, HomeComplete → fCompleteInit → Idle;
     /// Load: IsEnableLoad, fStartLoad → Mapping, MapComplete → fCompleteLoad → Idle;
     /// Unload: IsEnableUnload, fStartUnload → Unloading, SmUnloadComplete → fMonitorUnload → Idle;
-    /// Clamp/Unclamp/Dock/Undock/OpenDoor/CloseDoor/QueryWaferMap: fStartExecute({命令名}) → Running, 每个周期 fMonitorExecuting({命令名}) 为 true → Idle;
+    /// Clamp/Unclamp/Dock/Undock: fStartExecute({命令名}) → Running, 驱动以 DelayMessage 报告做完 → fMonitorExecuting({命令名}) → Idle;
+    /// OpenDoor/CloseDoor/QueryWaferMap: fStartExecute({命令名}) → Running, 下一周期 fMonitorExecuting({命令名}) 为 true → Idle;
     /// ClearError/LoadportReset (任何状态): fStartReset → Resetting, ReceiveResetEvent → fMonitorReset → Idle;
     /// ReadCarrierID/WriteCarrierID: Idle 下调用 fStartRead/fStartWrite, 不改变状态, 读到的 ID 经 OnCarrierIdRead 送回;
-    /// ErrorEvent (任何状态) → Error; DelayMessage (驱动报告一个单条动作做完, 如 "Clamp over") 记日志并让驱动查询状态 (fStartExecute("QueryState")), 状态不变. 进入 Idle 时 IsBusy/IsError 清除, 进入 Error 时 IsError 置位.
+    /// ErrorEvent (任何状态) → Error; DelayMessage (驱动报告一个单条动作做完, 如 "Clamp over") 记日志并让驱动查询状态 (fStartExecute("QueryState")), Running 中则结束该动作. 进入 Idle 时 IsBusy/IsError 清除, 进入 Error 时 IsError 置位.
     /// </summary>
     public abstract class LoadPortBaseDevice : Entity, IDevice
     {
+        /// <summary>驱动向端口发出、做完时以 DelayMessage 报告的单条动作; 其余单条动作 (OpenDoor/CloseDoor/MapWafer) 下一周期即完成</summary>
+        static readonly object[] ReportedMotions = { "Clamp", "Unclamp", "Dock", "Undock" };
+
         readonly FsmActionGate _gate = new FsmActionGate();
         LoadPortMsg _pending;
         object[] _executeParam;
@@ -137,6 +141,7 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
 
             Start(LoadPortStateEnum.Initializing, LoadPortMsg.Init, fStartInit, LoadPortStateEnum.Initializing);
             Start(LoadPortStateEnum.Idle, LoadPortMsg.Init, fStartInit, LoadPortStateEnum.Initializing);
+            Start(LoadPortStateEnum.Error, LoadPortMsg.Init, fStartInit, LoadPortStateEnum.Initializing);
             Transition(LoadPortStateEnum.Initializing, LoadPortMsg.HomeComplete, Touch(fCompleteInit), LoadPortStateEnum.Idle);
 
             Start(LoadPortStateEnum.Idle, LoadPortMsg.Load, fStartLoad, LoadPortStateEnum.Mapping);
@@ -150,7 +155,8 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
                 _executeParam = param;
                 return fStartExecute(param);
             }, LoadPortStateEnum.Running);
-            Transition(LoadPortStateEnum.Running, FSM_MSG.TIMER, Touch(param => fMonitorExecuting(_executeParam)), LoadPortStateEnum.Idle);
+            Transition(LoadPortStateEnum.Running, FSM_MSG.TIMER, Touch(param => !ReportedMotions.Contains(_executeParam[0]) && fMonitorExecuting(_executeParam)), LoadPortStateEnum.Idle);
+            Transition(LoadPortStateEnum.Running, LoadPortMsg.DelayMessage, Touch(param => OnDelayMessage(param) && fMonitorExecuting(_executeParam)), LoadPortStateEnum.Idle);
 
             AnyStateTransition(LoadPortMsg.Reset, _gate.Wrap((int)LoadPortMsg.Reset, param =>
             {
@@ -168,11 +174,7 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
                 LOG.Write($"{Name} error in {CurrentState}");
                 return true;
             }), LoadPortStateEnum.Error);
-            AnyStateTransition(LoadPortMsg.DelayMessage, Touch(param =>
-            {
-                LOG.Write($"{Name}: {(param != null && param.Length > 0 ? param[0] : "")}");
-                return fStartExecute(new object[] { "QueryState" });
-            }), FSM_STATE.SAME);
+            AnyStateTransition(LoadPortMsg.DelayMessage, Touch(OnDelayMessage), FSM_STATE.SAME);
 
             EnterExitTransition<LoadPortStateEnum, FSM_MSG>(LoadPortStateEnum.Idle, param =>
             {
@@ -188,6 +190,12 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
             }, FSM_MSG.NONE, null);
         }
 
+        bool OnDelayMessage(object[] param)
+        {
+            LOG.Write($"{Name}: {(param != null && param.Length > 0 ? param[0] : "")}");
+            return fStartExecute(new object[] { "QueryState" });
+        }
+
         FsmFunc Touch(FsmFunc func)
         {
             return param =>
@@ -197,12 +205,14 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
             };
         }
 
+        /// <summary>动作开始 (hook 为 true) 时 IsBusy 置位, IsError 清除 (Error 下的 Home)</summary>
         void Start(LoadPortStateEnum state, LoadPortMsg msg, FsmFunc hook, LoadPortStateEnum busy)
         {
             Transition(state, msg, _gate.Wrap((int)msg, param =>
             {
                 bool result = hook(param);
                 IsBusy |= result;
+                IsError &= !result;
                 return result;
             }), busy);
         }

@@ -1,5 +1,5 @@
 // 替身: 外部库 Automation.BDaq (研华 DAQ 卡驱动) 的替代实现; 这里没有卡: 各控件读写一张静态的内存位映像 (按设备描述区分),
-// 输入在选中设备时取自文件 /tmp/jetefem/advantech.di (见 DeviceImage.InputFile), 测试借 DeviceImage 改输入、读输出
+// 输入取自文件 /tmp/jetefem/advantech.di (见 DeviceImage.InputFile), 运行中文件有改动时重新读入, 测试借 DeviceImage 改输入、读输出
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,10 +26,10 @@ namespace Automation.BDaq
     /// </summary>
     public static class DeviceImage
     {
-        /// <summary>卡的输入 (机台传感器的状态): 每行 "位号 0|1", '#' 后为注释; 控件选中设备时读入该设备的输入</summary>
+        /// <summary>卡的输入 (机台传感器的状态): 每行 "位号 0|1", '#' 后为注释; 控件选中设备时读入该设备的输入, 此后每次读输入前文件有改动则重读</summary>
         public const string InputFile = "/tmp/jetefem/advantech.di";
 
-        static readonly HashSet<string> _loaded = new HashSet<string>();
+        static readonly Dictionary<string, DateTime> _loaded = new Dictionary<string, DateTime>();
         static readonly Dictionary<string, Dictionary<int, byte>> _inputs = new Dictionary<string, Dictionary<int, byte>>();
         static readonly Dictionary<string, Dictionary<int, byte>> _outputs = new Dictionary<string, Dictionary<int, byte>>();
 
@@ -41,10 +41,14 @@ namespace Automation.BDaq
 
         internal static void LoadInputs(string device)
         {
+            if (!File.Exists(InputFile))
+                return;
+            var time = File.GetLastWriteTimeUtc(InputFile);
             lock (_loaded)
             {
-                if (!_loaded.Add(device) || !File.Exists(InputFile))
+                if (_loaded.TryGetValue(device, out var last) && last == time)
                     return;
+                _loaded[device] = time;
             }
             int count = 0;
             foreach (var raw in File.ReadAllLines(InputFile))
@@ -98,6 +102,7 @@ namespace Automation.BDaq
 
         public ErrorCode ReadBit(int port, int bit, out byte data)
         {
+            DeviceImage.LoadInputs(SelectedDevice.Description);
             data = DeviceImage.ReadInput(SelectedDevice.Description, port * 8 + bit);
             return ErrorCode.Success;
         }

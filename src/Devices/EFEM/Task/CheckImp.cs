@@ -176,7 +176,7 @@ namespace briteDor.Devices.EFEM.Task
                     return true;
             }
             else if (args.StartsWith(MsgHelper.LLLA) || args.StartsWith(MsgHelper.LLA)) {
-                target = ModuleName.LoadLockA;
+                target = ModuleName.LL1;
                 string temp = args.Replace(MsgHelper.LLLA, "").Replace(MsgHelper.LLA, "");
                 if (string.IsNullOrEmpty(temp)) {
                     // 不指定slot默认为1
@@ -187,7 +187,7 @@ namespace briteDor.Devices.EFEM.Task
                     return true;
             }
             else if (args.StartsWith(MsgHelper.LLLB) || args.StartsWith(MsgHelper.LLB)) {
-                target = ModuleName.LoadLockB;
+                target = ModuleName.LL2;
                 string temp = args.Replace(MsgHelper.LLLB, "").Replace(MsgHelper.LLB, "");
                 if (string.IsNullOrEmpty(temp)) {
                     // 不指定slot默认为1

@@ -160,7 +160,7 @@ namespace briteDor.Devices.EFEM.Task
                         ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL | ErrorCheckList3.E84_TIMEOUTx | ErrorCheckList3.E84_CS_VALID | ErrorCheckList3.READFAIL;
                 return CheckError("Robot", out result);
             }
-            return !Singleton<RouteManager1>.Instance.Running || Singleton<RouteManager1>.Instance.IsRunning ? (bool?)null : true;
+            return !Singleton<RouteManager1>.Instance.Running || Singleton<RouteManager1>.Instance.IsRunning || Singleton<RouteManager1>.Instance.GetTaskState("MoveWafer") == RState.Running ? (bool?)null : true;
         }
     }
 }
