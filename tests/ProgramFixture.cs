@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using briteDor;
@@ -23,7 +24,7 @@ namespace briteDor.Tests
         public ProgramFixture()
         {
             Directory.CreateDirectory(Dir);
-            foreach (var f in Directory.GetFiles(Dir, "*.fail"))
+            foreach (var f in Directory.GetFiles(Dir, "*.fail").Concat(Directory.GetFiles(Dir, "*.map")))
                 File.Delete(f);
             File.WriteAllText(Path.Combine(Dir, "LP1.map"), "1100000000000000000000000\n");
             File.WriteAllText(Path.Combine(Dir, "LP2.map"), "0000000000000000000000000\n");

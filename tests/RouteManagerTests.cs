@@ -243,6 +243,7 @@ namespace briteDor.Tests
             Assert.True(WaferManager.Instance.CheckHasWafer(ModuleName.LL1, 0));
             Assert.False(Robot.IsWaferPresenceOnBlade1);
             WaferManager.Instance.DeleteWafer(ModuleName.LL1, 0, 1);
+            File.Delete(ProgramFixture.Dir + "/LL1.map");
         }
 
         [Fact]
