@@ -134,7 +134,9 @@ namespace briteDor.Tests
                 File.WriteAllText(Path.Combine(ProgramFixture.Dir, "LP1.map"), "1100000000000000000000000\n");
                 host.Do("MOV:CLOSE/P1");
                 Assert.Equal("INF:UNLOCK/P1", host.Do("MOV:UNLOCK/P1"));
+                Assert.Equal(FoupClampState.Open, lp.ClampState);
                 Assert.Equal("INF:LOCK/P1", host.Do("MOV:LOCK/P1"));
+                Assert.Equal(FoupClampState.Close, lp.ClampState);
                 Assert.Equal("INF:DOCK/P1", host.Do("MOV:DOCK/P1"));
                 Assert.Equal("INF:UNDOCK/P1", host.Do("MOV:UNDOCK/P1"));
                 Assert.Equal("INF:UNLOCK/P1", host.Do("MOV:UNLOCK/P1"));
