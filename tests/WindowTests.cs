@@ -104,7 +104,7 @@ namespace briteDor.Tests
             finally
             {
                 foreach (var item in saved)
-                    SC.SetItemValue("System." + item.Key, item.Value);
+                    SC.SetItemValueFromString("System." + item.Key, item.Value);
             }
         }
 
@@ -182,7 +182,7 @@ namespace briteDor.Tests
             }
             finally
             {
-                SC.SetItemValue("System.CoolingPinDownDelay", delay);
+                SC.SetItemValueFromString("System.CoolingPinDownDelay", delay);
             }
         }
 

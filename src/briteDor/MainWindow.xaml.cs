@@ -52,6 +52,8 @@ namespace briteDor
 
         private void Window_Closed(object sender, EventArgs e)
         {
+            notifyIcon.Visible = false;
+            notifyIcon.Dispose();
             System.Windows.Application.Current.Shutdown(0);
             Environment.Exit(0);
         }

@@ -100,9 +100,13 @@ namespace Aitex.Core.RT.SCCore
             return GetConfigItem(name)?.StringValue;
         }
 
+        /// <summary>值的类型须与配置项类型对应 (Integer 为 int, Bool 为 bool), 否则报错; 文本用 SetItemValueFromString</summary>
         public static void SetItemValue(string name, object value)
         {
-            GetConfigItem(name)?.SetValue(value);
+            var item = GetConfigItem(name);
+            if (item != null && (item.Type == "Integer" && !(value is int) || item.Type == "Bool" && !(value is bool)))
+                throw new InvalidCastException($"{name} is {item.Type}, not {value?.GetType().Name}");
+            item?.SetValue(value);
         }
 
         public static void SetItemValueFromString(string name, string value)

@@ -367,7 +367,7 @@ namespace briteDor
                     {
                         SCConfigItem scItem = SC.GetConfigItem(data.Header + "." + data.Name);
 
-                        SC.SetItemValue(data.Header + "." + data.Name, data.Setpoint);
+                        SC.SetItemValue(data.Header + "." + data.Name, i);
                         SC.SetItemValueFromString(data.Header + "." + data.Name, data.Setpoint);
                         scItem = SC.GetConfigItem(data.Header + "." + data.Name);
                     }
@@ -377,8 +377,8 @@ namespace briteDor
                     bool b;
                     if (bool.TryParse(data.Setpoint, out b))
                     {
-                        SC.SetItemValue(data.Header + "." + data.Name, data.Setpoint);
-                        SC.SetItemValue(data.Header + "." + data.Name, data.Setpoint);
+                        SC.SetItemValue(data.Header + "." + data.Name, b);
+                        SC.SetItemValue(data.Header + "." + data.Name, b);
                     }
                     break;
 
