@@ -1,14 +1,16 @@
 // 替身 (占位): 外部设备 OcrReader / OmronRfidReader / OmronBarcodeReader / Ffu / EquipmentMonitor / SimpleBuffer 的简易替代.
-// 手头没有这些设备的协议资料, 只写调用方用到的成员; 读码器接受命令但不产生 ID, RFID 读出写入过的 ID, FFU 设定不会成功.
+// 手头没有这些设备的协议资料, 只写调用方用到的成员; 读码器接受命令, 忙 0.2 秒, 不产生 ID, RFID 读出写入过的 ID, FFU 设定不会成功.
 using Aitex.Core.RT.Log;
 using MECF.Framework.Common.SubstrateTrackings;
 
 namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders
 {
-    /// <summary>晶圆 ID 读码器 (占位, 无协议资料): 接受命令, 立即完成, 不产生 ID</summary>
+    /// <summary>晶圆 ID 读码器 (占位, 无协议资料): 接受命令, 忙 0.2 秒后完成, 不产生 ID</summary>
     public class OcrReader
     {
-        public bool Busy { get; protected set; }
+        System.DateTime _busyUntil;
+
+        public bool Busy => System.DateTime.UtcNow < _busyUntil;
 
         public bool Read(out string reason) => Accept("Read", out reason);
 
@@ -22,6 +24,7 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.OcrReaders
         {
             reason = string.Empty;
             LOG.Write($"WIDReader stand-in: {command}");
+            _busyUntil = System.DateTime.UtcNow.AddMilliseconds(200);
             return true;
         }
     }
