@@ -11,6 +11,7 @@ using briteDor.Devices;
 using briteDor.Modules;
 using briteDor.Modules.FLP;
 using briteDor.Modules.LPs;
+using briteDor.tool;
 using Common.OP;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
@@ -115,9 +116,11 @@ namespace briteDor.Tests
         {
             var dev = HomedLoadPort(ModuleName.LP1, "1100000000000000000000000");
             RmIdle();
+            OP.DoOperation("ClearLogList");
             Assert.True(OP.DoOperation("EFEM.ReadAndLoad", ModuleName.LP1));
             ProgramFixture.WaitFor(() => dev.DockState == FoupDockState.Docked && State(ModuleName.LP1) == LoadPortEntity.STATE.IDLE);
             Assert.Equal("1100000000000000000000000", Map(ModuleName.LP1));
+            Assert.Contains(LogObject.GetLogList(), line => line.Contains("ReadWaferID end"));
             Assert.True(Rm.IsIdle);
         }
 
@@ -170,6 +173,22 @@ namespace briteDor.Tests
             ProgramFixture.WaitFor(() => Flipper.IsIdle && Flipper.ClampOpen);
             FlipperHomed();
             Assert.Equal("1", Plc("GET M261"));
+
+            // 夹紧电机报警 (M264 低) 时夹爪不动: 回原点停在夹紧一步, 不先转回原点; 报警解除后夹紧完成再转回
+            Assert.True(OP.DoOperation("Flipper1.UnClamp"));
+            ProgramFixture.WaitFor(() => Flipper.IsIdle && Flipper.ClampOpen);
+            try
+            {
+                Plc("SET M264 0");
+                Assert.True(OP.DoOperation("Flipper1.Home"));
+                Thread.Sleep(3000);
+                Assert.Equal(FlipperState.Gripping, DeviceModel.TurnOverStation.State);
+            }
+            finally
+            {
+                Plc("SET M264 1");
+            }
+            ProgramFixture.WaitFor(() => Flipper.IsIdle && Flipper.IsFlipperOrigin && Flipper.ClampClose);
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace briteDor.tool
         public enum GripRobotBladeStep { GripRobotBlade, WaitRobot, End }
         public GripRobotBlade(ModuleName _module, Hand _blade, RobotBaseDevice _robot, int _timeout): base(_module)
         {
-            robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            robot = _robot;
             module = _module;
             timeout = _timeout;
             blade = _blade;

@@ -27,7 +27,7 @@ namespace briteDor.tool
 
         public ReserveRobotToBusy(ModuleName _module, RobotBaseDevice _robot, int _timeout) : base(_module)
         {
-            robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            robot = _robot;
             timeout = _timeout;
             module = _module;
         }

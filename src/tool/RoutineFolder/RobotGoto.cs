@@ -29,7 +29,7 @@ namespace briteDor.tool
 
         public RobotGoto(ModuleName _module, RobotBaseDevice _robot, int _timeout, Hand _blade, int _slot, RobotPostionEnum _postype) : base(_module)
         {
-            robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            robot = _robot;
 
             module = _module;
             timeout = _timeout;

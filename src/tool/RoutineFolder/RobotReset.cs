@@ -45,7 +45,7 @@ namespace briteDor.tool
         string header = "RobotReset";
         public RobotReset(ModuleName module, RobotBaseDevice _robot, int _timeout) : base(module)
         {
-            robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            robot = _robot;
             timeout = _timeout;
         }
 
@@ -118,7 +118,7 @@ namespace briteDor.tool
         string header = "RobotHome";
         public RobotHome(ModuleName module, RobotBaseDevice _robot, int _timeout) : base(module)
         {
-            robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            robot = _robot;
             timeout = _timeout;
         }
 
@@ -139,7 +139,8 @@ namespace briteDor.tool
         private bool fRobotHome()
         {
             LogObject.Info(header, "机械臂执行home操作");
-            robot.Home(null);
+            if (!robot.Home(null))
+                return false;
             return true;
         }
 
@@ -169,7 +170,7 @@ namespace briteDor.tool
         public RobotArmHome(ModuleName _module, RobotBaseDevice _robot, int _timeout) : base(_module)
         {
             module = _module;
-            robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            robot = _robot;
             timeout = _timeout;
         }
 

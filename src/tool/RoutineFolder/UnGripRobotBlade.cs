@@ -20,7 +20,7 @@ namespace briteDor.tool
         public enum UnGripRobotBladeStep { UnGripRobotBlade, WaitRobot }
         public UnGripRobotBlade(ModuleName _module, Hand _blade, RobotBaseDevice _robot, int _timeout): base(_module)
         {
-            robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            robot = _robot;
             timeout = _timeout;
             module = _module;
             blade = _blade;

@@ -28,7 +28,7 @@ namespace briteDor.tool
         public WaitRobotMotion(ModuleName _module, RobotBaseDevice _robot, int _timeout) : base(_module)
         {
             module = _module;
-            robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
+            robot = _robot;
             timeout = _timeout;
         }
 

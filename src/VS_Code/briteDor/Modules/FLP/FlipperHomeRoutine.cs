@@ -65,7 +65,7 @@ namespace briteDor.Modules.FLP
         private bool fIsClampOpen()
         {
 
-            if (_flipper.IsBusy && _flipper.IsClampOpen)
+            if (_flipper.IsBusy || !_flipper.IsClampOpen)
             {
                 LogObject.Info(modulename.ToString(), "busy状态");
                 return false;
@@ -77,7 +77,7 @@ namespace briteDor.Modules.FLP
         private bool fIsClampClose()
         {
 
-            if (_flipper.IsBusy && _flipper.IsClampClose)
+            if (_flipper.IsBusy || !_flipper.IsClampClose)
             {
                 LogObject.Info(modulename.ToString(), "busy状态");
                 return false;

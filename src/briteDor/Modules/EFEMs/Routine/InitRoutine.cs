@@ -645,7 +645,7 @@ namespace briteDor.Modules.EFEMs.Routine
             if (!_scanBuffer) return;
             if (DeviceModel.SensorPreAlignerWaferOn != null && !DeviceModel.SensorPreAlignerWaferOn.Value && WaferManager.Instance.CheckNoWafer(ModuleName.PreAligner, 0)) 
                 WaferManager.Instance.CreateWafer(ModuleName.PreAligner, 0, WaferStatus.Normal);
-            else if(DeviceDefineManager.Instance.GetValue<bool>("AlignerInstalled")==true) WaferManager.Instance.DeleteWafer(ModuleName.PreAligner, 0, 1);
+            else if((DeviceModel.SensorPreAlignerWaferOn == null || DeviceModel.SensorPreAlignerWaferOn.Value) && DeviceDefineManager.Instance.GetValue<bool>("AlignerInstalled")==true) WaferManager.Instance.DeleteWafer(ModuleName.PreAligner, 0, 1);
             _scanBuffer = false;
         }
 

@@ -34,7 +34,7 @@ namespace briteDor.Modules.LPs
 
         public RState Start(params object[] objs)
         {
-            _timeoutReadID = _screaderTimeout.IntValue;
+            _timeoutReadID = _screaderTimeout.IntValue * 1000;
             widreader = DEVICE.GetDevice<OcrReader>("WIDReader");
             Reset();
             return Runner.Start(Module, $"ReadWaferID");

@@ -70,7 +70,7 @@ namespace briteDor.Modules.EFEMs.Routine
             _scReadLaserNotch = SC.GetConfigItem("Aligner.AlignerReadAngle");
             _timeoutAlign = _scAlignTimeout.IntValue * 1000;
             _timeoutReadID = _scReaderTimeout.IntValue * 1000;
-            _fReadLaserNotch = _scReadLaserNotch.IntValue * 1000;
+            _fReadLaserNotch = _scReadLaserNotch.IntValue;
 
             return Runner.Start(ModuleName.Aligner, "aligner routine 开始");
         }
@@ -82,8 +82,8 @@ namespace briteDor.Modules.EFEMs.Routine
             Runner.Run(AlignStep.AlignWafer, AlignWafer, CheckAlignReady, _timeoutAlign)
                 .Run(AlignStep.ReleaseAligner, ReleaseAlign, CheckAlignReady, _timeoutAlign)
                 .Run(AlignStep.AlignerMoveUp, AlignerMoveUp, CheckAlignReady, _timeoutAlign)
-                .Run(AlignStep.ReadWaferID, ReadWafer1, Check1WIDReader, _timeoutAlign)
-                .Run(AlignStep.ReadWaferID1, ReadWafer2, Check2WIDReader, _timeoutAlign)
+                .Run(AlignStep.ReadWaferID, ReadWafer1, Check1WIDReader, _timeoutReadID)
+                .Run(AlignStep.ReadWaferID1, ReadWafer2, Check2WIDReader, _timeoutReadID)
                 .Run(AlignStep.AlignWafer1, AlignWafer1, CheckAlignReady1, _timeoutAlign)
                 .Run(AlignStep.ReleaseAligner1, ReleaseAlign1, CheckAlignReady1, _timeoutAlign)
                 .End(AlignStep.AlignerMoveUp1, AlignerMoveUp1, CheckAlignReady1, _timeoutAlign);
@@ -234,7 +234,7 @@ namespace briteDor.Modules.EFEMs.Routine
         {
             if (check1())
             {
-                var isSuccess = aligner.Align(Notch, out string err);
+                var isSuccess = aligner.Align(_fReadLaserNotch, out string err);
                 if (isSuccess)
                 {
                     LogObject.Info(Name, "align wafer操作成功");
