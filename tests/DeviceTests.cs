@@ -132,6 +132,20 @@ namespace briteDor.Tests
             }
             Assert.True(lp.ClearError(out string text), text);
             ProgramFixture.WaitFor(() => lp.IsIdle && !lp.IsError);
+
+            // 无法解析的应答 (一位的错误码) 之后, 后续应答照常处理
+            File.WriteAllText(ProgramFixture.Dir + "/LP2.fail", "FCCL/4\n");
+            try
+            {
+                Assert.True(lp.Clamp(out text), text);
+                System.Threading.Thread.Sleep(500);
+            }
+            finally
+            {
+                File.Delete(ProgramFixture.Dir + "/LP2.fail");
+            }
+            Assert.True(lp.ClearError(out text), text);
+            ProgramFixture.WaitFor(() => lp.IsIdle && !lp.IsError);
         }
 
         [Fact]
@@ -248,6 +262,18 @@ namespace briteDor.Tests
                 output.SetValue(false, out _);
             }
             ProgramFixture.WaitFor(() => input.Value && Plc("GET M519") == "0");
+
+            // PLC 以错误结束代码应答时, 输入保持上次读到的值
+            Assert.Equal("OK", Plc("FAIL C051"));
+            try
+            {
+                System.Threading.Thread.Sleep(300);
+                Assert.True(input.Value);
+            }
+            finally
+            {
+                Plc("FAIL 0");
+            }
         }
     }
 }

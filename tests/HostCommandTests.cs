@@ -161,6 +161,8 @@ namespace briteDor.Tests
             {
                 Open(host, "P1", "1100000000000000000000000");
                 Open(host, "P2", "0000000000000000000000000");
+                // 已打开的载具再 LOCK (端口随后查询状态), 仍可取放片
+                Assert.Equal("INF:LOCK/P1", host.Do("MOV:LOCK/P1"));
                 Assert.Equal("INF:LOAD/P101/ARM1", host.Do("MOV:LOAD/P101/ARM1"));
                 Assert.Equal("INF:STATE/TRACK/010000", host.Do("GET:STATE/TRACK"));
                 Assert.Equal("INF:UNLOAD/P201/ARM1", host.Do("MOV:UNLOAD/P201/ARM1"));

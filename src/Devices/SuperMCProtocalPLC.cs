@@ -282,19 +282,22 @@ namespace briteDor.Devices
             if (i < 1)
             {
                 var data = DoReadDi(offset, size);
-                if (data != null) Array.Copy(data, 0, retData, 0, data.Length);
+                if (data == null) return null;
+                Array.Copy(data, 0, retData, 0, data.Length);
             }
             else
             {
                 for (int j = 0; j < i; j++)
                 {
                     var data = DoReadDi(j * perIoLength + offset, perIoLength);
-                    if (data != null) Array.Copy(data, 0, retData, j * perIoLength, data.Length);
+                    if (data == null) return null;
+                    Array.Copy(data, 0, retData, j * perIoLength, data.Length);
                 }
                 if (size % perIoLength != 0)
                 {
                     var data = DoReadDi(offset + perIoLength * i, size % perIoLength);
-                    if (data != null) Array.Copy(data, 0, retData, size - size % perIoLength, data.Length);
+                    if (data == null) return null;
+                    Array.Copy(data, 0, retData, size - size % perIoLength, data.Length);
                 }
             }
             return retData;
@@ -316,19 +319,22 @@ namespace briteDor.Devices
             if (i < 1)
             {
                 var data = DoReadAi(offset, size);
-                if (data != null) Array.Copy(data, 0, retData, 0, data.Length);
+                if (data == null) return null;
+                Array.Copy(data, 0, retData, 0, data.Length);
             }
             else
             {
                 for (int j = 0; j < i; j++)
                 {
                     var data = DoReadAi(j * perIoLength + offset, perIoLength);
-                    if (data != null) Array.Copy(data, 0, retData, j * perIoLength, data.Length);
+                    if (data == null) return null;
+                    Array.Copy(data, 0, retData, j * perIoLength, data.Length);
                 }
                 if (size % perIoLength != 0)
                 {
                     var data = DoReadAi(offset + perIoLength * i, size % perIoLength);
-                    if (data != null) Array.Copy(data, 0, retData, size - size % perIoLength, data.Length);
+                    if (data == null) return null;
+                    Array.Copy(data, 0, retData, size - size % perIoLength, data.Length);
                 }
             }
 
@@ -423,7 +429,7 @@ namespace briteDor.Devices
             int length = lenRead - (int)MC_QHEADER_RESPONSE_SIZE;
             if (length < 0) return null;
             var res = ToStruct<MC_RESPONSE_HEADER>(_bufferIn);
-            if (res.ProtocolId != (byte)0xD0 && res.CompleteCode > 0)
+            if (res.ProtocolId != (byte)0xD0 || res.CompleteCode > 0)
             {
                 return null;
             }
@@ -467,7 +473,7 @@ namespace briteDor.Devices
                 return;
             }
             var res = ToStruct<MC_RESPONSE_HEADER>(_bufferIn);
-            if (res.ProtocolId != (byte)0xD0 && res.CompleteCode > 0)
+            if (res.ProtocolId != (byte)0xD0 || res.CompleteCode > 0)
             {
                 LOG.Write("  failed with code," + res.CompleteCode.ToString());
             }
@@ -494,7 +500,7 @@ namespace briteDor.Devices
             int length = lenRead - (int)MC_QHEADER_RESPONSE_SIZE;
             if (length < 0) return null;
             var res = ToStruct<MC_RESPONSE_HEADER>(_bufferIn);
-            if (res.ProtocolId != (byte)0xD0 && res.CompleteCode > 0)
+            if (res.ProtocolId != (byte)0xD0 || res.CompleteCode > 0)
             {
                 return null;
             }

@@ -20,6 +20,7 @@ Control port (one command per line, answer one line):
     SET D100 1234    -> OK        (word; negative values stored as 16-bit two's complement)
     SET D100.3 1     -> OK        (bit 3 of a word)
     GET M100         -> 1         GET D100 -> 1234 (unsigned)
+    FAIL C051        -> OK        every MC request is answered with this error complete code (hex); FAIL 0 ends it
     anything else    -> ERR <reason>
 
 Wiring file (JSON, --wiring), makes inputs follow outputs like the machine's wiring would:
@@ -74,6 +75,7 @@ class Memory:
     def __init__(self):
         self.lock = threading.RLock()
         self.cells = {}     # device code -> {number: bit or word}
+        self.fail = 0       # error complete code every MC request gets (0 = none)
 
     def _get(self, code, addr):
         return self.cells.get(code, {}).get(addr, 0)
@@ -190,6 +192,8 @@ class McHandler(socketserver.BaseRequestHandler):
 
     def serve(self, body):
         memory = self.server.memory
+        if memory.fail:
+            return memory.fail, b""
         if len(body) < 12:
             return 0xC061, b""
         command, sub, addr_lo, addr_hi, device, points = struct.unpack("<HHHBBH", body[2:12])
@@ -221,6 +225,10 @@ class ControlHandler(socketserver.StreamRequestHandler):
             try:
                 if parts[0].upper() == "SET" and len(parts) == 3:
                     memory.set(parse_address(parts[1]), int(parts[2], 0))
+                    answer = "OK"
+                    log("control: " + line)
+                elif parts[0].upper() == "FAIL" and len(parts) == 2:
+                    memory.fail = int(parts[1], 16)
                     answer = "OK"
                     log("control: " + line)
                 elif parts[0].upper() == "GET" and len(parts) == 2:

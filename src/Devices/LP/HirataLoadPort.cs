@@ -131,8 +131,8 @@ internal class HirataLoadPort : LoadPortBaseDevice
                 while (_lstAsciiMsgs.Count > 0)
                 {
                     var id = _lstAsciiMsgs.First.Value;
-                    HandleAsciiData(id);
                     _lstAsciiMsgs.RemoveFirst();
+                    HandleAsciiData(id);
                 }
             }
             else
@@ -636,7 +636,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
     }
     private void OnStasRead(string command_parameter)
     {
-        _isLoaded = false;
+        _isLoaded = command_parameter[10] == '0' && command_parameter[13] == '1';
 
         switch (command_parameter[6])
         {
@@ -712,6 +712,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
             default:
                 break;
         }
+        IsQueryComplete = true;
         if (command_parameter[4] != '0')
         {
             var new_param = "";
@@ -995,11 +996,11 @@ internal class HirataLoadPort : LoadPortBaseDevice
             return true;
         }
         reason += $"The State of {_lpname} is {State}. ";
-        reason += _isPresent ? $"The state of Present is {_isPresent}." : "";
-        reason += _isPlaced ? $"The state of Placed is {_isPlaced}." : "";
-        reason += _isLoaded ? $"The state of Loaded is {_isLoaded}." : "";
-        reason += IsReady() ? $"The state of Ready is {IsReady()}." : "";
-        reason += _isMapped ? $"The state of Mapped is {_isMapped}." : "";
+        reason += !_isPresent ? $"The state of Present is {_isPresent}." : "";
+        reason += !_isPlaced ? $"The state of Placed is {_isPlaced}." : "";
+        reason += !_isLoaded ? $"The state of Loaded is {_isLoaded}." : "";
+        reason += !IsReady() ? $"The state of Ready is {IsReady()}." : "";
+        reason += !_isMapped ? $"The state of Mapped is {_isMapped}." : "";
         return false;
 
     }

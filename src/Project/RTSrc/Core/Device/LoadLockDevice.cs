@@ -31,7 +31,7 @@ namespace briteDor.Devices
         private bool _isDoorControledByStation = false;
 
 
-        public bool IsDoorOpen => !_sensorDoorOpen.Value && _sensorArmExtendEnable.Value;
+        public bool IsDoorOpen => _sensorDoorOpen.Value && _sensorArmExtendEnable.Value;
         public static bool IsDoorOpenedByStation
         {
             get { return _openAtmDoorFeedback.Value && !_closeAtmDoorFeedback.Value; }
@@ -164,10 +164,11 @@ namespace briteDor.Devices
                 isIdle = true;
                 return true;
             }
-            _closeAtmDoorSignal.SetValue(false, out var _reason);
-            _openAtmDoorSignal.SetValue(true, out var r0);
+            bool result = _closeAtmDoorSignal.SetValue(false, out var _reason);
+            result &= _openAtmDoorSignal.SetValue(true, out var r0);
+            reason = _reason + r0;
             isIdle = true;
-            return true;
+            return result;
         }
 
         public static bool CloseAtmDoor(out string reason)
@@ -181,10 +182,11 @@ namespace briteDor.Devices
                 isIdle = true;
                 return true;
             }
-            _openAtmDoorSignal.SetValue(false, out var _reason);
-            _closeAtmDoorSignal.SetValue(true, out var r0);
+            bool result = _openAtmDoorSignal.SetValue(false, out var _reason);
+            result &= _closeAtmDoorSignal.SetValue(true, out var r0);
+            reason = _reason + r0;
             isIdle = true;
-            return true;
+            return result;
         }
 
 
@@ -199,10 +201,11 @@ namespace briteDor.Devices
                 isIdle = true;
                 return true;
             }
-            _closeVtmDoorSignal.SetValue(false, out var _reason);
-            _openVtmDoorSignal.SetValue(true, out var r0);
+            bool result = _closeVtmDoorSignal.SetValue(false, out var _reason);
+            result &= _openVtmDoorSignal.SetValue(true, out var r0);
+            reason = _reason + r0;
             isIdle = true;
-            return true;
+            return result;
         }
 
         public static bool CloseVtmDoor(out string reason)
@@ -216,10 +219,11 @@ namespace briteDor.Devices
                 isIdle = true;
                 return true;
             }
-            _openVtmDoorSignal.SetValue(false, out var _reason);
-            _closeVtmDoorSignal.SetValue(true, out var r0);
+            bool result = _openVtmDoorSignal.SetValue(false, out var _reason);
+            result &= _closeVtmDoorSignal.SetValue(true, out var r0);
+            reason = _reason + r0;
             isIdle = true;
-            return true;
+            return result;
         }
 
         public void SafeytoPm(bool value)
