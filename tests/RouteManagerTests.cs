@@ -267,6 +267,16 @@ namespace briteDor.Tests
 
             Assert.Equal("0000010000000000000000000", Map(ModuleName.LP1));
             Assert.Equal(RState.End, Rt.GetTaskState("MoveWafer"));
+
+            // 单片搬送不能指定双臂, 双片搬送可以
+            Ready("1100000000000000000000000");
+            Rt.InvokeMoveWafer("MoveWafer", new object[] { MoveType.Move, MoveOption.none, Hand.Both, ModuleName.LP1, 0, ModuleName.LP1, 5 });
+            Assert.Equal(RState.Failed, Rt.GetTaskState("MoveWafer"));
+            Rt.InvokeMoveWafer("MoveWafer", new object[] { MoveType.AllAccess, MoveOption.none, Hand.Both,
+                ModuleName.LP1, 0, ModuleName.LP1, 5, ModuleName.LP1, 1, ModuleName.LP1, 6 });
+            WaitState(RtState.Transfer);
+            WaitState(RtState.Idle);
+            Assert.Equal("0000011000000000000000000", Map(ModuleName.LP1));
         }
 
         [Fact]

@@ -100,12 +100,14 @@ namespace briteDor.Modules
                 {
                     LogObject.Error(_name, string.Format("{0} is invalid ModuleName, source undefined", objs[0]));
                     _cycleState = RState.Failed;
+                    return _cycleState;
                 }
 
                 if (!Enum.TryParse(objs[1].ToString(), out _destination))
                 {
                     LogObject.Error(_name, string.Format("{0} is invalid ModuleName, destination undefined", objs[1]));
                     _cycleState = RState.Failed;
+                    return _cycleState;
                 }
                  m_soucelp = DEVICE.GetDevice<LoadPortBaseDevice>(_source.ToString());
                  m_destlp = DEVICE.GetDevice<LoadPortBaseDevice>(_destination.ToString());
@@ -266,6 +268,7 @@ namespace briteDor.Modules
             cyclewafernum = 0;
             _hasFlipper.Clear();
             _flippertimes.Clear();
+            _movingStatus.Clear();
             for (int i = 0; i < 25; i++)
             {
                 _hasFlipper.Add(false);
@@ -421,7 +424,7 @@ namespace briteDor.Modules
                             }
                             if (ModuleHelper.IsAligner(m_placeRoutine.Station))
                             {
-                                m_placeRoutine.Start();
+                                return m_placeRoutine.Start();
                             }
                             if (ModuleHelper.IsLoadLock(m_placeRoutine.Station))
                             {
@@ -545,7 +548,7 @@ namespace briteDor.Modules
                         int index = _movingStatus.FindIndex(x => x == MovingStatus.Waiting);
                         m_pickRoutine.Source = _source;
                         m_pickRoutine.Slot = index;
-                        m_pickRoutine.Blade = Hand.A;
+                        m_pickRoutine.Blade = Hand.B;
                         if (m_pickRoutine.Start() == RState.Running)
                         {
                             _movingStatus[index] = NextStation(MovingStatus.Waiting);
@@ -560,11 +563,11 @@ namespace briteDor.Modules
         {
             if (WaferManager.Instance.CheckHasWafer(m_Robot.Module, 0))
             {
-                return Hand.A;
+                return Hand.B;
             }
             else if (WaferManager.Instance.CheckHasWafer(m_Robot.Module, 1))
             {
-                return Hand.B;
+                return Hand.A;
             }
             return Hand.AB;
         }
@@ -647,7 +650,8 @@ namespace briteDor.Modules
 
             catch (Exception e)
             {
-                LogObject.Info("cycle", string.Format("Cycle Exception: {0},Site:{1}|Source:{2}", e.Message, e.TargetSite, e.Source));
+                LogObject.Error("cycle", string.Format("Cycle Exception: {0},Site:{1}|Source:{2}", e.Message, e.TargetSite, e.Source));
+                _cycleState = RState.Failed;
             }
         }
 

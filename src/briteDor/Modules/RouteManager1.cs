@@ -710,7 +710,8 @@ namespace briteDor.Modules
             catch (Exception e)
             {
                 Trace.WriteLine("抛出错误：" + e);
-                return true;
+                PostMsg(MSG.ERROR);
+                return false;
             }
             
             return false;
@@ -1509,7 +1510,7 @@ namespace briteDor.Modules
         bool check(MoveType type,Hand blade, out string reason)
         {
             reason = string.Empty;
-            if (type != MoveType.Single)
+            if (type == MoveType.Single)
             {
                 if (blade == Hand.Both)
                 {

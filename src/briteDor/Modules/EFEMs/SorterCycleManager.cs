@@ -73,6 +73,8 @@ namespace briteDor.Modules.EFEMs
             m_pickRoutine = new PickRoutine(ModuleName.System, m_robot);
             m_placeRoutine = new PlaceRoutine(ModuleName.System, m_robot);
             m_swaproutine = new SwapRoutine(ModuleName.System, m_robot);
+            m_sourceLoadRoutine = new LoadFoupRoutine(ModuleName.System);
+            m_destLoadRoutine = new LoadFoupRoutine(ModuleName.System);
         }
 
         public RState Start(params object[] objs)
@@ -86,6 +88,7 @@ namespace briteDor.Modules.EFEMs
             _originStation = lp_source;
             _toStation = lp_dest;
 
+            _1stPassThrough.Clear();
             foreach (var p in _passthroups)
             {
                 ModuleName tempName;

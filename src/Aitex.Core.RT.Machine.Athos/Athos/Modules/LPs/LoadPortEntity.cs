@@ -114,6 +114,7 @@ namespace briteDor.Modules.LPs
             {
                 case (int)MSG.RESET: ret = "复位"; break;
                 case (int)MSG.ABORT: ret = "终止"; break;
+                case (int)MSG.Load: ret = "装载"; break;
                 default: break;
             }
             return ret;

@@ -326,6 +326,7 @@ namespace briteDor.Modules.EFEMs
                 placeRoutine[1].Slot = slot;
                 placeRoutine[1].Blade = Hand.Blade2;
                 steps.Enqueue(placeRoutine[1]);
+                slot += robot.Blade2Slots - 1;
             }
 
             if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Aligner, 0))
