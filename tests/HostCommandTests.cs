@@ -172,6 +172,9 @@ namespace briteDor.Tests
                 Assert.Equal("INF:CHANGE/P203/ARM2/ARM1", host.Do("MOV:CHANGE/P203/ARM2/ARM1"));
                 Assert.Equal("INF:STATE/TRACK/100000", host.Do("GET:STATE/TRACK"));
                 Assert.Equal("INF:MAPDT/P2/0010000000000000000000000", host.Do("GET:MAPDT/P2"));
+                // ARM2 上有片, 搬送用第二个参数的手 (ARM1)
+                Assert.Equal("INF:TRANS/P203/ARM1/ARM2/P204", host.Do("MOV:TRANS/P203/ARM1/ARM2/P204"));
+                Assert.Equal("INF:MAPDT/P2/0001000000000000000000000", host.Do("GET:MAPDT/P2"));
                 Assert.Equal("INF:UNLOAD/P210/ARM2", host.Do("MOV:UNLOAD/P210/ARM2"));
                 Assert.Equal("INF:STATE/TRACK/000000", host.Do("GET:STATE/TRACK"));
 
@@ -328,11 +331,12 @@ namespace briteDor.Tests
                 Assert.Equal(IndicatorState.On, DEVICE.GetDevice<LoadPortBaseDevice>("LP1").IndicatiorLoad);
                 Assert.Equal("INF:SIGOUT/P1/LOAD/OFF", host.Do("SET:SIGOUT/P1/LOAD/OFF"));
 
-                Assert.Equal("INF:LOCK/P1", host.Do("MOV:LOCK/P1"));
+                Assert.Equal("INF:UNLOCK/P1", host.Do("MOV:UNLOCK/P1"));
                 Assert.Equal("INF:TRANSREQ/P1/TRUE", host.Do("SET:TRANSREQ/P1/TRUE"));
                 Assert.True(DEVICE.GetDevice<Aitex.Core.RT.Device.Unit.E84Passiver>("Loadport1E84").DoHOAvbl);
                 Assert.Equal("INF:TRANSREQ/P1/FALSE", host.Do("SET:TRANSREQ/P1/FALSE"));
                 Assert.False(DEVICE.GetDevice<Aitex.Core.RT.Device.Unit.E84Passiver>("Loadport1E84").DoHOAvbl);
+                Assert.Equal("INF:LOCK/P1", host.Do("MOV:LOCK/P1"));
                 Assert.Equal("INF:MODE/P1/AUTO", host.Do("SET:MODE/P1/AUTO"));
 
                 Assert.Equal("ACK:THICKNESS/P1/Thick", host.Ask("SET:THICKNESS/P1/Thick"));
@@ -432,6 +436,10 @@ namespace briteDor.Tests
                 Assert.Equal("CAN:LOCK/P9|PARAM_NG", host.Ask("MOV:LOCK/P9"));
                 Assert.Equal("CAN:INIT/LLA|PARAM_NG", host.Ask("MOV:INIT/LLA"));
                 Assert.Equal("CAN:LIFT/ROB/UP|PARAM_NG", host.Ask("MOV:LIFT/ROB/UP"));
+                Assert.Equal("CAN:LIFT/ALIGN1|PARAM_NG", host.Ask("MOV:LIFT/ALIGN1"));
+                Assert.Equal("CAN:ALIGN|PARAM_NG", host.Ask("MOV:ALIGN"));
+                Assert.Equal("CAN:ALIGN2/FOO|PARAM_NG", host.Ask("MOV:ALIGN2/FOO"));
+                Assert.Equal("CAN:GOTO/P110|PARAM_NG", host.Ask("MOV:GOTO/P110"));
                 Assert.Equal("CAN:MAPDT/ROB|PARAM_NG", host.Ask("GET:MAPDT/ROB"));
                 Assert.Equal("CAN:SIGSTAT/ROB|PARAM_NG", host.Ask("GET:SIGSTAT/ROB"));
                 Assert.Equal("CAN:TRANSREQ/ROB/TRUE|PARAM_NG", host.Ask("SET:TRANSREQ/ROB/TRUE"));

@@ -302,7 +302,7 @@ namespace briteDor.Modules.EFEMs
             {
                 string rawMessage = (string)param[0];
                 string[] commands = rawMessage.Split(new char[] { ':', '/', '>', '|', ';' }, StringSplitOptions.RemoveEmptyEntries);
-                if (rawMessage.Contains("SET:CSTID"))
+                if (rawMessage.Contains("SET:CSTID") && rawMessage.Length >= 13)
                 {
                     commands = new string[] { commands[0], commands[1], commands[2], rawMessage.Remove(0, 13) };
                 }
@@ -336,7 +336,6 @@ namespace briteDor.Modules.EFEMs
                     foreach (var task in _activeTaskList)
                     {
                         if (task.CommandData == commandData &&
-                            task.CommandType == commandType &&
                             task.CommandName == commandName)
                         {
                             task.Ack(commandType, commandName, commands.Skip(2).Take(commands.Length).ToArray());

@@ -15,7 +15,7 @@ namespace briteDor.Devices.EFEM.Task
         public bool Execute(out string result, params string[] args)
         {
             string target = "System";
-            if (!string.Equals(args[0], "CLEAR")) {
+            if (args.Length < 1 || !string.Equals(args[0], "CLEAR")) {
                 result = PARAM_NG;
                 return false;
             }

@@ -129,7 +129,7 @@ namespace briteDor.Devices.EFEM.Task
                     Check<ClosePolicy>(armTarget.ToString(), out result)
                     )
                 {
-                    Singleton<RouteManager1>.Instance.InvokeMoveWafer("MoveWafer", new object[] { MoveType.Move, MoveOption.none, wafType, armSource, slotSource - 1, armTarget, slotTarget - 1 });
+                    Singleton<RouteManager1>.Instance.InvokeMoveWafer("MoveWafer", new object[] { MoveType.Move, MoveOption.none, arm, armSource, slotSource - 1, armTarget, slotTarget - 1 });
                    
                     return true;
                 }

@@ -15,7 +15,7 @@ namespace briteDor.Devices.EFEM.Task
         {
             string unit = "System";
 
-            if (args[0] != "VER" && args[0] != "TRACK")
+            if (args.Length < 1 || (args[0] != "VER" && args[0] != "TRACK"))
             {
                 result = PARAM_NG;
                 return false;

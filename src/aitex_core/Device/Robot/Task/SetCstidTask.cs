@@ -23,6 +23,11 @@ namespace briteDor.Devices.EFEM.Task
             }
 
             _param1 = args[0];
+            if (args.Length < 2)
+            {
+                result = PARAM_NG;
+                return false;
+            }
 
             if (!Check<NoReadyPolicy>(unit, out result)
                 || !Check<NoInitCompletedPolicy>(unit, out result)

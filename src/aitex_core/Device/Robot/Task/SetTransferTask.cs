@@ -34,7 +34,13 @@ namespace briteDor.Devices.EFEM.Task
             var e84 = DEVICE.GetDevice<E84Passiver>(Singleton<EfemEntity>.Instance.GetE84LpName(unit));
             if (e84 == null)
                 return false;
-            return bool.Parse(args[1]) ? e84.SetAMHS(out result) : e84.SetManual(out result);
+            bool amhs;
+            if (args.Length < 2 || !bool.TryParse(args[1], out amhs))
+            {
+                result = PARAM_NG;
+                return false;
+            }
+            return amhs ? e84.SetAMHS(out result) : e84.SetManual(out result);
         }
 
         public bool? Monitor(out string result, params string[] args)
@@ -53,9 +59,6 @@ namespace briteDor.Devices.EFEM.Task
             }
 
             if (device.IsBusy)
-                return null;
-
-            if (device.ClampState != FoupClampState.Clamp)
                 return null;
 
             return true;

@@ -35,13 +35,13 @@ namespace briteDor.Devices.EFEM.Task
             //parameter
             ModuleName name = ModuleName.System;
             int slot = 1;
-            if (!ParseMoveTarget(args[0], out name, out slot))
+            if (!ParseMoveTarget(args.Length > 0 ? args[0] : string.Empty, out name, out slot))
             {
                 result = PARAM_NG;
                 return false;
             }
             Hand arm = Hand.Blade2;
-            if (!ParseMoveArm(args[1], out arm))
+            if (!ParseMoveArm(args.Length > 1 ? args[1] : string.Empty, out arm))
             {
                 result = PARAM_NG;
                 return false;

@@ -14,7 +14,7 @@ namespace briteDor.Devices.EFEM.Task
                 return false;
             }
 
-            string subCmd = args[1];
+            string subCmd = args.Length > 1 ? args[1] : string.Empty;
             if (subCmd != "UP" && subCmd != "DOWN")
             {
                 briteDor.tool.LogObject.Warning("LiftTask", "Lift command parameter 1 must be 'UP|DOWN'");

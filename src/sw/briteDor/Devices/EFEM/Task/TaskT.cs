@@ -73,7 +73,7 @@ namespace briteDor.Devices.EFEM.Task
             {
                 result = string.Format("ABS:{0}|ERROR/{1}/{2}", _cmd, result, "");
 
-                return true;
+                return false;
             }
         }
 

@@ -43,7 +43,7 @@ namespace briteDor.Devices.EFEM.Task
             result = string.Empty;
             var robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
             if (robot.IsError) return false;
-            if (robot.IsIdle)
+            if (!robot.IsIdle)
                 return null;
             return true;
         }

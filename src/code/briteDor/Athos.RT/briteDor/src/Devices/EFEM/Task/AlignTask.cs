@@ -37,6 +37,11 @@ namespace briteDor.Devices.EFEM.Task
             if (!this.Check<ArmExtendPolicy>(deviceID, out result)) return false;
             if (!this.Check<PowerDownPolicy>(deviceID, out result)) return false;
 
+            if (args.Length < 1)
+            {
+                result = PARAM_NG;
+                return false;
+            }
             if (!Enum.TryParse(args[0], out WaferSize size))
             {
                 device.Align(WaferSize.WS0, out result);
@@ -96,7 +101,12 @@ namespace briteDor.Devices.EFEM.Task
             if (!this.Check<ArmExtendPolicy>(deviceID, out result)) return false;
             if (!this.Check<PowerDownPolicy>(deviceID, out result)) return false;
 
-            device.Align((WaferSize)Enum.Parse(typeof(WaferSize), args[0]),out result);
+            if (args.Length < 1 || !Enum.TryParse(args[0], out WaferSize size))
+            {
+                result = PARAM_NG;
+                return false;
+            }
+            device.Align(size,out result);
 
             return true;
         }
