@@ -179,6 +179,9 @@ namespace briteDor.Tests
                 Assert.Equal("INF:MAPDT/P2/0001000000000000000000000", host.Do("GET:MAPDT/P2"));
                 Assert.Equal("INF:UNLOAD/P210/ARM2", host.Do("MOV:UNLOAD/P210/ARM2"));
                 Assert.Equal("INF:STATE/TRACK/000000", host.Do("GET:STATE/TRACK"));
+                // 载入口 1 号槽作终点
+                Assert.Equal("INF:TRANS/P204/ARM1/ARM1/P101", host.Do("MOV:TRANS/P204/ARM1/ARM1/P101"));
+                Assert.Equal("INF:MAPDT/P1/1000000000000000000000000", host.Do("GET:MAPDT/P1"));
 
                 Assert.Equal("INF:GOTO/P205/ARM2", host.Do("MOV:GOTO/P205/ARM2"));
                 Assert.Equal(ModuleName.LP2, DEVICE.GetDevice<RobotBaseDevice>("Robot").Blade2Target);

@@ -55,7 +55,7 @@ namespace briteDor.Devices.EFEM.Task
             if (ModuleHelper.IsLoadPort(armTarget))
             {
                 var port = DEVICE.GetDevice<OpenStageWithWaferSizeLoadPort>(armTarget.ToString());
-                if (slotTarget == 1 && port.WaferSize == WaferSize.W75)
+                if (slotTarget == 1 && port?.WaferSize == WaferSize.W75)
                 {
                     EV.PostWarningLog("EFEM", $"{armTarget} is 3', slot 1 is disabled");
                     result = PARAM_NG;
@@ -66,7 +66,7 @@ namespace briteDor.Devices.EFEM.Task
             if (ModuleHelper.IsLoadPort(armSource))
             {
                 var lp = DEVICE.GetDevice<OpenStageWithWaferSizeLoadPort>(armSource.ToString());
-                if (slotSource == 1 && lp.WaferSize == WaferSize.W75)
+                if (slotSource == 1 && lp?.WaferSize == WaferSize.W75)
                 {
                     EV.PostWarningLog("EFEM", $"{armSource} is 3', slot 1 is disabled");
                     result = PARAM_NG;
