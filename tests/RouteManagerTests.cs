@@ -186,18 +186,24 @@ namespace briteDor.Tests
         [Fact]
         public void PlaceAsTheHostTaskPostsItPutsTheWaferIntoTheSlot()
         {
-            Ready("1000000000000000000000000");
-            OP.DoOperation("EFEM.Pick", "LP1", 0, "Blade1");
-            WaitState(RtState.Pick);
-            WaitState(RtState.Idle);
+            // 单臂放一片; 双臂把两只手上的片放入相邻两槽
+            foreach (var (map, blade, placed) in new[] {
+                ("1000000000000000000000000", Hand.Blade1, "0000100000000000000000000"),
+                ("1100000000000000000000000", Hand.Both, "0000110000000000000000000") })
+            {
+                Ready(map);
+                OP.DoOperation("EFEM.Pick", "LP1", 0, blade.ToString());
+                WaitState(RtState.Pick);
+                WaitState(RtState.Idle);
 
-            Rt.Invoke("Place", "LP1", 4, Hand.Blade1);
-            WaitState(RtState.Place);
-            WaitState(RtState.Idle);
+                Rt.Invoke("Place", "LP1", 4, blade);
+                WaitState(RtState.Place);
+                WaitState(RtState.Idle);
 
-            Assert.Equal("0000100000000000000000000", Map(ModuleName.LP1));
-            Assert.False(WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0));
-            Assert.False(Robot.IsWaferPresenceOnBlade1);
+                Assert.Equal(placed, Map(ModuleName.LP1));
+                Assert.False(WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0));
+                Assert.False(Robot.IsWaferPresenceOnBlade1 || Robot.IsWaferPresenceOnBlade2);
+            }
         }
 
         [Fact]
@@ -242,6 +248,19 @@ namespace briteDor.Tests
             }
             Assert.True(WaferManager.Instance.CheckHasWafer(ModuleName.LL1, 0));
             Assert.False(Robot.IsWaferPresenceOnBlade1);
+
+            // 双臂取片: Blade2 对应的下一槽 (LL1 只有一槽) 没有片, 取片前的检查不过
+            var limit = SC.GetValue<int>("Robot.TimeLimitForPickWafer");
+            try
+            {
+                SC.SetItemValue("Robot.TimeLimitForPickWafer", 1);
+                Rt.Invoke("MPNTPick", new object[] { "LL1", 0, Hand.Both, MpntTaskEnum.G1 });
+                WaitState(RtState.Error);
+            }
+            finally
+            {
+                SC.SetItemValue("Robot.TimeLimitForPickWafer", limit);
+            }
             WaferManager.Instance.DeleteWafer(ModuleName.LL1, 0, 1);
             File.Delete(ProgramFixture.Dir + "/LL1.map");
         }

@@ -116,7 +116,7 @@ namespace briteDor.Modules.EFEMs.Routine
         {
             if (isFlipper)
             {
-                Runner.Wait(PickStep.WaitForPickModuleIdle, CheckFlipperIsIdle, (int)WaitForPickTime * 1000)
+                Runner.Wait(PickStep.WaitForPickModuleIdle, CheckFlipperIsIdle, (int)(WaitForPickTime * 1000))
                 .Run(PickStep.NotifyFlipperPrepare, NotifyFlipperOpen, CheckFlipperOpen, 80000)
                 .Run(PickStep.CheckBladeWaferIsExist, CheckBladeWaferIsExist, WaitRobotMotion, _timeout)
                 .Run(PickStep.CheckBeforePick, NullFun, CheckBeforePick, _timeout)
@@ -126,7 +126,7 @@ namespace briteDor.Modules.EFEMs.Routine
             }
             else
             {
-                Runner.Delay(PickStep.WaitForPickModuleIdle, (int)WaitForPickTime * 1000)
+                Runner.Delay(PickStep.WaitForPickModuleIdle, (int)(WaitForPickTime * 1000))
                 // cool buffer must be up.
                 .Run(PickStep.CoolBufferMoveUP, CoolBufferMoveUP, WaitCoolBufferMoveUp, _timeout)
                 // check sensor 
@@ -436,7 +436,7 @@ namespace briteDor.Modules.EFEMs.Routine
             {
                 LoadPortBaseDevice lp = DEVICE.GetDevice<LoadPortBaseDevice>(chamber.ToString());
                 string unreadyDesc = string.Empty;
-                if (!lp.IsEnableTransferWafer(out reason))
+                if (!lp.IsEnableTransferWafer(out unreadyDesc))
                 {
                     reason = string.Format("{0} isn't Ready.The reason is {1}", chamber, unreadyDesc);
                     return false;

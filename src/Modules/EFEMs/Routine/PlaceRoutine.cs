@@ -358,14 +358,15 @@ namespace briteDor.Modules.EFEMs.Routine
                 case Hand.Blade2:
                 default:
                     bool bl2 = true;
-                    for (int s = 0; s < robot.Blade2Slots; s++)
+                    int first = Blade == Hand.Blade2 ? (int)Hand.Blade2 : 0;//Blade2 用机械手槽 1..Blade2Slots, 双臂用槽 0..Blade2Slots
+                    for (int s = 0; s < robot.Blade2Slots + 1 - first; s++)
                     {
                         if (!Singleton<WaferManager>.Instance.CheckWafer(Station, Slot + s, WaferStatus.NoExist))
                         {
                             return false;
                         }
-                        bl2 &= Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, (int)Blade + s, WaferStatus.Normal);
-                        if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade + s))
+                        bl2 &= Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, first + s, WaferStatus.Normal);
+                        if (!CheckSeneorHasWafer(ModuleName.Robot, first + s))
                         {
                             return false;
                         }

@@ -224,7 +224,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 {
                     bool ret;
                     if (_offsetXPlace != 0 || _offsetYPlace != 0 || _offsetZPLace != 0)
-                        ret = robot.PlaceEx(_pickHand, Source.ToString(), Slot, _offsetXPlace, _offsetYPlace, _offsetZPLace);
+                        ret = robot.PlaceEx(PlaceBlade, Source.ToString(), Slot, _offsetXPlace, _offsetYPlace, _offsetZPLace);
                     else
                         ret = robot.Place(PlaceBlade, Source.ToString(), Slot);
                     if (ret)

@@ -204,15 +204,16 @@ namespace briteDor.Modules.EFEMs.Routine
                 case Hand.Blade2:
                 default:
                     bool t = true;
-                    for (int i = 0; i < robot.Blade2Slots; i++)
+                    int first = Blade == Hand.Blade2 ? (int)Hand.Blade2 : 0;//Blade2 用机械手槽 1..Blade2Slots, 双臂用槽 0..Blade2Slots
+                    for (int i = 0; i < robot.Blade2Slots + 1 - first; i++)
                     {
                         if (!WaferManager.Instance.CheckWafer(Station, Slot + i, WaferStatus.Empty))
                         {
                             return false;
                         }
-                        t &= WaferManager.Instance.CheckWafer(ModuleName.Robot, (int)Blade + i, WaferStatus.Normal);
+                        t &= WaferManager.Instance.CheckWafer(ModuleName.Robot, first + i, WaferStatus.Normal);
                         //检查机械手光纤
-                        if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade + i))
+                        if (!CheckSeneorHasWafer(ModuleName.Robot, first + i))
                         {
                             return false;
                         }

@@ -226,9 +226,9 @@ namespace briteDor.Modules.EFEMs.Routine
                     for (int i = 0; i < robot.Blade2Slots; i++)
                     {
                         if (ModuleHelper.IsLoadLock(Source) && Singleton<EfemEntity>.Instance.IsOnlineMode)
-                            Singleton<WaferManager>.Instance.CreateWafer(Source, Slot, WaferStatus.Arrived, WaferType.Normal);
+                            Singleton<WaferManager>.Instance.CreateWafer(Source, Slot + i, WaferStatus.Arrived, WaferType.Normal);
                         else
-                            isNeedCheck = Singleton<WaferManager>.Instance.CheckWafer(Source, Slot + i, WaferStatus.Arrived);
+                            isNeedCheck &= Singleton<WaferManager>.Instance.CheckWafer(Source, Slot + i, WaferStatus.Arrived);
 
                         if (!Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, (int)Hand.Blade2 + i, WaferStatus.NoWafer))
                         {
@@ -263,9 +263,9 @@ namespace briteDor.Modules.EFEMs.Routine
                     for (int i = 0; i < robot.Blade2Slots+1; i++)
                     {
                         if (ModuleHelper.IsLoadLock(Source) && Singleton<EfemEntity>.Instance.IsOnlineMode)
-                            Singleton<WaferManager>.Instance.CreateWafer(Source, Slot, WaferStatus.Arrived, WaferType.Normal);
+                            Singleton<WaferManager>.Instance.CreateWafer(Source, Slot + i, WaferStatus.Arrived, WaferType.Normal);
                         else
-                            ischeck = Singleton<WaferManager>.Instance.CheckWafer(Source, Slot, WaferStatus.Arrived);
+                            ischeck &= Singleton<WaferManager>.Instance.CheckWafer(Source, Slot + i, WaferStatus.Arrived);
                         if (!Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, i, WaferStatus.NoWafer))
                         {
                             EV.PostMessage(ModuleName.System.ToString(), EventEnum.HasWaferInRobot);
@@ -289,7 +289,7 @@ namespace briteDor.Modules.EFEMs.Routine
                     }
                     if (!ischeck)
                     {
-                        EV.PostMessage(ModuleName.System.ToString(), EventEnum.NoWaferInTarget, string.Format("target {0}{1:D2}", Source.ToString(), Slot));
+                        EV.PostMessage(ModuleName.System.ToString(), EventEnum.NoWaferInTarget, string.Format("target {0}{1:D2}", Source.ToString(), Slot+1));
                         return false;
                     }
                     break;
