@@ -1,5 +1,6 @@
 // 替身: 外部库 Automation.BDaq (研华 DAQ 卡驱动) 的替代实现; 这里没有卡: 各控件读写一张静态的内存位映像 (按设备描述区分),
-// 输入取自文件 /tmp/jetefem/advantech.di (见 DeviceImage.InputFile), 运行中文件有改动时重新读入, 测试借 DeviceImage 改输入、读输出
+// 输入取自文件 /tmp/jetefem/advantech.di (见 DeviceImage.InputFile), 运行中文件有改动时重新读入, 测试借 DeviceImage 改输入、读输出;
+// /tmp/jetefem/advantech.fail 里列出的位读写出错 (见 DeviceImage.FailFile)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +10,7 @@ namespace Automation.BDaq
     public enum ErrorCode
     {
         Success = 0,
+        ErrorDeviceIoTimeOut,
     }
 
     public class DeviceInformation
@@ -63,6 +65,24 @@ namespace Automation.BDaq
             Aitex.Core.RT.Log.LOG.Write($"{device}: {count} inputs read from {InputFile}");
         }
 
+        /// <summary>卡的故障: 每行 "di 位号" 或 "do 位号", 该位的读 (读出 0) 或写 (不写) 返回错误; 每次读写前文件有改动 (或被删) 则重读</summary>
+        public const string FailFile = "/tmp/jetefem/advantech.fail";
+
+        static DateTime _failLoaded;
+        static HashSet<string> _failing = new HashSet<string>();
+
+        internal static bool Fails(string kind, int index)
+        {
+            var time = File.Exists(FailFile) ? File.GetLastWriteTimeUtc(FailFile) : DateTime.MinValue;
+            lock (_loaded)
+            {
+                if (time != _failLoaded)
+                    _failing = new HashSet<string>(time == DateTime.MinValue ? new string[0] : Array.ConvertAll(File.ReadAllLines(FailFile), line => line.Trim()), StringComparer.OrdinalIgnoreCase);
+                _failLoaded = time;
+                return _failing.Contains(kind + " " + index);
+            }
+        }
+
         internal static byte ReadInput(string device, int index) => Get(_inputs, device, index);
 
         internal static void WriteOutput(string device, int index, byte value) => Set(_outputs, device, index, value);
@@ -103,8 +123,9 @@ namespace Automation.BDaq
         public ErrorCode ReadBit(int port, int bit, out byte data)
         {
             DeviceImage.LoadInputs(SelectedDevice.Description);
-            data = DeviceImage.ReadInput(SelectedDevice.Description, port * 8 + bit);
-            return ErrorCode.Success;
+            bool fails = DeviceImage.Fails("di", port * 8 + bit);
+            data = fails ? (byte)0 : DeviceImage.ReadInput(SelectedDevice.Description, port * 8 + bit);
+            return fails ? ErrorCode.ErrorDeviceIoTimeOut : ErrorCode.Success;
         }
 
         public void Cleanup()
@@ -124,6 +145,8 @@ namespace Automation.BDaq
 
         public ErrorCode WriteBit(int port, int bit, byte data)
         {
+            if (DeviceImage.Fails("do", port * 8 + bit))
+                return ErrorCode.ErrorDeviceIoTimeOut;
             DeviceImage.WriteOutput(SelectedDevice.Description, port * 8 + bit, data);
             return ErrorCode.Success;
         }
