@@ -231,6 +231,29 @@ namespace briteDor.Tests
         }
 
         [Fact]
+        public void CardBitErrorEndsTheCycleAsFailed()
+        {
+            var curtain = IO.GetDi("DI_GratingSensorIN1");
+            var output = IO.GetDo("DO_LP2E84LoadReq");
+            ProgramFixture.WaitFor(() => curtain.Value);
+            try
+            {
+                File.WriteAllText(DeviceImage.FailFile, "di 2\ndo 0\n");
+                Assert.True(output.SetValue(true, out string reason), reason);
+                System.Threading.Thread.Sleep(500);
+                Assert.True(curtain.Value);
+                Assert.False(DeviceImage.GetOutput(Card, 24));
+            }
+            finally
+            {
+                File.Delete(DeviceImage.FailFile);
+            }
+            ProgramFixture.WaitFor(() => DeviceImage.GetOutput(Card, 24));
+            output.SetValue(false, out _);
+            ProgramFixture.WaitFor(() => !DeviceImage.GetOutput(Card, 24));
+        }
+
+        [Fact]
         public void PlcInputsReadAndOutputsWritten()
         {
             var input = IO.GetDi("DI_FlipperEnableToRobot");

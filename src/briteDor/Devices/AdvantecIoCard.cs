@@ -62,8 +62,8 @@ namespace briteDor.Devices
             if (!_doCtrl.Initialized)
                 return false;
             ErrorCode err = ErrorCode.Success;
-            for (int j = 0; j < _portCount; j++)
-                for (int i = 0; i < 8; i++)
+            for (int j = 0; j < _portCount && err == ErrorCode.Success; j++)
+                for (int i = 0; i < 8 && err == ErrorCode.Success; i++)
                 {
                     if (j * 8 + i < buffer.Length)
                         err = _doCtrl.WriteBit(j, i, buffer[j * 8 + i]);
@@ -93,8 +93,8 @@ namespace briteDor.Devices
 
             byte tmp;
 
-            for (int j = 0; j < _portCount; j++)
-                for (int i = 0; i < 8; i++)
+            for (int j = 0; j < _portCount && err == ErrorCode.Success; j++)
+                for (int i = 0; i < 8 && err == ErrorCode.Success; i++)
                 {
                     err = _diCtrl.ReadBit(j, i, out tmp);
                     _buff[j * 8 + i] = tmp;

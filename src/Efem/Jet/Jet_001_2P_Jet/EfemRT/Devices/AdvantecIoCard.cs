@@ -278,9 +278,9 @@ namespace briteDor.Devices.IO
                 return false;
 
             ErrorCode ret = ErrorCode.Success;
-            for(int m = 0; m < _portCount; m++)
+            for(int m = 0; m < _portCount && ret == ErrorCode.Success; m++)
             {
-                for (int n = 0; n < 8; n++)
+                for (int n = 0; n < 8 && ret == ErrorCode.Success; n++)
                 {
                     if ((m * 8 + n) < buffer.Length)
                         ret = _doCtrl.WriteBit(m, n, buffer[m * 8 + n]); // 0 or 1
@@ -307,12 +307,13 @@ namespace briteDor.Devices.IO
                 buffer = null;
                 return false;
             }
-            for (int i = 0; i < _portCount; i++)
+            ErrorCode ret = ErrorCode.Success;
+            for (int i = 0; i < _portCount && ret == ErrorCode.Success; i++)
             {
-                for (int j = 0; j < 8; j++)
+                for (int j = 0; j < 8 && ret == ErrorCode.Success; j++)
                 {
                     byte tmp = 0;
-                    ErrorCode ret = _diCtrl.ReadBit(i, j, out tmp);
+                    ret = _diCtrl.ReadBit(i, j, out tmp);
                     _buff[i * 8 + j] = tmp; // 0 or 1
                     _trigError.CLK = ret != ErrorCode.Success;
                     if (_trigError.Q)
