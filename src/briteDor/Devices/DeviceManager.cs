@@ -170,7 +170,8 @@ namespace briteDor.Devices
 
         private bool InvokeWrite(string arg1, object[] args)
         {
-            if (!GetRfidReader(args[0].ToString()).Write(args[1].ToString(), out string msg))
+            string msg = $"{args[0]} has no RFID reader";
+            if (GetRfidReader(args[0].ToString())?.Write(args[1].ToString(), out msg) != true)
             {
                 tool.EV.PostWarningLog(args[0].ToString(), $"fail to write RFID, {msg}");
                 return false;
@@ -181,7 +182,8 @@ namespace briteDor.Devices
 
         private bool InvokeWriteRfid(string arg1, object[] arg2)
         {
-            if (!GetRfidReader(arg2[0].ToString()).Write(arg2[1].ToString(), out string msg))
+            string msg = $"{arg2[0]} has no RFID reader";
+            if (GetRfidReader(arg2[0].ToString())?.Write(arg2[1].ToString(), out msg) != true)
             {
                 tool.EV.PostWarningLog(arg1, $"fail to write RFID, {msg}");
                 return false;
@@ -192,7 +194,8 @@ namespace briteDor.Devices
 
         private bool InvokeReadRfid(string arg1, object[] arg2)
         {
-            if (!GetRfidReader(arg2[0].ToString()).Read(out string msg))
+            string msg = $"{arg2[0]} has no RFID reader";
+            if (GetRfidReader(arg2[0].ToString())?.Read(out msg) != true)
             {
                 tool.EV.PostWarningLog(arg1, $"fail to read RFID, {msg}");
                 return false;

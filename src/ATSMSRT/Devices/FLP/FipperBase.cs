@@ -271,7 +271,8 @@ namespace briteDor.Devices.FLP
                     briteDor.tool.LogObject.Error(_module, "Clear Error failed:" + reason);
                 }
             }
-            _state = FlipperState.Idle;
+            else
+                _state = FlipperState.Idle;
         }
         public override void ShowAction()
         {
