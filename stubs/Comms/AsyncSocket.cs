@@ -7,11 +7,13 @@ using System.Threading;
 namespace MECF.Framework.Common.Communications
 {
     /// <summary>
-    /// TCP 客户端: 地址为 "ip:port"; 读线程累积文本, 按结束符切行后触发 OnDataChanged
+    /// TCP 客户端: 地址为 "ip:port"; 读线程累积文本, 按结束符切行后触发 OnDataChanged; 连不上、写失败或连接断开时触发 OnErrorHappened
     /// </summary>
     public class AsyncSocket : IDisposable
     {
         public event Action<string> OnDataChanged;
+
+        public event Action<ErrorEventArgs> OnErrorHappened;
 
         private readonly string _newline;
         private readonly object _locker = new object();
@@ -48,6 +50,7 @@ namespace MECF.Framework.Common.Communications
                 }
                 catch (Exception)
                 {
+                    OnErrorHappened?.Invoke(new ErrorEventArgs());
                     return false;
                 }
             }
@@ -66,6 +69,7 @@ namespace MECF.Framework.Common.Communications
             }
             catch (Exception)
             {
+                OnErrorHappened?.Invoke(new ErrorEventArgs());
                 return false;
             }
         }
@@ -97,6 +101,8 @@ namespace MECF.Framework.Common.Communications
             {
             }
             client.Close();
+            if (client == _client)
+                OnErrorHappened?.Invoke(new ErrorEventArgs());
         }
     }
 }

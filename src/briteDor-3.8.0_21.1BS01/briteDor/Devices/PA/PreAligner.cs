@@ -152,6 +152,7 @@ namespace briteDor.Devices.PA
             {
                 _socket = new AsyncSocket(address, delimiter);
                 _socket.OnDataChanged += OnDataChanged;
+                _socket.OnErrorHappened += OnErrorHandler;
             }
 
             Initalized = false;
