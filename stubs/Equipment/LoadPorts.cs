@@ -253,11 +253,9 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
             return false;
         }
 
-        /// <summary>驱动投递事件消息; 当前状态不接受该消息时不投递, 返回 false</summary>
+        /// <summary>驱动投递事件消息; 按状态机处理到它时的状态执行 (不接受则丢弃), 紧跟动作而来的应答因此不会在状态切换前被丢掉</summary>
         protected bool CheckToPostMessage(LoadPortMsg msg, params object[] args)
         {
-            if (!fsm.FindTransition(fsm.State, (int)msg))
-                return false;
             PostMsg(msg, args);
             return true;
         }

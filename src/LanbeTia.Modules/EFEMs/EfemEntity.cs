@@ -356,7 +356,7 @@ namespace briteDor.Modules.EFEMs
 
                 foreach (var task in _activeTaskList)
                 {
-                    if (task.CommandData == commandData &&
+                    if (task.HasInfoMessage && task.CommandData == commandData &&
                         task.CommandType == commandType &&
                         task.CommandName == commandName)
                     {
