@@ -139,9 +139,7 @@ namespace briteDor.tool
         private bool fRobotHome()
         {
             LogObject.Info(header, "机械臂执行home操作");
-            if (!robot.Home(null))
-                return false;
-            return true;
+            return robot.Home(null);
         }
 
         /// <summary>

@@ -16,18 +16,13 @@ namespace briteDor.Devices.EFEM.Task
 
             IServerModule module = GetEntity(unit);
 
-            if (module == null || !(module is LoadPortServerModule))
+            if (module == null || !(module is LoadPortServerModule) || args.Length < 2)
             {
                 result = PARAM_NG;
                 return false;
             }
 
             _param1 = args[0];
-            if (args.Length < 2)
-            {
-                result = PARAM_NG;
-                return false;
-            }
 
             if (!Check<NoReadyPolicy>(unit, out result)
                 || !Check<NoInitCompletedPolicy>(unit, out result)
