@@ -1,4 +1,4 @@
-# 替身: 真实设备 Hirata 装载口 (load port) 控制器的串口应答, 供 src/Devices/LP/HirataLoadPort.cs 驱动对接
+# 替身: 真实设备 Hirata 装载口 (load port) 控制器的串口应答, 供 src/briteDor/Devices/LP/HirataLoadPort.cs 驱动对接
 """Hirata load port stand-in: speaks the driver's frames on stdin/stdout (run it behind a pty made by socat).
 
 Start (one per load port):

@@ -1,4 +1,4 @@
-# 替身: 真实设备 三菱 PLC (MC 协议 3E 帧, 二进制) 的 TCP 应答, 供 src/Devices/SuperMCProtocalPLC.cs 驱动对接
+# 替身: 真实设备 三菱 PLC (MC 协议 3E 帧, 二进制) 的 TCP 应答, 供 src/briteDor/Devices/SuperMCProtocolPLC.cs 驱动对接
 """Mitsubishi PLC stand-in: MC protocol 3E binary frames on TCP 127.0.0.1:<port>, plus a line-based control port.
 
 Start:

@@ -1,4 +1,4 @@
-# 替身: 真实设备 Rorze RR751 EFEM 机器人控制器的 TCP 应答, 供 src/MECF.Framework.RT.EquipmentLibrary.LotEquipments/RorzeRobotDevice/RorzeRobot751.cs 驱动对接
+# 替身: 真实设备 Rorze RR751 EFEM 机器人控制器的 TCP 应答, 供 src/briteDor/Modules/Robot/RorzeRobot751.cs 驱动对接
 """Rorze RR751 EFEM robot stand-in: text orders on TCP 127.0.0.1:<port> (SC "Robot.Robot.Address").
 
 Start:
