@@ -20,7 +20,7 @@ namespace briteDor.tool
         {
            
            Log(classname).Info(msg);
-            UpdataLog(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " \t INFO \t" + classname + " \t " + msg);
+            UpdateLog(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " \t INFO \t" + classname + " \t " + msg);
         }
 
         public static void Info(string classname, string Device, string msg)
@@ -37,32 +37,32 @@ namespace briteDor.tool
         {
             
             Log(classname).Error(ex);
-            UpdataLog(string.Format("{0} \t ERROR \t {1} \t {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), classname, ex));
+            UpdateLog(string.Format("{0} \t ERROR \t {1} \t {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), classname, ex));
         }
 
         public static void Error(string classname, string msg, Exception ex)
         {
             
             Log(classname).Error(msg, ex);
-            UpdataLog(string.Format("{0} \t ERROR \t {1} \t {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), classname, ex));
+            UpdateLog(string.Format("{0} \t ERROR \t {1} \t {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"), classname, ex));
         }
 
         public static void Warning(string Device, string msg)
         {
             Log(Device).Warn(Device + ":\t" + msg);
-            UpdataLog(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " \t WARNING \t " + Device + " \t " + msg);
+            UpdateLog(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " \t WARNING \t " + Device + " \t " + msg);
         }
 
         public static void Warning(string classname, string Device, string msg)
         {
             Log(classname).Warn(Device + ":\t" + msg);
-            UpdataLog(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " \t WARNING \t " + Device + " \t " + msg);
+            UpdateLog(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " \t WARNING \t " + Device + " \t " + msg);
         }
 
         public static void Error(string classname, string msg)
         {
             Log(classname).Error(msg);
-            UpdataLog(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " \t ERROR \t " + classname + " \t " + msg);
+            UpdateLog(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + " \t ERROR \t " + classname + " \t " + msg);
         }
 
         
@@ -71,7 +71,7 @@ namespace briteDor.tool
         /// 更新日志，保持日志数量不超过100个
         /// </summary>
         /// <param name="msg"></param>
-        public static void UpdataLog(string msg)
+        public static void UpdateLog(string msg)
         {
             LogList.Add(msg);
             if(LogList.Count> LogNum)
