@@ -353,7 +353,7 @@ namespace briteDor
         /// <param name="item"></param>
 
         #region SC
-        public void _comfirmChange(object item)
+        public void _confirmChange(object item)
         {
             GridData data = (GridData)item;
 
@@ -408,7 +408,7 @@ namespace briteDor
         /// </summary>
         /// <param name="Items"></param>
 
-        public void _showttems(object Items)
+        public void _showItems(object Items)
         {
 
             List<SCConfigItem> scConfigItems = (List<SCConfigItem>)Items;
@@ -424,7 +424,7 @@ namespace briteDor
                     Min = sc.Min,
                     Max = sc.Max,
                     CurrentValue = SC.GetConfigItem(sc.Path + "." + sc.Name).Value.ToString(),
-                    Comfirm = new CommandBase(_comfirmChange),
+                    Comfirm = new CommandBase(_confirmChange),
                     Setpoint = SC.GetConfigItem(sc.Path + "." + sc.Name).Value.ToString(),
                     Name = sc.Name,
                     Type = sc.Type
@@ -788,7 +788,7 @@ namespace briteDor
                 {
 
                     treeChildren = new TreeChildren(cfgItem[i].Path.Split('.')[0]);
-                    treeChildren.ShowItems = new CommandBase(_showttems);
+                    treeChildren.ShowItems = new CommandBase(_showItems);
                     dic.Add(cfgItem[i].Path.Split('.')[0], treeChildren);
                 }
 
@@ -818,7 +818,7 @@ namespace briteDor
                     {
                         treeChildren1 = new TreeChildren(cfgItem[i].Path.Split('.')[1]);
                         treeChildren1.Items.Add(cfgItem[i]);
-                        treeChildren1.ShowItems = new CommandBase(_showttems);
+                        treeChildren1.ShowItems = new CommandBase(_showItems);
                         treeChildren.Children.Add(treeChildren1);
                     }
 
