@@ -799,27 +799,27 @@ namespace briteDor
 
                 if (cfgItem[i].Path.Contains("."))
                 {
-                    bool valvveName = false;
-                    TreeChildren treeChildren1 = new TreeChildren();
+                    bool childFound = false;
+                    TreeChildren subTree = new TreeChildren();
                     foreach (TreeChildren child in treeChildren.Children)
                     {
                         if (child.Name == cfgItem[i].Path.Split('.')[1])
                         {
-                            treeChildren1 = child;
-                            valvveName = true;
+                            subTree = child;
+                            childFound = true;
                             break;
                         }
                     }
-                    if (valvveName == true)
+                    if (childFound == true)
                     {
-                        treeChildren1.Items.Add(cfgItem[i]);
+                        subTree.Items.Add(cfgItem[i]);
                     }
                     else
                     {
-                        treeChildren1 = new TreeChildren(cfgItem[i].Path.Split('.')[1]);
-                        treeChildren1.Items.Add(cfgItem[i]);
-                        treeChildren1.ShowItems = new CommandBase(_showItems);
-                        treeChildren.Children.Add(treeChildren1);
+                        subTree = new TreeChildren(cfgItem[i].Path.Split('.')[1]);
+                        subTree.Items.Add(cfgItem[i]);
+                        subTree.ShowItems = new CommandBase(_showItems);
+                        treeChildren.Children.Add(subTree);
                     }
 
                 }
@@ -831,10 +831,10 @@ namespace briteDor
 
             }
 
-            foreach (KeyValuePair<string, TreeChildren> temp in dic)
+            foreach (KeyValuePair<string, TreeChildren> pair in dic)
             {
 
-                SCTree.Children.Add(temp.Value);
+                SCTree.Children.Add(pair.Value);
             }
         }
         #endregion
