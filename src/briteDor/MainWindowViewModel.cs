@@ -167,7 +167,7 @@ namespace briteDor
 
             #region RouteManager界面数据
             GridDatas = new List<GridData>();
-            RTMsg = getmsgitems();
+            RTMsg = GetMsgItems();
             SelectedMsg = RTMsg.Count > 0 ? RTMsg[0] : "";
             #endregion
             #region 设备初始化
@@ -250,25 +250,25 @@ namespace briteDor
         }
         public void SendSet()
         {
-            string s = "SET:" + LPSetCommand;
+            string message = "SET:" + LPSetCommand;
             if (SetParam == "")
-            { s += ";"; }
+            { message += ";"; }
             else
-            { s += "/" + SetParam + ";"; }
+            { message += "/" + SetParam + ";"; }
 
-            lp.SendMessage(s);
+            lp.SendMessage(message);
         }
         public void SendGet()
         {
-            string s = "GET:" + LPGetCommand + ";";
-            Trace.WriteLine(s);
-            lp.SendMessage(s);
+            string message = "GET:" + LPGetCommand + ";";
+            Trace.WriteLine(message);
+            lp.SendMessage(message);
         }
         public void SendMov()
         {
-            string s = "MOV:" + LPMovCommand + ";";
-            Trace.WriteLine(s);
-            lp.SendMessage(s);
+            string message = "MOV:" + LPMovCommand + ";";
+            Trace.WriteLine(message);
+            lp.SendMessage(message);
         }
 
         void DataTimer_Tick(object sender, EventArgs e)
@@ -337,7 +337,7 @@ namespace briteDor
 
         }
 
-        private List<string> getmsgitems()
+        private List<string> GetMsgItems()
         {
             List<string> items = new List<string>();
 
@@ -472,9 +472,9 @@ namespace briteDor
         {
             Singleton<DeviceDefineManager>.Instance.Initialize(PathManager.GetCfgDir() + "DeviceDefine.xml");
             string ioCfgPath = PathManager.GetCfgDir() + "IoProviderConfig.xml";
-            int? deviceQuantity = Singleton<DeviceDefineManager>.Instance.GetValue<int>("IoCardQuantity");
+            int? ioCardQuantity = Singleton<DeviceDefineManager>.Instance.GetValue<int>("IoCardQuantity");
             Dictionary<string, Dictionary<int, string>> ioCardDefineDict;
-            switch (deviceQuantity)
+            switch (ioCardQuantity)
             {
                 case 1:
                     ioCardDefineDict = new Dictionary<string, Dictionary<int, string>>
