@@ -22,10 +22,9 @@ namespace briteDor
             Loaded += (s, e) => ((MainWindowViewModel)DataContext).OnLoad.Execute(null);
             ShowInTaskbar = false;
             WindowState = WindowState.Minimized;
-            Icon icon = Properties.Resources.RT2;
             notifyIcon = new NotifyIcon()
             {
-                Icon = icon,
+                Icon = Properties.Resources.RT2,
                 Visible = true,
                 Text = "JetEfem RT"
             };
