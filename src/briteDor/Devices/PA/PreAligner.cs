@@ -51,7 +51,7 @@ namespace briteDor.Devices.PA
 
         public int Notch { get; set; }
 
-        public bool Initalized { get; set; }
+        public bool Initialized { get; set; }
 
         public bool Communication { get => !_commErr; }
 
@@ -99,7 +99,7 @@ namespace briteDor.Devices.PA
         {
             get
             {
-                if (!Initalized)
+                if (!Initialized)
                 {
                     return DeviceState.Offline;
                 }
@@ -155,7 +155,7 @@ namespace briteDor.Devices.PA
                 _socket.OnErrorHappened += OnErrorHandler;
             }
 
-            Initalized = false;
+            Initialized = false;
             _commErr = false;
 
             Singleton<WaferManager>.Instance.SubscribeLocation(name, 1);
@@ -171,24 +171,24 @@ namespace briteDor.Devices.PA
             {
                 _socket.Connect(_addr);
             }
-            DEVICE.Register(string.Format("{0}.{1}", Name, "Init"), di);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerInit"), dj);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "Home"), dk);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerHome"), dl);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "Reset"), dm);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerReset"), dn);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "Grip"), dp);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerGrip"), dq);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "Release"), dr);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerRelease"), ds);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "LiftUp"), dt);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerLiftUp"), du);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "LiftDown"), dv);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerLiftDown"), dw);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "Stop"), dx);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerStop"), dy);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "Align"), dz);
-            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerAlign"), ea);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "Init"), InvokeInit);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerInit"), InvokeAlignerInit);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "Home"), InvokeHome);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerHome"), InvokeAlignerHome);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "Reset"), InvokeReset);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerReset"), InvokeAlignerReset);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "Grip"), InvokeGrip);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerGrip"), InvokeAlignerGrip);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "Release"), InvokeRelease);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerRelease"), InvokeAlignerRelease);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "LiftUp"), InvokeLiftUp);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerLiftUp"), InvokeAlignerLiftUp);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "LiftDown"), InvokeLiftDown);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerLiftDown"), InvokeAlignerLiftDown);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "Stop"), InvokeStop);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerStop"), InvokeAlignerStop);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "Align"), InvokeAlign);
+            DEVICE.Register(string.Format("{0}.{1}", Name, "AlignerAlign"), InvokeAlignerAlign);
 
             DATA.Subscribe(Name + ".State", () => State);
             DATA.Subscribe(Name + ".AlignerState", () => State.ToString());
@@ -392,7 +392,7 @@ namespace briteDor.Devices.PA
 
         void OnErrorHandler(ErrorEventArgs args)
         {
-            Initalized = false;
+            Initialized = false;
             _commErr = true;
             OnError("Communciation Error");
         }
@@ -405,7 +405,7 @@ namespace briteDor.Devices.PA
 
         #region Action
 
-        Nullable<bool> di(out string reason, int time, object[] param)
+        Nullable<bool> InvokeInit(out string reason, int time, object[] param)
         {
             if (Init(out reason))
             {
@@ -417,7 +417,7 @@ namespace briteDor.Devices.PA
 
         }
 
-        Nullable<bool> dj(out string reason, int time, object[] param)
+        Nullable<bool> InvokeAlignerInit(out string reason, int time, object[] param)
         {
 
             if (Init(out reason))
@@ -429,7 +429,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dk(out string reason, int time, object[] param)
+        Nullable<bool> InvokeHome(out string reason, int time, object[] param)
         {
             if (Home(out reason))
             {
@@ -440,7 +440,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dl(out string reason, int time, object[] param)
+        Nullable<bool> InvokeAlignerHome(out string reason, int time, object[] param)
         {
             if (Home(out reason))
             {
@@ -451,7 +451,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dm(out string reason, int time, object[] param)
+        Nullable<bool> InvokeReset(out string reason, int time, object[] param)
         {
 
             if (Clear(out reason))
@@ -463,7 +463,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dn(out string reason, int time, object[] param)
+        Nullable<bool> InvokeAlignerReset(out string reason, int time, object[] param)
         {
             if (Clear(out reason))
             {
@@ -474,7 +474,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dp(out string reason, int time, object[] param)
+        Nullable<bool> InvokeGrip(out string reason, int time, object[] param)
         {
             if (Grip(Hand.RB1, out reason))
             {
@@ -485,7 +485,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dq(out string reason, int time, object[] param)
+        Nullable<bool> InvokeAlignerGrip(out string reason, int time, object[] param)
         {
             if (Grip(Hand.RB1, out reason))
             {
@@ -496,7 +496,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dr(out string reason, int time, object[] param)
+        Nullable<bool> InvokeRelease(out string reason, int time, object[] param)
         {
             if (Release(Hand.RB1, out reason))
             {
@@ -508,7 +508,7 @@ namespace briteDor.Devices.PA
 
         }
 
-        Nullable<bool> ds(out string reason, int time, object[] param)
+        Nullable<bool> InvokeAlignerRelease(out string reason, int time, object[] param)
         {
             if (Release(Hand.RB1, out reason))
             {
@@ -519,7 +519,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dt(out string reason, int time, object[] param)
+        Nullable<bool> InvokeLiftUp(out string reason, int time, object[] param)
         {
             if (LiftUp(out reason))
             {
@@ -530,7 +530,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> du(out string reason, int time, object[] param)
+        Nullable<bool> InvokeAlignerLiftUp(out string reason, int time, object[] param)
         {
             if (LiftUp(out reason))
             {
@@ -541,7 +541,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dv(out string reason, int time, object[] param)
+        Nullable<bool> InvokeLiftDown(out string reason, int time, object[] param)
         {
             if (LiftDown(out reason))
             {
@@ -552,7 +552,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dw(out string reason, int time, object[] param)
+        Nullable<bool> InvokeAlignerLiftDown(out string reason, int time, object[] param)
         {
             if (LiftDown(out reason))
             {
@@ -563,7 +563,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dx(out string reason, int time, object[] param)
+        Nullable<bool> InvokeStop(out string reason, int time, object[] param)
         {
             if (Stop(out reason))
             {
@@ -574,7 +574,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        Nullable<bool> dy(out string reason, int time, object[] param)
+        Nullable<bool> InvokeAlignerStop(out string reason, int time, object[] param)
         {
             if (Stop(out reason))
             {
@@ -585,7 +585,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        private Nullable<bool> dz(out string reason, int time, object[] param)
+        private Nullable<bool> InvokeAlign(out string reason, int time, object[] param)
         {
             double angle = double.Parse((string)param[0]);
             if (Align(angle, out reason))
@@ -597,7 +597,7 @@ namespace briteDor.Devices.PA
                 return false;
         }
 
-        private Nullable<bool> ea(out string reason, int time, object[] param)
+        private Nullable<bool> InvokeAlignerAlign(out string reason, int time, object[] param)
         {
             double angle = double.Parse((string)param[0]);
             if (Align(angle, out reason))
