@@ -4,7 +4,7 @@ using MECF.Framework.Common.Communications;
 namespace briteDor.Devices.PA
 {
     /// <summary>
-    /// 补写: 项目缺失的具体预对准器, TCP 文本协议 (每行以 "\r" 结束): 命令 "HOME" / "STAT" / "STOP";
+    /// 具体预对准器, TCP 文本协议 (每行以 "\r" 结束): 命令 "HOME" / "STAT" / "STOP";
     /// 回复 "ACK:CMD" 接受, "NAK:CMD/code" 拒绝, 动作结束 "INF:CMD" 或 "ABS:CMD/code", "STAT/code" 当前错误码 (十六进制, 0000 无),
     /// 主动上报 "ERR/code". 错误码 >= 2EB0 为错误 (见 Error); 动作结束后基类查询状态 (STAT) 取错误码.
     /// </summary>

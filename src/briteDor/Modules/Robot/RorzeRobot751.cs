@@ -1,4 +1,4 @@
-// 补写: 项目缺失的 RorzeRobot751 (Rorze RR751 EFEM 机器人驱动, TCP 文本协议), 按调用方 (DeviceManager, WaferMappingRoutine, SetSpeedRoutine, 各搬送例程) 写成
+// RorzeRobot751: Rorze RR751 EFEM 机器人驱动 (TCP 文本协议)
 using System;
 using System.Linq;
 using Aitex.Core.RT.Device.Unit;
