@@ -65,7 +65,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
         _serial = new AsyncSerialPort(_port, 9600, 8, System.IO.Ports.Parity.None, System.IO.Ports.StopBits.One, _newLine, _isAsciiMode);
         _serial.OnDataChanged += OnAsciiDataReceived;
         _serial.OnBinaryDataChanged += OnBinaryDataChanged;
-        _serial.OnErrorHappened += onErrorHappend;
+        _serial.OnErrorHappened += OnErrorHappened;
         DoorState = FoupDoorState.Closed;
         if (_serial.Open())
         {
@@ -89,7 +89,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
     {
 
     }
-    private void OnBinaryDataChanged(byte[] obj)
+    private void OnBinaryDataChanged(byte[] data)
     {
 
     }
@@ -130,9 +130,9 @@ internal class HirataLoadPort : LoadPortBaseDevice
             {
                 while (_lstAsciiMsgs.Count > 0)
                 {
-                    var id = _lstAsciiMsgs.First.Value;
+                    var message = _lstAsciiMsgs.First.Value;
                     _lstAsciiMsgs.RemoveFirst();
-                    HandleAsciiData(id);
+                    HandleAsciiData(message);
                 }
             }
             else
@@ -377,7 +377,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
         }
         else
         {
-            OnEventHappend(ReceiveMsg);
+            OnEventHappened(ReceiveMsg);
             return;
         }
         CheckToPostMessage(LoadPortMsg.ErrorEvent);
@@ -553,7 +553,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
                 break;
         }
     }
-    private void OnEventHappend(string receiveMsg)
+    private void OnEventHappened(string receiveMsg)
     {
         var command_name_type = catch_command_type.Match(receiveMsg).Value;
         var command_name = catch_command.Match(receiveMsg).Value;
@@ -564,11 +564,10 @@ internal class HirataLoadPort : LoadPortBaseDevice
                 SetEndAnalysis(command_name);
                 break;
             case "GET":
-                var temp_parmater = catch_After_param.Match(receiveMsg).Value;
-                GetEndAnalysis(command_name, temp_parmater);
+                GetEndAnalysis(command_name, catch_After_param.Match(receiveMsg).Value);
                 break;
             case "MOV":
-                MovCanExcute(command_name);
+                MovCanExecute(command_name);
                 break;
             case "INF":
                 MovOPEnd(command_name);
@@ -584,7 +583,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
                 break;
         }
     }
-    private void MovCanExcute(string command_name)
+    private void MovCanExecute(string command_name)
     {
 
     }
@@ -730,7 +729,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
     {
         lock (_locker)
         {
-            int num = 0;
+            int crossedCount = 0;
             for (int i = 0; i < slotMap.Length; i++)
             {
                 WaferInfo waferInfo = null;
@@ -748,7 +747,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
                     case '2':
                         waferInfo = Singleton<WaferManager>.Instance.CreateWafer(LPModuleName, i, WaferStatus.Normal, WaferSize.Wafer300);
                         Singleton<CarrierManager>.Instance.RegisterCarrierWafer(Name, i, waferInfo);
-                        num++;
+                        crossedCount++;
                         LogObject.Error(Name, $"Slot {i + 1}: occur Crossed");
                         break;
                     case '3':
@@ -769,7 +768,7 @@ internal class HirataLoadPort : LoadPortBaseDevice
                         break;
                 }
             }
-            if (num == 0)
+            if (crossedCount == 0)
             {
                 MapError = false;
             }
@@ -820,18 +819,17 @@ internal class HirataLoadPort : LoadPortBaseDevice
             int sum = 0;
             foreach (var ch in message.ToCharArray())
             {
-                var s = Convert.ToInt32(ch).ToString("X");
-                sum += int.Parse(s, System.Globalization.NumberStyles.HexNumber);
+                sum += int.Parse(Convert.ToInt32(ch).ToString("X"), System.Globalization.NumberStyles.HexNumber);
             }
             var temp_checksum = sum.ToString("X");
             message += temp_checksum[temp_checksum.Length - 2].ToString() + temp_checksum[temp_checksum.Length - 1].ToString() + _newLine;
             LogObject.Info(_lpname, "Communication " + _port + " Send Message:" + message.Replace(_newLine, ""));
-            int num = System.Text.Encoding.Default.GetBytes(message).Length;
+            int length = System.Text.Encoding.Default.GetBytes(message).Length;
             byte[] bytes = System.Text.Encoding.Default.GetBytes(message);
-            byte[] array = new byte[num + 1];
-            array[0] = _newHeader;
-            bytes.CopyTo(array, 1);
-            if (_serial.Write(array))
+            byte[] frame = new byte[length + 1];
+            frame[0] = _newHeader;
+            bytes.CopyTo(frame, 1);
+            if (_serial.Write(frame))
             {
                 return true;
             }
@@ -848,9 +846,9 @@ internal class HirataLoadPort : LoadPortBaseDevice
             return false;
         }
     }
-    private void onErrorHappend(string obj)
+    private void OnErrorHappened(string error)
     {
-        LogObject.Error(_lpname, "Connect Error for:" + obj);
+        LogObject.Error(_lpname, "Connect Error for:" + error);
     }
     protected override bool fStartExecute(object[] param)
     {
