@@ -26,7 +26,7 @@ namespace briteDor.Devices
         private string _ip = "127.0.0.1";
         private string _localIp = "127.0.0.1";
         private int _port = 6731;
-        private int _socketId = 101;
+        private int _networkId = 101;
         private int _stationId = 102;
         private bool inDemanding = false;
         private int demandAiFrom = 0;
@@ -51,11 +51,11 @@ namespace briteDor.Devices
         Stopwatch stopwatchAi = new Stopwatch();
         Stopwatch stopwatchAo = new Stopwatch();
         Stopwatch stopwatchTotal = new Stopwatch();
-        int comunicationSpanDi;
-        int comunicationSpanDo;
-        int comunicationSpanAi;
-        int comunicationSpanAo;
-        protected int comunicationSpanTotal;
+        int communicationSpanDi;
+        int communicationSpanDo;
+        int communicationSpanAi;
+        int communicationSpanAo;
+        protected int communicationSpanTotal;
 
         public override void Initialize(string module, string name, List<IoBlockItem> lstBuffers, IIoBuffer buffer, System.Xml.XmlElement nodeParameter, Dictionary<int, string> ioMappingPathFile)
         {
@@ -127,9 +127,9 @@ namespace briteDor.Devices
                         }
                     }
 
-                    comunicationSpanDi = (int)stopwatchDi.ElapsedMilliseconds;
+                    communicationSpanDi = (int)stopwatchDi.ElapsedMilliseconds;
                     stopwatchDi.Reset();
-                    comunicationSpanAi = (int)stopwatchAi.ElapsedMilliseconds;
+                    communicationSpanAi = (int)stopwatchAi.ElapsedMilliseconds;
                     stopwatchAi.Reset();
 
                     //设备执行的命令通过AO发布到IO映射，把IO映射的数据通过AO发送
@@ -165,7 +165,7 @@ namespace briteDor.Devices
                         }
                     }
                     stopwatchAo.Stop();
-                    comunicationSpanAo = (int)stopwatchAo.ElapsedMilliseconds;
+                    communicationSpanAo = (int)stopwatchAo.ElapsedMilliseconds;
                     stopwatchAo.Reset();
 
                     stopwatchDo.Start();
@@ -175,10 +175,10 @@ namespace briteDor.Devices
                         foreach (var item in bfDo) WriteDo(item.Key, item.Value);
                     }
                     stopwatchDo.Stop();
-                    comunicationSpanDo = (int)stopwatchDo.ElapsedMilliseconds;
+                    communicationSpanDo = (int)stopwatchDo.ElapsedMilliseconds;
                     stopwatchDo.Reset();
                     stopwatchTotal.Stop();
-                    comunicationSpanTotal = (int)stopwatchTotal.ElapsedMilliseconds;
+                    communicationSpanTotal = (int)stopwatchTotal.ElapsedMilliseconds;
                     stopwatchTotal.Reset();
                 }
                 catch (Exception e)
@@ -225,7 +225,7 @@ namespace briteDor.Devices
 
             _port = int.Parse(port);
             _ip = ip;
-            _socketId = int.Parse(networkId);
+            _networkId = int.Parse(networkId);
             _stationId = int.Parse(stationId);
             DATA.Subscribe(Name + ".CommunicationStatus", () => _socket == null ? 0 : _socket.Connected ? 1 : 0);
             OP.Subscribe(Name + ".Reconnect", (string cmd, object[] args) =>
@@ -241,7 +241,7 @@ namespace briteDor.Devices
             _header = new MC_COMMAND_HEADER()
             {
                 ProtocolID = (byte)0x50,
-                NetworkID = (byte)_socketId,
+                NetworkID = (byte)_networkId,
                 StationID = (byte)_stationId,//id
                 RequestIONumber = 0x3FF, //默认值
                 RequestStationNumber = 0x0, //默认值
@@ -454,7 +454,7 @@ namespace briteDor.Devices
             _batchCommand.HeadAddr = (ushort)(offset & 65535);
             _batchCommand.Reserved = (byte)(offset >> 16);
             _batchCommand.DevicePoints = (ushort)data.Length;
-            _header.RequestDataLen = (ushort)((int)MC_BATCH_COMMAND_SIZE + JUNK_SIZE + ShortSize * (int)data.Length);
+            _header.RequestDataLen = (ushort)((int)MC_BATCH_COMMAND_SIZE + JUNK_SIZE + ShortSize * data.Length);
 
             var headerBytes = Struct2Bytes(_header);
             var commandBytes = Struct2Bytes(_batchCommand);
@@ -463,7 +463,7 @@ namespace briteDor.Devices
             Array.Copy(headerBytes, 0, _bufferOut, 0, headerBytes.Length);
             Array.Copy(commandBytes, 0, _bufferOut, MC_QHEADER_COMMAND_SIZE, commandBytes.Length);
             Array.Copy(dataBytes, 0, _bufferOut, MC_QHEADER_COMMAND_SIZE + MC_BATCH_COMMAND_SIZE, dataBytes.Length);
-            if (!WriteData(_bufferOut, (int)MC_QHEADER_COMMAND_SIZE + (int)MC_BATCH_COMMAND_SIZE + ShortSize * (int)data.Length))
+            if (!WriteData(_bufferOut, (int)MC_QHEADER_COMMAND_SIZE + (int)MC_BATCH_COMMAND_SIZE + ShortSize * data.Length))
             {
                 return;
             }
