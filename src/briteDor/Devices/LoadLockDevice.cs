@@ -28,7 +28,7 @@ namespace briteDor.Devices
         private static DOAccessor _closeVtmDoorSignal;
         private static DIAccessor _openVtmDoorFeedback;
         private static DIAccessor _closeVtmDoorFeedback;
-        private bool _isDoorControledByStation = false;
+        private bool _isDoorControlledByStation = false;
 
 
         public bool IsDoorOpen => _sensorDoorOpen.Value && _sensorArmExtendEnable.Value;
@@ -113,7 +113,7 @@ namespace briteDor.Devices
             _openVtmDoorFeedback = openVtmDoorFeedback;
             _closeVtmDoorFeedback = closeVtmDoorFeedback;
             Singleton<WaferManager>.Instance.SubscribeLocation(name, slotNumber);
-            _isDoorControledByStation = true;
+            _isDoorControlledByStation = true;
         }
 
 
@@ -127,7 +127,7 @@ namespace briteDor.Devices
             this._triggerSafetytoPM = triggerSafetytoPM; 
 
             Singleton<WaferManager>.Instance.SubscribeLocation(name, slotNumber);
-            _isDoorControledByStation = false;
+            _isDoorControlledByStation = false;
         }
 
         public bool Initialize()
@@ -226,7 +226,7 @@ namespace briteDor.Devices
             return result;
         }
 
-        public void SafeytoPm(bool value)
+        public void SafetytoPm(bool value)
         {
             isIdle = false;
             EV.PostInfoLog(GetName.GetCurrentName(), "LoadLock", $"set SafeytoPm{value}");
@@ -246,7 +246,7 @@ namespace briteDor.Devices
         {
             reason = string.Empty;
 
-            if (_isDoorControledByStation)
+            if (_isDoorControlledByStation)
             {
                 return LoadLockAtmDoorState == LoadLockDoorState.Opened;
             }
