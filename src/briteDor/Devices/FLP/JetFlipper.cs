@@ -10,7 +10,7 @@ namespace briteDor.Devices.FLP
         DIAccessor _diIsOrigin, _diIsHorizontal, _diIsTurnOK, _diIsClampOK, _diTurnOverMotorAlarm, _diEnableToRobot, _diIsClampOpen, _diIsClampClose, _diClampMotorAlarm;
         DOAccessor _doTurnOverRunMode, _doTurnHome_START_STOP, _doTurnOverPositionA, _doTurnOverPositionB, _doTurnOverPositionC;//翻转PLC信号
         DOAccessor _doClampRunMode, _doClampHome_START_STOP, _doClampPositionA, _doClampPositionB, _doClampPositionC, _doClearClampAlarm, _doClearTurnOverAlarm;//夹紧PLC信号
-        DOAccessor _doTurnOveJOGP, _doTurnOveJOGN, _doTurnOveJOG0;
+        DOAccessor _doTurnOverJOGP, _doTurnOverJOGN, _doTurnOverJOG0;
         private string _module;
         private FlipperState _state;
         private Aitex.Core.Util.DeviceTimer _timer;
@@ -59,9 +59,9 @@ namespace briteDor.Devices.FLP
             _doClampPositionC = ParseDoNode("doFlipperClampSEL2", node, ioModule);//夹紧伺服C位置
             _doClearClampAlarm = ParseDoNode("doFlipperClampPGMRES", node,ioModule);
             _doClearTurnOverAlarm = ParseDoNode("doFlipperTurnOverPgmres", node,ioModule);
-            _doTurnOveJOGP = ParseDoNode("doFlipperTurnOverSEL0", node, ioModule);
-            _doTurnOveJOGN = ParseDoNode("doFlipperTurnOverSEL1", node, ioModule);
-            _doTurnOveJOG0 = ParseDoNode("doFlipperTurnOverSEL2", node, ioModule);
+            _doTurnOverJOGP = ParseDoNode("doFlipperTurnOverSEL0", node, ioModule);
+            _doTurnOverJOGN = ParseDoNode("doFlipperTurnOverSEL1", node, ioModule);
+            _doTurnOverJOG0 = ParseDoNode("doFlipperTurnOverSEL2", node, ioModule);
             _timer = new Aitex.Core.Util.DeviceTimer();
         }
         public override bool Home()
@@ -120,21 +120,21 @@ namespace briteDor.Devices.FLP
                     case FlipperState.TurnOverJog:
                         if(jogNP=="P")
                         {
-                            _doTurnOveJOGP.SetValue(true, out reason);
+                            _doTurnOverJOGP.SetValue(true, out reason);
                         }
                         else
                         {
-                            _doTurnOveJOGN.SetValue(true, out reason);
+                            _doTurnOverJOGN.SetValue(true, out reason);
                         }
                         break;
                     case FlipperState.TurnOverJogStop:
                         if (jogNP == "P")
                         {
-                            _doTurnOveJOGP.SetValue(false, out reason);
+                            _doTurnOverJOGP.SetValue(false, out reason);
                         }
                         else
                         {
-                            _doTurnOveJOGN.SetValue(false, out reason);
+                            _doTurnOverJOGN.SetValue(false, out reason);
                         }
                         _state = FlipperState.Idle;
                         break;
@@ -228,7 +228,7 @@ namespace briteDor.Devices.FLP
                 return false;
             }
         }
-        public bool TrunOverJog(string NorP)
+        public bool TurnOverJog(string NorP)
         {
             briteDor.tool.LogObject.Info("jetflipper", "TrunOverJog----" + NorP);
             jogNP = NorP;
@@ -242,7 +242,7 @@ namespace briteDor.Devices.FLP
             }
             return true;
         }
-        public bool TrunOverJogStop(string NorP)
+        public bool TurnOverJogStop(string NorP)
         {
             briteDor.tool.LogObject.Info("jetflipper", "TrunOverJogStop----" + NorP);
             jogNP = NorP;

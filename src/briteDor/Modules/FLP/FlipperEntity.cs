@@ -209,7 +209,7 @@ namespace briteDor.Modules.FLP
             string dir = param[0].ToString();
             if (!_flipper.IsBusy) 
             {
-                return _flipper.TrunOverJog(dir);
+                return _flipper.TurnOverJog(dir);
             }
             LogObject.Info(_modulename.ToString(), "is busy!");
             return false;
@@ -217,7 +217,7 @@ namespace briteDor.Modules.FLP
         bool fStartTurnJogStop(object[] param)
         {
             string dir = param[0].ToString();
-            return _flipper.TrunOverJogStop(dir);
+            return _flipper.TurnOverJogStop(dir);
            
         }
         #endregion
