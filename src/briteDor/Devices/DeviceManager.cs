@@ -99,12 +99,12 @@ namespace briteDor.Devices
             // Normal Prerequisite
             IoSensor[] sensorSystemInterlock = { DeviceModel.SensorPMASystemInterlock, DeviceModel.SensorPMBSystemInterlock };
             IoSensor[] sensorRBNotExtend = { DeviceModel.SensorRBNotExtendPMA, DeviceModel.SensorRBNotExtendPMB };
-            IoTrigger[] trigSafety1 = { DeviceModel.TrigSafetytoPMA, DeviceModel.TrigSafetytoPMB };
+            IoTrigger[] trigSafetyToPM = { DeviceModel.TrigSafetytoPMA, DeviceModel.TrigSafetytoPMB };
             IoTrigger[] trigRBNotExtend = { DeviceModel.TrigRBNotExtendPMA, DeviceModel.TrigRBNotExtendPMB };
             // Cassette-ID Prerequisite
             IoSensor[] sensorSMIFPodOpen = { DeviceModel.SensorSMIF1PODOPEN, DeviceModel.SensorSMIF1PODOPEN };
             IoTrigger[] trigSafety2 = { DeviceModel.TrigSafetytoPMA, DeviceModel.TrigSafetytoPMB };
-            IoTrigger[] trigSafety3 = { DeviceModel.TrigSafetytoSMIF1, DeviceModel.TrigSafetytoSMIF2 };
+            IoTrigger[] trigSafetyToSMIF = { DeviceModel.TrigSafetytoSMIF1, DeviceModel.TrigSafetytoSMIF2 };
 
             ModuleName rbName = ModuleName.System;
             RorzeRobot751 rb751 = new RorzeRobot751(rbName.ToString(), "Robot", "Robot", null, null);
@@ -113,7 +113,7 @@ namespace briteDor.Devices
             for (var i = 0; i < LoadPortQuantity; ++i)
             {
                 rbName = ModuleName.System;
-                AddCustomDevice(new Devices.LP.HirataLoadPort(rbName.ToString(), _lpNames[i].ToString(), "LoadPort", null, trigSafety3), "LoadPort", typeof(LoadPortBaseDevice));
+                AddCustomDevice(new Devices.LP.HirataLoadPort(rbName.ToString(), _lpNames[i].ToString(), "LoadPort", null, trigSafetyToSMIF), "LoadPort", typeof(LoadPortBaseDevice));
             }
             AddCustomDevice(rb751, "Robot", typeof(RobotBaseDevice));
 
@@ -130,15 +130,14 @@ namespace briteDor.Devices
                 AddCustomDevice(new PA.TcpPreAligner(ModuleName.System.ToString(), "Aligner2", SC.GetStringValue("Aligner2.Address")), "Aligner", typeof(PA.PreAligner));
             }
 
-            var value = DeviceDefineManager.Instance.GetValue<bool>("FfuMemoBusControl");
-            if (value.GetValueOrDefault())
+            if (DeviceDefineManager.Instance.GetValue<bool>("FfuMemoBusControl").GetValueOrDefault())
             {
                 AddCustomDevice(new Ffu("", "FFU", "01", SC.GetStringValue("System.FFUComPortName")), "FFU", typeof(Ffu));
             }
 
             for (var i = 0; i < LoadLockQuantity; i++)
             {
-                LoadLockDevice ll = new LoadLockDevice("System", _llNames[i], LoadLockSlot, sensorSystemInterlock[i], sensorRBNotExtend[i], trigSafety1[i], trigRBNotExtend[i]);
+                LoadLockDevice ll = new LoadLockDevice("System", _llNames[i], LoadLockSlot, sensorSystemInterlock[i], sensorRBNotExtend[i], trigSafetyToPM[i], trigRBNotExtend[i]);
                 AddCustomDevice(ll, "LoadLockDevice", ll.GetType());
             }
 
@@ -205,14 +204,12 @@ namespace briteDor.Devices
 
         private bool InvokeScan(string arg1, object[] args)
         {
-            var LPName = DEVICE.GetDevice<LoadPortBaseDevice>(args[0].ToString());
-            return LPName.ReadCarrierID(0, 16);
+            return DEVICE.GetDevice<LoadPortBaseDevice>(args[0].ToString()).ReadCarrierID(0, 16);
         }
 
         private bool InvokeSetManualScanCode(string arg1, object[] args)
         {
-            var LPName = DEVICE.GetDevice<LoadPortBaseDevice>(args[0].ToString());
-            LPName.OnCarrierIdRead(args[1].ToString(), 1, 1, 16, true);
+            DEVICE.GetDevice<LoadPortBaseDevice>(args[0].ToString()).OnCarrierIdRead(args[1].ToString(), 1, 1, 16, true);
             return true;
         }
 
@@ -223,8 +220,7 @@ namespace briteDor.Devices
 
         private void Robot_OnSlotMapRead(ModuleName module, string slotMap)
         {
-            var lpDev = DEVICE.GetDevice<LoadPortBaseDevice>(module.ToString());
-            lpDev?.OnSlotMapRead(slotMap);
+            DEVICE.GetDevice<LoadPortBaseDevice>(module.ToString())?.OnSlotMapRead(slotMap);
         }
         private bool InvokeDeviceOperation(string arg1, object[] args)
         {
