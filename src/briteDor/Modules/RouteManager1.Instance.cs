@@ -1,4 +1,4 @@
-// 补写: RouteManager1 缺失的静态 Instance (与 Singleton<RouteManager1>.Instance 为同一对象)
+// RouteManager1 的静态 Instance (与 Singleton<RouteManager1>.Instance 为同一对象)
 using Aitex.Core.Util;
 
 namespace briteDor.Modules

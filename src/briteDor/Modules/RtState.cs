@@ -1,4 +1,4 @@
-// 补写: 项目缺失的 RouteManager1 状态枚举 RtState (按 RouteManager1.cs 用到的成员写成)
+// RouteManager1 的状态枚举 RtState
 namespace briteDor.Modules
 {
     public enum RtState

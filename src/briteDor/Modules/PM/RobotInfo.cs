@@ -1,4 +1,4 @@
-// 补写: 项目缺失的 RobotInfo / EnumLPMsgClass / EnumEFEMMSG (PickRoutine 经 using briteDor.Modules.PM 引用)
+// RobotInfo / EnumLPMsgClass / EnumEFEMMSG (PickRoutine 经 using briteDor.Modules.PM 引用)
 using MECF.Framework.Common.Equipment;
 
 namespace briteDor.Modules.PM
