@@ -103,8 +103,8 @@ namespace briteDor.Modules.EFEMs
             return new List<ModuleName>()
             {
                 ModuleName.System,
-                (ModuleName)82,
-                (ModuleName)46,
+                ModuleName.Robot,
+                ModuleName.Aligner,
                 ModuleName.LP1,
                 ModuleName.LP2,
                 ModuleName.LP3,
@@ -591,10 +591,10 @@ namespace briteDor.Modules.EFEMs
             {
                 switch (wafers[i].Status)
                 {
-                    case (Aitex.Core.Common.WaferStatus)0:
+                    case Aitex.Core.Common.WaferStatus.Empty:
                         map += "0";
                         break;
-                    case (Aitex.Core.Common.WaferStatus)1:
+                    case Aitex.Core.Common.WaferStatus.Normal:
                         map += "1";
                         break;
                     case (Aitex.Core.Common.WaferStatus)2:
@@ -720,15 +720,15 @@ namespace briteDor.Modules.EFEMs
         {
             uint ret = 0;
             if (lp != null)
-                ret |= (uint)((lp.IndicatiorPresence == (Aitex.Sorter.Common.IndicatorState)1 ? 1 : 0) |
-                        (lp.IndicatiorPlacement == (Aitex.Sorter.Common.IndicatorState)1 ? 2 : 0) |
-                        (lp.IndicatiorLoad == (Aitex.Sorter.Common.IndicatorState)1 ? 4 : 0) |
-                        (lp.IndicatiorUnload == (Aitex.Sorter.Common.IndicatorState)1 ? 8 : 0) |
-                        (lp.IndicatiorManualMode == (Aitex.Sorter.Common.IndicatorState)1 ? 16 : 0) |
-                        (lp.IndicatorAlarm == (Aitex.Sorter.Common.IndicatorState)1 ? 32 : 0) |
-                        (lp.IndicatiorClampUnclamp == (Aitex.Sorter.Common.IndicatorState)1 ? 64 : 0) |
-                        (lp.IndicatiorDockUndock == (Aitex.Sorter.Common.IndicatorState)1 ? 128 : 0) |
-                        (lp.IndicatiorOpAccess == (Aitex.Sorter.Common.IndicatorState)1 ? 256 : 0) |
+                ret |= (uint)((lp.IndicatiorPresence == Aitex.Sorter.Common.IndicatorState.On ? 1 : 0) |
+                        (lp.IndicatiorPlacement == Aitex.Sorter.Common.IndicatorState.On ? 2 : 0) |
+                        (lp.IndicatiorLoad == Aitex.Sorter.Common.IndicatorState.On ? 4 : 0) |
+                        (lp.IndicatiorUnload == Aitex.Sorter.Common.IndicatorState.On ? 8 : 0) |
+                        (lp.IndicatiorManualMode == Aitex.Sorter.Common.IndicatorState.On ? 16 : 0) |
+                        (lp.IndicatorAlarm == Aitex.Sorter.Common.IndicatorState.On ? 32 : 0) |
+                        (lp.IndicatiorClampUnclamp == Aitex.Sorter.Common.IndicatorState.On ? 64 : 0) |
+                        (lp.IndicatiorDockUndock == Aitex.Sorter.Common.IndicatorState.On ? 128 : 0) |
+                        (lp.IndicatiorOpAccess == Aitex.Sorter.Common.IndicatorState.On ? 256 : 0) |
                         0);
             return ret;
         }
@@ -781,30 +781,30 @@ namespace briteDor.Modules.EFEMs
             if ((DeviceModel.SignalTower != null))
             {
                 if (DeviceModel.SignalTower.Red != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Red.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)1) ? 0x0001 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Red.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.On) ? 0x0001 : 0);
                 if (DeviceModel.SignalTower.Green != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Green.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)1) ? 0x0002 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Green.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.On) ? 0x0002 : 0);
                 if (DeviceModel.SignalTower.Yellow != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Yellow.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)1) ? 0x0004 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Yellow.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.On) ? 0x0004 : 0);
                 if (DeviceModel.SignalTower.Blue != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Blue.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)1) ? 0x0008 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Blue.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.On) ? 0x0008 : 0);
                 if (DeviceModel.SignalTower.White != null)
-                    ret |= (uint)((DeviceModel.SignalTower.White.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)1) ? 0x0010 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.White.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.On) ? 0x0010 : 0);
 
                 if (DeviceModel.SignalTower.Red != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Red.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)2) ? 0x0020 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Red.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.Blinking) ? 0x0020 : 0);
                 if (DeviceModel.SignalTower.Green != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Green.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)2) ? 0x0040 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Green.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.Blinking) ? 0x0040 : 0);
                 if (DeviceModel.SignalTower.Yellow != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Yellow.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)2) ? 0x0080 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Yellow.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.Blinking) ? 0x0080 : 0);
                 if (DeviceModel.SignalTower.Blue != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Blue.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)2) ? 0x0100 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Blue.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.Blinking) ? 0x0100 : 0);
                 if (DeviceModel.SignalTower.White != null)
-                    ret |= (uint)((DeviceModel.SignalTower.White.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)2) ? 0x0200 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.White.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.Blinking) ? 0x0200 : 0);
                 if (DeviceModel.SignalTower.Buzzer1 != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Buzzer1.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)1) ? 0x0400 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Buzzer1.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.On) ? 0x0400 : 0);
                 if (DeviceModel.SignalTower.Buzzer2 != null)
-                    ret |= (uint)((DeviceModel.SignalTower.Buzzer2.StateSetPoint == (MECF.Framework.Common.Device.Bases.TowerLightStatus)1) ? 0x0800 : 0);
+                    ret |= (uint)((DeviceModel.SignalTower.Buzzer2.StateSetPoint == MECF.Framework.Common.Device.Bases.TowerLightStatus.On) ? 0x0800 : 0);
             }
 
 
