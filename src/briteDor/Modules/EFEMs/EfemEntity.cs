@@ -517,9 +517,9 @@ namespace briteDor.Modules.EFEMs
 
         public Dictionary<string, Tuple<uint, uint>> GetSigStatData()
         {
-            var lps = new[] { ModuleName.System, ModuleName.LP1, ModuleName.LP2 };
+            var modules = new[] { ModuleName.System, ModuleName.LP1, ModuleName.LP2 };
               var dict = new Dictionary<string, Tuple<uint, uint>>();
-            foreach (var m in lps)
+            foreach (var m in modules)
             {
                 dict[ModuleName2ProtocolName(m)] = Tuple.Create(GetSigStatData1(m), GetSigStatData2(m));
             }
@@ -611,10 +611,10 @@ namespace briteDor.Modules.EFEMs
                         break;
                 }
             }
-            string d = map;
+            string mapData = map;
             if (lp.IsError)
-                d = string.Empty;
-            SendMessage(string.Format("EVT:MAPDT/{0}/{1}", ModuleName2ProtocolName(ModuleHelper.Converter(lp.Name)), d));
+                mapData = string.Empty;
+            SendMessage(string.Format("EVT:MAPDT/{0}/{1}", ModuleName2ProtocolName(ModuleHelper.Converter(lp.Name)), mapData));
         }
 
         public void SendSigStatEvent(ModuleName module)
