@@ -476,8 +476,8 @@ namespace briteDor.Modules
 
         private void SetInstalledModules()
         {
-            var anInt = Singleton<DeviceDefineManager>.Instance.GetValue<int>("LoadLockQuantity").GetValueOrDefault();
-            switch (anInt)
+            var loadLockQuantity = Singleton<DeviceDefineManager>.Instance.GetValue<int>("LoadLockQuantity").GetValueOrDefault();
+            switch (loadLockQuantity)
             {
                 case 0:
                     IsLL1Installed = false;
@@ -492,8 +492,8 @@ namespace briteDor.Modules
                     break;
             }
 
-            var anInt1 = Singleton<DeviceDefineManager>.Instance.GetValue<int>("BufferQuantity").GetValueOrDefault();
-            switch (anInt1)
+            var bufferQuantity = Singleton<DeviceDefineManager>.Instance.GetValue<int>("BufferQuantity").GetValueOrDefault();
+            switch (bufferQuantity)
             {
                 case 0:
                     IsBuffer1Installed = false;
@@ -509,8 +509,8 @@ namespace briteDor.Modules
                     break;
             }
 
-            var anInt2 = Singleton<DeviceDefineManager>.Instance.GetValue<int>("LoadPortQuantity").GetValueOrDefault();
-            switch (anInt2)
+            var loadPortQuantity = Singleton<DeviceDefineManager>.Instance.GetValue<int>("LoadPortQuantity").GetValueOrDefault();
+            switch (loadPortQuantity)
             {
                 case 0:
                     IsLP1Installed = false;
@@ -527,14 +527,10 @@ namespace briteDor.Modules
                     break;
             }
 
-            var anBool = Singleton<DeviceDefineManager>.Instance.GetValue<bool>("AlignerInstalled").GetValueOrDefault();
-            IsAligner1Installed = anBool;
+            IsAligner1Installed = Singleton<DeviceDefineManager>.Instance.GetValue<bool>("AlignerInstalled").GetValueOrDefault();
 
-            var anBool1 = Singleton<DeviceDefineManager>.Instance.GetValue<bool>("FlipperInstalled").GetValueOrDefault();
-
-            IsFlipper1Installed = anBool1;
-            var anInt3 = Singleton<DeviceDefineManager>.Instance.GetValue<int>("BufferSlot").GetValueOrDefault();
-            BufferNum = anInt3;
+            IsFlipper1Installed = Singleton<DeviceDefineManager>.Instance.GetValue<bool>("FlipperInstalled").GetValueOrDefault();
+            BufferNum = Singleton<DeviceDefineManager>.Instance.GetValue<int>("BufferSlot").GetValueOrDefault();
 
         }
 
