@@ -79,7 +79,7 @@ namespace briteDor.Modules
         }
         
 
-        #region Rountine
+        #region Routine
 
         WaferMappingRoutine _waferMapRoutine;
         LoadFoupRoutine _loadFoupRoutine;
@@ -717,10 +717,10 @@ namespace briteDor.Modules
         {
             if (param.Length != 0)
             {
-                var anMod = param[2].ToString().Split('|');
-                LogObject.Info("Cycle", $"经过module：{anMod}");
+                var moduleNames = param[2].ToString().Split('|');
+                LogObject.Info("Cycle", $"经过module：{moduleNames}");
                 List<ModuleName> mods = new List<ModuleName>();
-                anMod.ToList().ForEach(mod =>
+                moduleNames.ToList().ForEach(mod =>
                 {
                     if (!string.IsNullOrEmpty(mod))
                     {
@@ -792,7 +792,7 @@ namespace briteDor.Modules
 
         private bool fChangeCassette(params object[] param)
         {
-            var anCassette = param[0].ToString();
+            var cassette = param[0].ToString();
             switch (fsm.State)
             {
                 case (int)RtState.Transfer:
@@ -800,17 +800,17 @@ namespace briteDor.Modules
                 case (int)RtState.Cycle:
                     return true;
                 case (int)RtState.MapWafer:
-                    return anCassette == _waferMapRoutine.Source.ToString();
+                    return cassette == _waferMapRoutine.Source.ToString();
                    
                 case (int)RtState.Pick:
-                    if (anCassette == _pickRoutine.Source.ToString())
+                    if (cassette == _pickRoutine.Source.ToString())
                     {
                         Robot.Stop();
                         return true;
                     }
                     break;
                 case (int)RtState.Place:
-                    if (anCassette == _placeRoutine.Station.ToString())
+                    if (cassette == _placeRoutine.Station.ToString())
                     {
                         Robot.Stop();
                         return true;
@@ -1477,9 +1477,9 @@ namespace briteDor.Modules
         }
         public void MapBuffer()
         {
-            var anList = new List<bool>() { false, false, false, false, false };
+            var bufferSensors = new List<bool>() { false, false, false, false, false };
             int index = 0;
-            foreach (var info in anList)
+            foreach (var info in bufferSensors)
             {
                 if (!info && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.Buffer, index))
                     Singleton<WaferManager>.Instance.CreateWafer(ModuleName.Buffer, index, WaferStatus.Normal, WaferType.Normal);
@@ -1488,18 +1488,18 @@ namespace briteDor.Modules
                 index++;
             }
 
-            var anList1 = new List<bool>()
+            var armSensors = new List<bool>()
             {
                 DeviceModel.SensorRBlowerArmhavewafer.Value, DeviceModel.SensorRBupperArmhavewafer.Value,
             };
-            int index1 = 0;
-            foreach (var info in anList1)
+            int armSlot = 0;
+            foreach (var info in armSensors)
             {
-                if (!info && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.Robot, index1))
-                    Singleton<WaferManager>.Instance.CreateWafer(ModuleName.Robot, index1, WaferStatus.Normal, WaferType.Normal);
-                else if (info && Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot, index1))
-                    Singleton<WaferManager>.Instance.DeleteWafer(ModuleName.Robot, index1, (int)WaferStatus.Normal);
-                index1++;
+                if (!info && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.Robot, armSlot))
+                    Singleton<WaferManager>.Instance.CreateWafer(ModuleName.Robot, armSlot, WaferStatus.Normal, WaferType.Normal);
+                else if (info && Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Robot, armSlot))
+                    Singleton<WaferManager>.Instance.DeleteWafer(ModuleName.Robot, armSlot, (int)WaferStatus.Normal);
+                armSlot++;
             }
         }
 
