@@ -27,7 +27,7 @@ namespace briteDor.Modules
     {
         private ModuleName _source = ModuleName.EFEM;
         private ModuleName _destination = ModuleName.EFEM;
-        private LoadPortBaseDevice m_soucelp;
+        private LoadPortBaseDevice m_sourcelp;
         private LoadPortBaseDevice m_destlp;
         RobotBaseDevice m_Robot = null;
         private int cyclewafernum;
@@ -109,12 +109,12 @@ namespace briteDor.Modules
                     _cycleState = RState.Failed;
                     return _cycleState;
                 }
-                 m_soucelp = DEVICE.GetDevice<LoadPortBaseDevice>(_source.ToString());
+                 m_sourcelp = DEVICE.GetDevice<LoadPortBaseDevice>(_source.ToString());
                  m_destlp = DEVICE.GetDevice<LoadPortBaseDevice>(_destination.ToString());
 
-                if (!m_soucelp.IsPlacement)
+                if (!m_sourcelp.IsPlacement)
                 {
-                    LogObject.Error(_name, string.Format("{0} is not Placed", m_soucelp));
+                    LogObject.Error(_name, string.Format("{0} is not Placed", m_sourcelp));
                     return RState.Failed;
                 }
                 m_sourceLoadRoutine = new LoadFoupRoutine(_source);
@@ -130,7 +130,7 @@ namespace briteDor.Modules
 
                 _taskQueue.Add(MovingStatus.Waiting);
 
-                List<ModuleName> t = ((List<ModuleName>)objs[2]);
+                List<ModuleName> passModules = ((List<ModuleName>)objs[2]);
                 module2type.Clear();
 
                 _lstPass = ((List<ModuleName>)objs[2]);
@@ -148,25 +148,25 @@ namespace briteDor.Modules
                     return RState.Failed;
                 }
 
-                if (t.Exists(x => ModuleHelper.IsAligner(x)))
+                if (passModules.Exists(x => ModuleHelper.IsAligner(x)))
                 {
                     _taskQueue.Add(MovingStatus.WaitAlign);
-                    t.FindAll(x => ModuleHelper.IsAligner(x)).ForEach(x => module2type.Add(x, ModuleType.Align));
+                    passModules.FindAll(x => ModuleHelper.IsAligner(x)).ForEach(x => module2type.Add(x, ModuleType.Align));
                 }
-                if (t.Exists(x => ModuleHelper.IsLoadLock(x)))
+                if (passModules.Exists(x => ModuleHelper.IsLoadLock(x)))
                 {
                     _taskQueue.Add(MovingStatus.WaitProcess);
-                    t.FindAll(x => ModuleHelper.IsLoadLock(x)).ForEach(x => module2type.Add(x, ModuleType.PM));
+                    passModules.FindAll(x => ModuleHelper.IsLoadLock(x)).ForEach(x => module2type.Add(x, ModuleType.PM));
                 }
-                if (t.Exists(x => ModuleHelper.IsBuffer(x)))
+                if (passModules.Exists(x => ModuleHelper.IsBuffer(x)))
                 {
                     _taskQueue.Add(MovingStatus.WaitCool);
-                    t.FindAll(x => ModuleHelper.IsBuffer(x)).ForEach(x => module2type.Add(x, ModuleType.Cool));
+                    passModules.FindAll(x => ModuleHelper.IsBuffer(x)).ForEach(x => module2type.Add(x, ModuleType.Cool));
                 }
-                if (t.Exists(x => ModuleHelper.IsTurnOverStation(x)))
+                if (passModules.Exists(x => ModuleHelper.IsTurnOverStation(x)))
                 {
                     _taskQueue.Add(MovingStatus.WaitFlip);
-                    t.FindAll(x => ModuleHelper.IsTurnOverStation(x)).ForEach(x => module2type.Add(x, ModuleType.Flip));
+                    passModules.FindAll(x => ModuleHelper.IsTurnOverStation(x)).ForEach(x => module2type.Add(x, ModuleType.Flip));
                 }
 
                 
@@ -235,7 +235,7 @@ namespace briteDor.Modules
         #region 等待Lp Load Done
         public bool LPTaskDone()
         {
-            if (!m_soucelp.IsMapped || !m_soucelp.IsLoaded)
+            if (!m_sourcelp.IsMapped || !m_sourcelp.IsLoaded)
             {
                 if (m_sourceLoadRoutine.Monitor() == RState.Failed || m_sourceLoadRoutine.Monitor() == RState.Timeout)
                 {
@@ -276,11 +276,11 @@ namespace briteDor.Modules
                 if (WaferManager.Instance.CheckHasWafer(_source, i))
                 {
                     cyclewafernum++;
-                    WaferInfo t = WaferManager.Instance.GetWafer(_source, i);
-                    t.SubstE90Status = EnumE90Status.INPROCESS;
-                    t.DestinationStation = (int)_destination;
-                    t.DestinationSlot = i;
-                    t.IsChecked = false;
+                    WaferInfo wafer = WaferManager.Instance.GetWafer(_source, i);
+                    wafer.SubstE90Status = EnumE90Status.INPROCESS;
+                    wafer.DestinationStation = (int)_destination;
+                    wafer.DestinationSlot = i;
+                    wafer.IsChecked = false;
                     WaferManager.Instance.UpdateWaferProcessStatus(_source, i, EnumWaferProcessStatus.InsideFinished);
                     _movingStatus.Add(MovingStatus.Waiting);
                 }
@@ -636,9 +636,8 @@ namespace briteDor.Modules
                 }
                 if (m_Robot.IsReady())
                 {
-                    UpdataWaferNextStation();
-                    var ret1 = EFEMRobotTask();
-                    switch (ret1)
+                    UpdateWaferNextStation();
+                    switch (EFEMRobotTask())
                     {
                         case RState.Failed:
                         case RState.Timeout:
@@ -699,7 +698,7 @@ namespace briteDor.Modules
         #endregion
 
         #region update the Wafer Status
-        private void UpdataWaferNextStation()
+        private void UpdateWaferNextStation()
         {
             WaferInfo[] infos = WaferManager.Instance.GetWafers(_source);
             LogObject.Info("cycle", "更新LP wafer下一刻状态");
@@ -720,7 +719,7 @@ namespace briteDor.Modules
                     }
                     else
                     {
-                        info.NextStation = (int)info.DestinationStation;
+                        info.NextStation = info.DestinationStation;
                         info.NextStationSlot = info.DestinationSlot;
                         WaferManager.Instance.UpdateWaferProcessStatus((ModuleName)info.Station, info.Slot, EnumWaferProcessStatus.Running);
                     }
@@ -742,7 +741,7 @@ namespace briteDor.Modules
                     LogObject.Info("cycle", string.Format("Pass waferInfo:{0}|0", _lstPass[i]));
                     if (i == _lstPass.Count - 1)
                     {
-                        info.NextStation = (int)info.DestinationStation;
+                        info.NextStation = info.DestinationStation;
                         info.NextStationSlot = info.DestinationSlot;
                     }
                     else
