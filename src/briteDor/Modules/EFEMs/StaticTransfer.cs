@@ -51,13 +51,13 @@ namespace briteDor.Modules.EFEMs
         public StaticTransfer()
         {
             robot = DEVICE.GetDevice<RobotBaseDevice>("Robot");
-            int num = 5;
+            int routineCount = 5;
             steps = new Queue<IRoutine>();
-            pickRoutine = new PickRoutine[num];
-            for (int i = 0; i < num; i++)
+            pickRoutine = new PickRoutine[routineCount];
+            for (int i = 0; i < routineCount; i++)
                 pickRoutine[i] = new PickRoutine(ModuleName.System);
-            placeRoutine = new PlaceRoutine[num];
-            for (int i = 0; i < num; i++)
+            placeRoutine = new PlaceRoutine[routineCount];
+            for (int i = 0; i < routineCount; i++)
                 placeRoutine[i] = new PlaceRoutine(ModuleName.System);
 
             alignRoutine = new AlignRoutine[2];
@@ -390,12 +390,12 @@ namespace briteDor.Modules.EFEMs
                     continue;
                 }
 
-                for (int I = 0; I < 25; I++)
+                for (int index = 0; index < 25; index++)
                 {
-                    if (Singleton<WaferManager>.Instance.CheckNoWafer(port.Name, I))
+                    if (Singleton<WaferManager>.Instance.CheckNoWafer(port.Name, index))
                     {
                         lpModule = (ModuleName)Enum.Parse(typeof(ModuleName), port.Name);
-                        slot = I;
+                        slot = index;
                         return true;
                     }
                 }
