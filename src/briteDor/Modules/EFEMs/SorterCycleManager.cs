@@ -21,7 +21,7 @@ namespace briteDor.Modules.EFEMs
     {
         private LoadPortBaseDevice m_destlp = null;
         RobotBaseDevice m_robot = null;
-        private LoadPortBaseDevice m_soucelp = null;
+        private LoadPortBaseDevice m_sourcelp = null;
         private double elapsedTime = 0;
         private double lastTime = 0;
         private int WaferCount = 0;
@@ -33,7 +33,7 @@ namespace briteDor.Modules.EFEMs
         private ModuleName _toStation;
         public ModuleName OriginStation { get { return _originStation; } }
         public ModuleName ToStation { get { return _toStation; } }
-        private List<ModuleName> _1stPassThrough = new List<ModuleName>();
+        private List<ModuleName> _lstPassThrough = new List<ModuleName>();
         public double CycleMoveTime { get; private set; }
         public int CycleWaferCount { get; set; }
         private IEfemPickRoutine m_pickRoutine = null;
@@ -83,18 +83,18 @@ namespace briteDor.Modules.EFEMs
 
             ModuleName lp_source = (ModuleName)objs[0];
             ModuleName lp_dest = (ModuleName)objs[1];
-            string[] _passthroups = (string[])objs[2];
+            string[] passThroughs = (string[])objs[2];
 
             _originStation = lp_source;
             _toStation = lp_dest;
 
-            _1stPassThrough.Clear();
-            foreach (var p in _passthroups)
+            _lstPassThrough.Clear();
+            foreach (var p in passThroughs)
             {
                 ModuleName tempName;
                 if (!Enum.TryParse<ModuleName>(p, out tempName))
                     return RState.Failed;
-                _1stPassThrough.Add(tempName);
+                _lstPassThrough.Add(tempName);
             }
 
             Clear();
@@ -117,9 +117,9 @@ namespace briteDor.Modules.EFEMs
                 return RState.Failed;
             }
 
-            m_soucelp = DEVICE.GetDevice<LoadPortBaseDevice>(lp_source.ToString());
+            m_sourcelp = DEVICE.GetDevice<LoadPortBaseDevice>(lp_source.ToString());
             m_destlp = DEVICE.GetDevice<LoadPortBaseDevice>(lp_dest.ToString());
-            if (m_soucelp.DockState == Aitex.Sorter.Common.FoupDockState.Docked)
+            if (m_sourcelp.DockState == Aitex.Sorter.Common.FoupDockState.Docked)
             {
                 m_sourceLoadRoutine._chamber = _originStation;
                 if (m_sourceLoadRoutine.Start() == RState.Failed)
@@ -131,7 +131,7 @@ namespace briteDor.Modules.EFEMs
                 }
             }
 
-            if (m_soucelp.Name != m_destlp.Name && m_destlp.DockState == Aitex.Sorter.Common.FoupDockState.Docked)
+            if (m_sourcelp.Name != m_destlp.Name && m_destlp.DockState == Aitex.Sorter.Common.FoupDockState.Docked)
             {
                 m_destLoadRoutine._chamber = _toStation;
                 if (m_destLoadRoutine.Start() == RState.Failed)
