@@ -1,4 +1,4 @@
-// 替身: 外部框架 Aitex.Core.RT.Fsm (Entity / StateMachine) 的替代实现, 按调用方写成
+// 替身: 外部框架 Aitex.Core.RT.Fsm (Entity / StateMachine) 的替代实现
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -1,4 +1,4 @@
-// 替身: 外部框架 MECF.Framework.RT.EquipmentLibrary 设备基类 (机器人/LoadPort) 共用的动作投递辅助, 按调用方写成
+// 替身: 外部框架 MECF.Framework.RT.EquipmentLibrary 设备基类 (机器人/LoadPort) 共用的动作投递辅助
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;

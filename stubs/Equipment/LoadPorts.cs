@@ -1,4 +1,4 @@
-// 替身: 外部框架 MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts(.LoadPortBase) 的替代实现 (LoadPort 基类 LoadPortBaseDevice 与枚举), 按调用方写成
+// 替身: 外部框架 MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts(.LoadPortBase) 的替代实现 (LoadPort 基类 LoadPortBaseDevice 与枚举)
 using System.Linq;
 using Aitex.Core.Common;
 using Aitex.Core.RT.Device;

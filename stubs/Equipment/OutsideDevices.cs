@@ -1,5 +1,5 @@
 // 替身 (占位): 外部设备 OcrReader / OmronRfidReader / OmronBarcodeReader / Ffu / EquipmentMonitor / SimpleBuffer 的简易替代.
-// 手头没有这些设备的协议资料, 只写调用方用到的成员; 读码器接受命令, 忙 0.2 秒, 不产生 ID, RFID 读出写入过的 ID, FFU 设定不会成功.
+// 手头没有这些设备的协议资料, 只有调用方用到的成员; 读码器接受命令, 忙 0.2 秒, 不产生 ID, RFID 读出写入过的 ID, FFU 设定不会成功.
 using Aitex.Core.RT.Log;
 using MECF.Framework.Common.SubstrateTrackings;
 

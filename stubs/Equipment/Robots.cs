@@ -1,4 +1,4 @@
-// 替身: 外部框架 MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots(.RobotBase) 的替代实现 (机器人基类 RobotBaseDevice 与枚举), 按调用方写成
+// 替身: 外部框架 MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robots(.RobotBase) 的替代实现 (机器人基类 RobotBaseDevice 与枚举)
 using System;
 using Aitex.Core.RT.Device;
 using Aitex.Core.RT.Fsm;

@@ -1,4 +1,4 @@
-// 替身: 外部框架 Aitex.Sorter.Common (手臂/搬送/FOUP/指示灯枚举) 与 MECF.Framework.Common.Schedulers 的替代实现, 按调用方写成
+// 替身: 外部框架 Aitex.Sorter.Common (手臂/搬送/FOUP/指示灯枚举) 与 MECF.Framework.Common.Schedulers 的替代实现
 using System;
 
 namespace Aitex.Sorter.Common

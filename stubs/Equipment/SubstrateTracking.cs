@@ -1,4 +1,4 @@
-// 替身: 外部框架 MECF.Framework.Common.SubstrateTrackings (WaferManager, CarrierManager) 与 Aitex.Core.Common (WaferInfo 及枚举) 的替代实现, 按调用方写成
+// 替身: 外部框架 MECF.Framework.Common.SubstrateTrackings (WaferManager, CarrierManager) 与 Aitex.Core.Common (WaferInfo 及枚举) 的替代实现
 using System.Collections.Generic;
 using System.Linq;
 using Aitex.Core.Common;
