@@ -51,9 +51,6 @@ namespace Aitex.Core.RT.Fsm
         bool CheckAcked(int msg);
     }
 
-    /// <summary>
-    /// 状态机: 消息入队, 在自身线程上执行; 无消息时每个周期触发 FSM_MSG.TIMER
-    /// </summary>
     interface IFsmTable
     {
         void AddTransition(int state, int msg, FsmFunc func, int next);
@@ -61,6 +58,9 @@ namespace Aitex.Core.RT.Fsm
         void AddEnterExit(int state, FsmFunc enter, FsmFunc exit);
     }
 
+    /// <summary>
+    /// 状态机: 消息入队, 在自身线程上执行; 无消息时每个周期触发 FSM_MSG.TIMER
+    /// </summary>
     public class StateMachine<T> : IStateMachine, IFsmTable
     {
         class Trans
