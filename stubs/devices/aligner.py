@@ -1,4 +1,4 @@
-# 替身: 真实设备 预对准器 (pre-aligner) 控制器的 TCP 应答, 供 src/briteDor/Devices/PA/PreAligner.cs 的 TcpPreAligner 驱动对接
+# 替身: 真实设备 预对准器 (pre-aligner) 控制器的 TCP 应答, 供 src/briteDor/Devices/PA/TcpPreAligner.cs 的 TcpPreAligner 驱动对接
 """Pre-aligner stand-in: text lines on TCP 127.0.0.1:<port> (SC "Aligner1.Address").
 
 Start:
