@@ -69,7 +69,6 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
         static readonly object[] ReportedMotions = { "Clamp", "Unclamp", "Dock", "Undock" };
 
         readonly FsmActionGate _gate = new FsmActionGate();
-        LoadPortMsg _pending;
         object[] _executeParam;
         FoupDockState _dockState;
 
@@ -246,7 +245,6 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts.LoadPortBas
                 reason = $"{Name} is {CurrentState}, can not {(msg == LoadPortMsg.Execute ? param[0] : msg)}";
                 return false;
             }
-            _pending = msg;
             if (_gate.Post(Name, fsm, (int)msg, param))
                 return true;
             reason = $"{Name} failed to start {(msg == LoadPortMsg.Execute ? param[0] : msg)}";
