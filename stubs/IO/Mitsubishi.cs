@@ -95,8 +95,8 @@ namespace MECF.Framework.RT.Core.IoProviders
             var bytes = new byte[data.Length * ShortSize];
             for (int i = 0; i < data.Length; i++)
             {
-                bytes[i * 2] = (byte)(data[i] & 0xFF);
-                bytes[i * 2 + 1] = (byte)(data[i] >> 8);
+                bytes[i * ShortSize] = (byte)(data[i] & 0xFF);
+                bytes[i * ShortSize + 1] = (byte)(data[i] >> 8);
             }
             return bytes;
         }
