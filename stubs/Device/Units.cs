@@ -390,7 +390,7 @@ namespace MECF.Framework.Common.Device.Bases
         BLINK,
     }
 
-    /// <summary>同一信号塔在本命名空间下的名字 (SigOut 只引入本命名空间); 配置里建立的就是它</summary>
+    /// <summary>同一信号塔在本命名空间下的名字 (SigoutTask 只引入本命名空间); 配置里建立的就是它</summary>
     public class IoSignalTower : Aitex.Core.RT.Device.Unit.IoSignalTower
     {
         public IoSignalTower(string module, XmlElement node, string ioModule = "") : base(module, node, ioModule)
