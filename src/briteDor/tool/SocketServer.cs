@@ -1,4 +1,4 @@
-// 替身: 缺失的项目类 SocketServer (EFEM 对上位机的 TCP 服务端, 基于 RAppServer/RAppSession) 的补写
+// SocketServer: EFEM 对上位机的 TCP 服务端, 基于 RAppServer/RAppSession
 using briteDor.Devices.EFEM;
 using briteDor.tool.Server;
 using SuperSocket.SocketBase.Config;

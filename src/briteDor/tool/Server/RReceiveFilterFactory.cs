@@ -1,4 +1,4 @@
-// 替身: 缺失的项目类 RReceiveFilterFactory / RReceiveFilter (按起始、结束标记切分请求) 的补写
+// RReceiveFilterFactory / RReceiveFilter: 按起始、结束标记切分请求
 using System.Collections.Generic;
 using System.Text;
 using SuperSocket.Common;

@@ -1,4 +1,4 @@
-// 替身: 缺失的项目类 RRequestInfo (RAppServer 的请求类型) 的补写
+// RRequestInfo: RAppServer 的请求类型
 using SuperSocket.SocketBase.Protocol;
 
 namespace briteDor.tool.Server

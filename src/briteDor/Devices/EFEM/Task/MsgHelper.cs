@@ -1,4 +1,4 @@
-// 补写: 缺失的项目类 MsgHelper / EfemUnitName / SystemModule / MODULE (上位机协议的单元字、模块名)
+// MsgHelper / EfemUnitName / SystemModule / MODULE: 上位机协议的单元字、模块名
 using MECF.Framework.Common.Equipment;
 
 namespace briteDor.Devices.EFEM.Task

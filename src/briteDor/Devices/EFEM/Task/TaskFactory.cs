@@ -1,4 +1,4 @@
-// 补写: 缺失的项目类 TaskFactory (上位机命令 类型/命令字 → 处理它的 TaskT<任务类>)
+// TaskFactory: 上位机命令 类型/命令字 → 处理它的 TaskT<任务类>
 using System;
 using System.Collections.Generic;
 
