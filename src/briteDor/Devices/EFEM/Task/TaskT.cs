@@ -8,7 +8,7 @@ namespace briteDor.Devices.EFEM.Task
     public class TaskT<T> : ITaskT, ICloneable where T : ITask, new()
     {
         private T _imp = default(T);
-        private double _deley = Convert.ToDouble(SC.GetValue<int>("System.TimeLimitEfemComandDelay"));
+        private double _delay = Convert.ToDouble(SC.GetValue<int>("System.TimeLimitEfemComandDelay"));
         private DeviceTimer _timer = new DeviceTimer();
         private string _cmd;
         private string[] _args;
@@ -42,7 +42,7 @@ namespace briteDor.Devices.EFEM.Task
             }
             _args = new string[args.Length];
             args.CopyTo(_args, 0);
-            _timer.Start(_deley * 1000);
+            _timer.Start(_delay * 1000);
             result = string.Format("ACK:{0}", _cmd);
             return true;
         }
