@@ -139,7 +139,7 @@ namespace briteDor.Devices.EFEM.Task
             SystemServerModule systemServerModule = (SystemServerModule)GetEntity("System");
             
            
-            if (!robot.IsBusy && !device.IsBusy && device.IsMapped && Singleton<RouteManager1>.Instance.CheckAcked(26) && Singleton<RouteManager1>.Instance.IsIdle)
+            if (!robot.IsBusy && !device.IsBusy && device.IsMapped && Singleton<RouteManager1>.Instance.CheckAcked((int)RouteManager1.MSG.MapWafer) && Singleton<RouteManager1>.Instance.IsIdle)
             {
                 Singleton<EfemEntity>.Instance.SendMapEvent(device);
                 return true;
