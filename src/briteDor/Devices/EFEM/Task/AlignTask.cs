@@ -65,9 +65,9 @@ namespace briteDor.Devices.EFEM.Task
             }
             if (device.Error)
             {
-                flag1 = ErrorCheckList1.VAC | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.CLAMPON | ErrorCheckList1.CLAMPOF;
-                flag2 = ErrorCheckList2.COMMAND | ErrorCheckList2.CLAMP_S;
-                flag3 = ErrorCheckList3.WAFLOST | ErrorCheckList3.ALIGNNG | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
+                checkList1 = ErrorCheckList1.VAC | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.CLAMPON | ErrorCheckList1.CLAMPOF;
+                checkList2 = ErrorCheckList2.COMMAND | ErrorCheckList2.CLAMP_S;
+                checkList3 = ErrorCheckList3.WAFLOST | ErrorCheckList3.ALIGNNG | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
                 return CheckError(deviceID, out result);
             }
             if (device.Busy) return null;
@@ -117,9 +117,9 @@ namespace briteDor.Devices.EFEM.Task
             var device = DEVICE.GetDevice<Aitex.Core.RT.Device.Unit.IoCoolingBuffer>(deviceID);
             if (device.Error)
             {
-                flag1 = ErrorCheckList1.VAC | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.CLAMPON | ErrorCheckList1.CLAMPOF;
-                flag2 = ErrorCheckList2.COMMAND | ErrorCheckList2.CLAMP_S;
-                flag3 = ErrorCheckList3.WAFLOST | ErrorCheckList3.ALIGNNG | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
+                checkList1 = ErrorCheckList1.VAC | ErrorCheckList1.STALL | ErrorCheckList1.LIMIT | ErrorCheckList1.POSITION | ErrorCheckList1.EMS | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.CLAMPON | ErrorCheckList1.CLAMPOF;
+                checkList2 = ErrorCheckList2.COMMAND | ErrorCheckList2.CLAMP_S;
+                checkList3 = ErrorCheckList3.WAFLOST | ErrorCheckList3.ALIGNNG | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
                 return CheckError(deviceID, out result);
             }
             if (device.Moving) return null;

@@ -23,9 +23,9 @@ namespace briteDor.Devices.EFEM.Task
 
         public bool HasInfoMessage { get; set; }
 
-        protected ErrorCheckList1 flag1 = 0;
-        protected ErrorCheckList2 flag2 = 0;
-        protected ErrorCheckList3 flag3 = 0;
+        protected ErrorCheckList1 checkList1 = 0;
+        protected ErrorCheckList2 checkList2 = 0;
+        protected ErrorCheckList3 checkList3 = 0;
 
         protected int LoadPortQuantity = DeviceDefineManager.Instance.GetValue<int>("LoadPortQuantity").GetValueOrDefault();
         protected int LoadLockQuantity = DeviceDefineManager.Instance.GetValue<int>("LoadLockQuantity").GetValueOrDefault();
@@ -41,17 +41,17 @@ namespace briteDor.Devices.EFEM.Task
 
         public bool CheckError(string device, out string reason)
         {
-            if (flag1.HasFlag(ErrorCheckList1.VAC)) {
+            if (checkList1.HasFlag(ErrorCheckList1.VAC)) {
                 if (!Check<VacPolicy>(device, out reason)) {
                     return false;
                 }
             }
-            if (flag1.HasFlag(ErrorCheckList1.AIR)) {
+            if (checkList1.HasFlag(ErrorCheckList1.AIR)) {
                 if (!Check<AirPolicy>(device, out reason)) {
                     return false;
                 }
             }
-            if (flag1.HasFlag(ErrorCheckList1.EMS)) {
+            if (checkList1.HasFlag(ErrorCheckList1.EMS)) {
                 if (!Check<EMSPolicy>(device, out reason)) {
                     return false;
                 }

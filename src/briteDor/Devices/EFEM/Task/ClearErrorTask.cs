@@ -36,7 +36,7 @@ namespace briteDor.Devices.EFEM.Task
             LoadPortBaseDevice system = DEVICE.GetDevice<LoadPortBaseDevice>(target);
             if (system != null && system.IsError)
             {
-                this.flag3 = ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
+                this.checkList3 = ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
                 return this.CheckError(target, out result);
             }
             else if (system != null && system.IsBusy)

@@ -44,9 +44,9 @@ namespace briteDor.Devices.EFEM.Task
             LoadPortBaseDevice device = DEVICE.GetDevice<LoadPortBaseDevice>(target);
             if (device.IsError)
             {
-                flag1 = ErrorCheckList1.VAC | ErrorCheckList1.SENSOR | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.VACOFF;
-                flag2 = ErrorCheckList2.RRTWAF | ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG | ErrorCheckList2.VAC_S | ErrorCheckList2.SAFTY|ErrorCheckList2.L_KEY_LK;
-                flag3 = ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
+                checkList1 = ErrorCheckList1.VAC | ErrorCheckList1.SENSOR | ErrorCheckList1.COMM | ErrorCheckList1.COMM2 | ErrorCheckList1.VACOFF;
+                checkList2 = ErrorCheckList2.RRTWAF | ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG | ErrorCheckList2.VAC_S | ErrorCheckList2.SAFTY|ErrorCheckList2.L_KEY_LK;
+                checkList3 = ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
                 return CheckError(target, out result);
             }
             else if(!device.IsIdle)

@@ -42,9 +42,9 @@ namespace briteDor.Devices.EFEM.Task
             string target = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
             LoadPortBaseDevice device = DEVICE.GetDevice<LoadPortBaseDevice>(target);
             if (device.IsError) {
-                flag1 = ErrorCheckList1.AIR | ErrorCheckList1.SENSOR | ErrorCheckList1.COMM | ErrorCheckList1.COMM2;
-                flag2 = ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG | ErrorCheckList2.PODMISMATCH | ErrorCheckList2.SAFTY | ErrorCheckList2.LOCKNG;
-                flag3 = ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
+                checkList1 = ErrorCheckList1.AIR | ErrorCheckList1.SENSOR | ErrorCheckList1.COMM | ErrorCheckList1.COMM2;
+                checkList2 = ErrorCheckList2.COMMAND | ErrorCheckList2.PODNG | ErrorCheckList2.PODMISMATCH | ErrorCheckList2.SAFTY | ErrorCheckList2.LOCKNG;
+                checkList3 = ErrorCheckList3.DRIVER | ErrorCheckList3.DRPOWERDOWN | ErrorCheckList3.HARDWARE | ErrorCheckList3.INTERNAL;
                 return CheckError(target, out result);
             }
             else if (!device.IsIdle)

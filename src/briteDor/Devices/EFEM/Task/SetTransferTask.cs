@@ -53,7 +53,7 @@ namespace briteDor.Devices.EFEM.Task
 
             if (device.IsError)
             {
-                flag3 = ErrorCheckList3.INTERNAL;
+                checkList3 = ErrorCheckList3.INTERNAL;
 
                 return CheckError(unit, out result);
             }
