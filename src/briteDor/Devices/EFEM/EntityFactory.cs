@@ -57,8 +57,8 @@ namespace briteDor.Devices.EFEM
             if (MECF.Framework.Common.Equipment.ModuleHelper.IsLoadPort((MECF.Framework.Common.Equipment.ModuleName)System.Enum.Parse(typeof(MECF.Framework.Common.Equipment.ModuleName), name)))
             {
                 System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex(@"[1-9]\d*");
-                int num = int.Parse(reg.Match(name).ToString());
-                if (num > Aitex.Core.Util.Singleton<Aitex.Core.RT.Device.DeviceDefineManager>.Instance.GetValue<int>("LoadPortQuantity"))
+                int portNumber = int.Parse(reg.Match(name).ToString());
+                if (portNumber > Aitex.Core.Util.Singleton<Aitex.Core.RT.Device.DeviceDefineManager>.Instance.GetValue<int>("LoadPortQuantity"))
                     return null;
             }
             switch (name)

@@ -177,24 +177,24 @@ namespace briteDor.Devices.EFEM.Task
             }
             else if (args.StartsWith(MsgHelper.LLLA) || args.StartsWith(MsgHelper.LLA)) {
                 target = ModuleName.LL1;
-                string temp = args.Replace(MsgHelper.LLLA, "").Replace(MsgHelper.LLA, "");
-                if (string.IsNullOrEmpty(temp)) {
+                string slotText = args.Replace(MsgHelper.LLLA, "").Replace(MsgHelper.LLA, "");
+                if (string.IsNullOrEmpty(slotText)) {
                     // 不指定slot默认为1
                     slot = 1;
                     return true;
                 }
-                if (int.TryParse(temp, out slot))
+                if (int.TryParse(slotText, out slot))
                     return true;
             }
             else if (args.StartsWith(MsgHelper.LLLB) || args.StartsWith(MsgHelper.LLB)) {
                 target = ModuleName.LL2;
-                string temp = args.Replace(MsgHelper.LLLB, "").Replace(MsgHelper.LLB, "");
-                if (string.IsNullOrEmpty(temp)) {
+                string slotText = args.Replace(MsgHelper.LLLB, "").Replace(MsgHelper.LLB, "");
+                if (string.IsNullOrEmpty(slotText)) {
                     // 不指定slot默认为1
                     slot = 1;
                     return true;
                 }
-                if (int.TryParse(temp, out slot))
+                if (int.TryParse(slotText, out slot))
                     return true;
             }
             return false;

@@ -47,7 +47,7 @@ namespace briteDor.Devices.EFEM.Task
                 return false;
             }
 
-            bool isWafer = (!Singleton<WaferManager>.Instance.CheckHasWafer(MODULE.AT1, arm == Hand.Blade2 ? 1 : 0));
+            bool noWaferOnArm = (!Singleton<WaferManager>.Instance.CheckHasWafer(MODULE.AT1, arm == Hand.Blade2 ? 1 : 0));
 
             if (!Check<NoReadyPolicy>(unit, out result)
                 || !Check<NoInitCompletedPolicy>(unit, out result)
@@ -74,7 +74,7 @@ namespace briteDor.Devices.EFEM.Task
                 return true;
 
             //start
-            if (isWafer)
+            if (noWaferOnArm)
                 robotInstance.GoTo(arm, name, slot - 1, RobotPostionEnum.GOTO_PICK);
             else
                 robotInstance.GoTo(arm, name, slot - 1, RobotPostionEnum.GOTO_PLACE);

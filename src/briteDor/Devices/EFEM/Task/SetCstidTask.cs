@@ -8,7 +8,7 @@ namespace briteDor.Devices.EFEM.Task
 {
     public class SetCstidTask : CheckImp, ITask
     {
-        private string _param1;
+        private string _port;
 
         public bool Execute(out string result, params string[] args)
         {
@@ -22,7 +22,7 @@ namespace briteDor.Devices.EFEM.Task
                 return false;
             }
 
-            _param1 = args[0];
+            _port = args[0];
 
             if (!Check<NoReadyPolicy>(unit, out result)
                 || !Check<NoInitCompletedPolicy>(unit, out result)
@@ -45,9 +45,9 @@ namespace briteDor.Devices.EFEM.Task
                 return false;
             }
 
-            string newCSTID;
+            string reason;
 
-            lp.Write(args[1], out newCSTID);
+            lp.Write(args[1], out reason);
 
             return true;
         }

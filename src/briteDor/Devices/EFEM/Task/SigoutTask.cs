@@ -45,10 +45,10 @@ namespace briteDor.Devices.EFEM.Task
                 else if (args[2].StartsWith("BLINK"))
                 {
                     state = LightState.BLINK;
-                    var num = args[2].Substring(5);
-                    if (string.IsNullOrWhiteSpace(num))
-                        num = "2";
-                    if (string.IsNullOrEmpty(num) || !int.TryParse(num, out flickTimeMs))
+                    var periodText = args[2].Substring(5);
+                    if (string.IsNullOrWhiteSpace(periodText))
+                        periodText = "2";
+                    if (string.IsNullOrEmpty(periodText) || !int.TryParse(periodText, out flickTimeMs))
                     {
                         result = PARAM_NG;
                         return false;

@@ -18,8 +18,8 @@ namespace briteDor.Devices.EFEM.Task
         {
             string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
 
-            LoadPortServerModule sev = GetEntity(unit) as LoadPortServerModule;
-            if (sev == null)
+            LoadPortServerModule loadport = GetEntity(unit) as LoadPortServerModule;
+            if (loadport == null)
             {
                 result = PARAM_NG;
                 return false;
@@ -72,7 +72,7 @@ namespace briteDor.Devices.EFEM.Task
             if (!Check<NoPodPolicy>(unit, out result))
                 return false;
 
-            if (!sev.Unlock(out result))
+            if (!loadport.Unlock(out result))
                 return false;
 
             return true;

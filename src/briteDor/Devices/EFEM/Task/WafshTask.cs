@@ -22,8 +22,8 @@ namespace briteDor.Devices.EFEM.Task
         {
             string unit = Args2Unit(args.Length > 0 ? args[0] : string.Empty);
 
-            SystemServerModule sev = (SystemServerModule)GetEntity("System");
-            if (sev == null)
+            SystemServerModule systemServer = (SystemServerModule)GetEntity("System");
+            if (systemServer == null)
             {
                 result = PARAM_NG;
                 return false;
@@ -82,7 +82,7 @@ namespace briteDor.Devices.EFEM.Task
                 return false;
             if (Singleton<DeviceDefineManager>.Instance.GetValue<bool>("WAFSHEnable") == false)
             {
-                if (!sev.MapWafer(unit, out result))
+                if (!systemServer.MapWafer(unit, out result))
                     return false;
             }
             else
