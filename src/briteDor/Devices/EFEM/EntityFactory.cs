@@ -56,8 +56,7 @@ namespace briteDor.Devices.EFEM
             if (string.IsNullOrEmpty(name)) return null;
             if (MECF.Framework.Common.Equipment.ModuleHelper.IsLoadPort((MECF.Framework.Common.Equipment.ModuleName)System.Enum.Parse(typeof(MECF.Framework.Common.Equipment.ModuleName), name)))
             {
-                System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex(@"[1-9]\d*");
-                int portNumber = int.Parse(reg.Match(name).ToString());
+                int portNumber = int.Parse(new System.Text.RegularExpressions.Regex(@"[1-9]\d*").Match(name).ToString());
                 if (portNumber > Aitex.Core.Util.Singleton<Aitex.Core.RT.Device.DeviceDefineManager>.Instance.GetValue<int>("LoadPortQuantity"))
                     return null;
             }

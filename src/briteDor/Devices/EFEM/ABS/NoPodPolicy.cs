@@ -12,8 +12,7 @@ namespace briteDor.Devices.EFEM.ABS
             reason = string.Empty;
             if (device == "SignalTower")
                 return true;
-            bool flag1 = ModuleHelper.IsLoadPort(ModuleHelper.Converter(device));
-            if (!flag1)
+            if (!ModuleHelper.IsLoadPort(ModuleHelper.Converter(device)))
                 return true;
             LoadPortBaseDevice loadPortBaseDevice = DEVICE.GetDevice<LoadPortBaseDevice>(device);
             if (loadPortBaseDevice.IsPresent && loadPortBaseDevice.IsPlacement)

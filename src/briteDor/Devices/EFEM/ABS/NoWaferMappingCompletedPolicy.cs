@@ -10,8 +10,7 @@ namespace briteDor.Devices.EFEM.ABS
         public bool Check(string device, out string reason)
         {
             reason = string.Empty;
-            bool flag = ModuleHelper.IsLoadPort(ModuleHelper.Converter(device));
-            if (!flag || DEVICE.GetDevice<LoadPortBaseDevice>(device).IsMapped)
+            if (!ModuleHelper.IsLoadPort(ModuleHelper.Converter(device)) || DEVICE.GetDevice<LoadPortBaseDevice>(device).IsMapped)
                 return true;
             reason = "NOMAPCMPL";
             return false;

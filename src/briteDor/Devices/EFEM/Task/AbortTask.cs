@@ -32,10 +32,7 @@ namespace briteDor.Devices.EFEM.Task
             Singleton<EfemEntity>.Instance.SetSystemUnHold();
 
 
-            var homeResult = DEVICE.GetDevice<RobotBaseDevice>(deviceID).Home(null);
-
-        
-            return homeResult;
+            return DEVICE.GetDevice<RobotBaseDevice>(deviceID).Home(null);
         }
 
         public bool? Monitor(out string result, params string[] args)

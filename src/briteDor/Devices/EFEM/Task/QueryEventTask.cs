@@ -38,9 +38,7 @@ namespace briteDor.Devices.EFEM.Task
             EfemEventType eventType;
             Enum.TryParse(args[0], out eventType);
 
-            IServerModule module = GetEntity("System");
-
-            result = ((SystemServerModule)module).IsEventEnabled(eventType) ? string.Format("ON") : string.Format("OFF");
+            result = ((SystemServerModule)GetEntity("System")).IsEventEnabled(eventType) ? string.Format("ON") : string.Format("OFF");
 
             return true;
         }

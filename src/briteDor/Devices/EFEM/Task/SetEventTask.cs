@@ -33,9 +33,7 @@ namespace briteDor.Devices.EFEM.Task
             if (!Check<NoReadyPolicy>(unit, out result) || !Check<MaintenancePolicy>(unit, out result))
                 return false;
 
-            IServerModule module = GetEntity(unit);
-
-            ((SystemServerModule)module).SetEvent(eventType, value);
+            ((SystemServerModule)GetEntity(unit)).SetEvent(eventType, value);
 
             return true;
         }

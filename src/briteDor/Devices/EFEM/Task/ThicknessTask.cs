@@ -28,7 +28,7 @@ namespace briteDor.Devices.EFEM.Task
 
             if (CheckIsPort(unit))
             {
-                SC.SetItemValueFromString("CarrierInfo." + unit + "ThicknessType", args[1].ToString());
+                SC.SetItemValueFromString("CarrierInfo." + unit + "ThicknessType", args[1]);
              
                 return true;
             }
