@@ -1,4 +1,4 @@
-// 补写: 项目缺失的 briteDor.FSM.ModuleRoutineBase 与其链式步骤执行器 RoutineRunner (按 23 个 routine 的调用写成)
+// briteDor.FSM.ModuleRoutineBase 与其链式步骤执行器 RoutineRunner
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,4 +1,4 @@
-// 补写: 项目缺失的 WaferMappingRoutine (RouteManager1 MSG.MapWafer): 由 robot 扫描 load port 各槽
+// WaferMappingRoutine (RouteManager1 MSG.MapWafer): 由 robot 扫描 load port 各槽
 using Aitex.Core.RT.Device;
 using Aitex.Core.RT.SCCore;
 using briteDor.Devices;
