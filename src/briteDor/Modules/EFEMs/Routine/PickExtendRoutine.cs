@@ -139,7 +139,7 @@ namespace briteDor.Modules.EFEMs.Routine
             switch (Blade)
             {
                 case Hand.Blade1:
-                    if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade))
+                    if (!CheckSensorHasWafer(ModuleName.Robot, (int)Blade))
                     {
                         LogObject.Error("Robot", string.Format("{0} not Has Wafer", Blade));
                         EV.PostMessage(ModuleName.System.ToString(), EventEnum.NoWaferInRobot);
@@ -149,7 +149,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 case Hand.Blade2:
                     for (int i = 0; i < robot.Blade2Slots; i++)
                     {
-                        if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Hand.Blade2 + i))
+                        if (!CheckSensorHasWafer(ModuleName.Robot, (int)Hand.Blade2 + i))
                         {
                             LogObject.Error("Robot", string.Format("{0} {1} not Has Wafer", Blade, i));
                             EV.PostMessage(ModuleName.System.ToString(), EventEnum.NoWaferInRobot);
@@ -161,7 +161,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 default:
                     for (int i = 0; i < robot.Blade2Slots + 1; i++)
                     {
-                        if (!CheckSeneorHasWafer(ModuleName.Robot, i))
+                        if (!CheckSensorHasWafer(ModuleName.Robot, i))
                         {
                             LogObject.Error("Robot", string.Format("{0} {1} not Has Wafer", Blade, i));
                             EV.PostMessage(ModuleName.System.ToString(), EventEnum.NoWaferInRobot);
@@ -215,7 +215,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         EV.PostMessage(ModuleName.System.ToString(), EventEnum.HasWaferInRobot);
                         return false;
                     }
-                    if (ModuleHelper.IsBuffer(Source) && !CheckSeneorHasWafer(Source, Slot))
+                    if (ModuleHelper.IsBuffer(Source) && !CheckSensorHasWafer(Source, Slot))
                     {
                         EV.PostWarningLog(Source.ToString(), $"Can not pick wafer from buffer, Buffer slot has no wafer.");
                         return false;
@@ -243,7 +243,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
                         if (ModuleHelper.IsBuffer(Source))
                         {
-                            isNeedCheck = CheckSeneorHasWafer(Source, Slot + i);
+                            isNeedCheck = CheckSensorHasWafer(Source, Slot + i);
                             if (!isNeedCheck)
                             {
                                 EV.PostWarningLog(Source.ToString(), $"Can not pick wafer from buffer, Buffer slot has no wafer.");
@@ -278,7 +278,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         }
                         if (ModuleHelper.IsBuffer(Source)&&Blade==Hand.Dual)
                         {
-                            ischeck &= CheckSeneorHasWafer(Source, Slot+i);
+                            ischeck &= CheckSensorHasWafer(Source, Slot+i);
                             if (!ischeck)
                             {
                                 EV.PostWarningLog(Source.ToString(), $"Can not pick wafer from buffer, Buffer slot has no wafer.");
@@ -448,7 +448,7 @@ namespace briteDor.Modules.EFEMs.Routine
             return slot == 0 ? !robot.IsWaferPresenceOnBlade1 : !robot.IsWaferPresenceOnBlade2;
         }
 
-        protected bool CheckSeneorHasWafer(ModuleName chamber, int slot)
+        protected bool CheckSensorHasWafer(ModuleName chamber, int slot)
         {
             if (SC.GetValue<bool>("System.IsSimulatorMode"))
             {

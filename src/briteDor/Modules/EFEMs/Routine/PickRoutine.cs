@@ -146,7 +146,7 @@ namespace briteDor.Modules.EFEMs.Routine
             switch (Blade)
             {
                 case Hand.Blade1:
-                    if (!CheckSeneorHasWafer(RobotInfo.MODULE, (int)Blade))
+                    if (!CheckSensorHasWafer(RobotInfo.MODULE, (int)Blade))
                     {
                         LogObject.Error("Robot", "Wafer Is Not Detected on blade1 After Pick");
                         EV.PostMessage(ModuleName.System.ToString(), EventEnum.WaferIsNotDetectedOnBladeAfterPick);
@@ -156,7 +156,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 case Hand.Blade2:
                     for (int i = 0; i < robot.Blade2Slots; i++)
                     {
-                        if (!CheckSeneorHasWafer(RobotInfo.MODULE, 1 + i))
+                        if (!CheckSensorHasWafer(RobotInfo.MODULE, 1 + i))
                         {
                             LogObject.Error("Robot", "Wafer Is Not Detected on blade2 After Pick");
                             EV.PostMessage(ModuleName.System.ToString(), EventEnum.WaferIsNotDetectedOnBladeAfterPick);
@@ -167,7 +167,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 default:
                     for (int i = 0; i < robot.Blade2Slots + 1; i++)
                     {
-                        if (!CheckSeneorHasWafer(RobotInfo.MODULE, i))
+                        if (!CheckSensorHasWafer(RobotInfo.MODULE, i))
                         {
                             EV.PostMessage(ModuleName.System.ToString(), EventEnum.WaferIsNotDetectedOnBladeAfterPick);
                             return false;
@@ -231,7 +231,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         return false;
                     }
                     //检查pm 是否有片
-                    if (Source.IsBuffer() && !CheckSeneorHasWafer(Source, Slot))
+                    if (Source.IsBuffer() && !CheckSensorHasWafer(Source, Slot))
                     {
                         EV.PostWarningLog(Source.ToString(), "Can not pick wafer from buffer, Buffer slot has no wafer.");
                         return false;
@@ -254,7 +254,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         //check pm has wafer
                         if (Source.IsBuffer())
                         {
-                            bBufferHaveWafer = CheckSeneorHasWafer(Source, Slot + i);
+                            bBufferHaveWafer = CheckSensorHasWafer(Source, Slot + i);
                             if (!bBufferHaveWafer)
                             {
                                 EV.PostWarningLog(Source.ToString(), "Can not pick wafer from buffer, Buffer slot has no wafer.");
@@ -284,7 +284,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         }
                         if (Source.IsBuffer() && Blade == Hand.Align)
                         {
-                            haveWafer &= CheckSeneorHasWafer(Source, Slot + i);
+                            haveWafer &= CheckSensorHasWafer(Source, Slot + i);
                             if (!haveWafer)
                             {
                                 EV.PostWarningLog(Source.ToString(), "Can not pick wafer from buffer, Buffer slot has no wafer.");
@@ -539,7 +539,7 @@ namespace briteDor.Modules.EFEMs.Routine
             return !robot.IsWaferPresenceOnBlade2;
         }
 
-        protected bool CheckSeneorHasWafer(ModuleName chamber, int slot)
+        protected bool CheckSensorHasWafer(ModuleName chamber, int slot)
         {
             if (SC.GetValue<bool>("System.IsSimulatorMode"))
             {

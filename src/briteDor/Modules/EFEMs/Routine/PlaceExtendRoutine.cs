@@ -196,7 +196,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         return false;
                     }
                     //检查机械手光纤
-                    if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade))
+                    if (!CheckSensorHasWafer(ModuleName.Robot, (int)Blade))
                     {
                         return false;
                     }
@@ -213,7 +213,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         }
                         t &= WaferManager.Instance.CheckWafer(ModuleName.Robot, first + i, WaferStatus.Normal);
                         //检查机械手光纤
-                        if (!CheckSeneorHasWafer(ModuleName.Robot, first + i))
+                        if (!CheckSensorHasWafer(ModuleName.Robot, first + i))
                         {
                             return false;
                         }
@@ -393,7 +393,7 @@ namespace briteDor.Modules.EFEMs.Routine
             return false;
 
         }
-        protected bool CheckSeneorHasWafer(ModuleName chamber, int slot)
+        protected bool CheckSensorHasWafer(ModuleName chamber, int slot)
         {
             if (SC.GetValue<bool>("System.IsSimulatorMode") || chamber != ModuleName.Robot)
             {

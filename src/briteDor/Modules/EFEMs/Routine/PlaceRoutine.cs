@@ -349,7 +349,7 @@ namespace briteDor.Modules.EFEMs.Routine
                     {
                         return false;
                     }
-                    if (!CheckSeneorHasWafer(ModuleName.Robot, (int)Blade))
+                    if (!CheckSensorHasWafer(ModuleName.Robot, (int)Blade))
                     {
                         return false;
                     }
@@ -366,7 +366,7 @@ namespace briteDor.Modules.EFEMs.Routine
                             return false;
                         }
                         bl2 &= Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, first + s, WaferStatus.Normal);
-                        if (!CheckSeneorHasWafer(ModuleName.Robot, first + s))
+                        if (!CheckSensorHasWafer(ModuleName.Robot, first + s))
                         {
                             return false;
                         }
@@ -384,7 +384,7 @@ namespace briteDor.Modules.EFEMs.Routine
             EV.PostWarningLog(this.Station.ToString(), "Can not place wafer to buffer, buffer isn't pick position.");
             return false;
         }
-        private bool CheckSeneorHasWafer(ModuleName robot, int slot)
+        private bool CheckSensorHasWafer(ModuleName robot, int slot)
         {
             if (SC.GetValue<bool>("System.IsSimulatorMode") || robot != ModuleName.Robot)
                 return Singleton<WaferManager>.Instance.CheckHasWafer(robot, slot);

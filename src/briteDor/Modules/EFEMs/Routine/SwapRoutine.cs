@@ -170,7 +170,7 @@ namespace briteDor.Modules.EFEMs.Routine
                     return false;
                 }
 
-                if (!CheckSeneorHasWafer(ModuleName.Robot, 1))
+                if (!CheckSensorHasWafer(ModuleName.Robot, 1))
                 {
                     EV.PostMessage($"{ModuleName.System}", EventEnum.RobotSwapWaferError);
                     return false;
@@ -183,7 +183,7 @@ namespace briteDor.Modules.EFEMs.Routine
                     return false;
                 }
 
-                if (!CheckSeneorHasWafer(ModuleName.Robot, 0))
+                if (!CheckSensorHasWafer(ModuleName.Robot, 0))
                 {
                     return false;
                 }
@@ -347,7 +347,7 @@ namespace briteDor.Modules.EFEMs.Routine
                     return false;
                 }
 
-                if (CheckSeneorHasWafer(ModuleName.Robot, 0))
+                if (CheckSensorHasWafer(ModuleName.Robot, 0))
                 {
                     return false;
                 }
@@ -377,7 +377,7 @@ namespace briteDor.Modules.EFEMs.Routine
                     return false;
                 }
 
-                if (CheckSeneorHasWafer(ModuleName.Robot, 1))
+                if (CheckSensorHasWafer(ModuleName.Robot, 1))
                 {
                     return false;
                 }
@@ -660,7 +660,7 @@ namespace briteDor.Modules.EFEMs.Routine
             return WaferManager.Instance.CheckNoWafer(chamber, slot);
         }
 
-        protected bool CheckSeneorHasWafer(ModuleName chamber, int slot)
+        protected bool CheckSensorHasWafer(ModuleName chamber, int slot)
         {
             if (SC.GetValue<bool>("System.IsSimulatorMode"))
                 return WaferManager.Instance.CheckHasWafer(chamber, slot);
