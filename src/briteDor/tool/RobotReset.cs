@@ -54,12 +54,12 @@ namespace briteDor.tool
         /// </summary>
         public RState Monitor()
         {
-            Runner.Run(RobotResetStep.RobotReset, fCheckRobotState, timeout)
-                                  .End(RobotResetStep.CheckRobotState, fRobotReset, timeout);
+            Runner.Run(RobotResetStep.RobotReset, fRobotReset, timeout)
+                                  .End(RobotResetStep.CheckRobotState, fCheckRobotState, timeout);
             return Runner.Status;
         }
 
-        private bool fCheckRobotState()
+        private bool fRobotReset()
         {
             robot.RobotReset();
             LogObject.Info(header, "机械臂开始重置");
@@ -68,7 +68,7 @@ namespace briteDor.tool
 
         }
 
-        private bool fRobotReset()
+        private bool fCheckRobotState()
         {
 
             if (!robot.IsBusy && robot.RobotState != RobotStateEnum.INITFAIL && robot.RobotState == RobotStateEnum.IDLE)
@@ -183,11 +183,11 @@ namespace briteDor.tool
         public RState Monitor()
         {
             Runner.Run(RobotArmHomeStep.RobotArmHome, fRobotArmHome, timeout)
-                .End(RobotArmHomeStep.End, fFindName, timeout);
+                .End(RobotArmHomeStep.End, fLogRobotState, timeout);
             return Runner.Status;
         }
 
-        private bool fFindName()
+        private bool fLogRobotState()
         {
             Trace.WriteLine("robot status:" + robot.RobotState.ToString());
             return true;
