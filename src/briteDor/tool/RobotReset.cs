@@ -195,19 +195,19 @@ namespace briteDor.tool
         private bool fRobotArmHome()
         {
             Trace.WriteLine(header + " and  state is " + robot.RobotState.ToString());
-            ((Entity)robot).PostMsg(9);
+            robot.PostMsg(9);
             if (robot.Home(null))
             {
 
                 Trace.WriteLine("home成功");
                 LogObject.Info(header, "home成功");
-                ((Entity)robot).PostMsg(10);
+                robot.PostMsg(10);
                 return true;
             }
             else
             {
                 Trace.WriteLine("home失败");
-                ((Entity)robot).PostMsg(6);
+                robot.PostMsg(6);
                 return false;
             }
         }
