@@ -29,7 +29,7 @@ namespace briteDor.Modules.EFEMs.Routine
         }
 
         private PreAligner aligner;
-        private bool flag;
+        private bool _alignedForReadID;
 
         public double Notch { get; set; }
 
@@ -59,7 +59,7 @@ namespace briteDor.Modules.EFEMs.Routine
             _scReaderTimeout = SC.GetConfigItem("OcrReader.TimeLimitForWID");
             _scReadLaserNotch = SC.GetConfigItem("Aligner.AlignerReadAngle");
             aligner = DEVICE.GetDevice<PreAligner>("Aligner1");
-            flag = false;
+            _alignedForReadID = false;
         }
 
         public RState Start(params object[] objs)
@@ -173,7 +173,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         bool AlignerMoveUp()
         {
-            if (check1())
+            if (NeedAlignForReadID())
                 {
                 var isSuccess = aligner.LiftUp(out string err);
                 if (isSuccess)
@@ -193,7 +193,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         bool ReleaseAlign()
         {
-            if (check1())
+            if (NeedAlignForReadID())
             {
                 var isSuccess = aligner.Release(Hand.AutoMapBlade2, out string err);
                 if (isSuccess)
@@ -213,7 +213,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         bool CheckAlignReady()
         {
-            if (check1())
+            if (NeedAlignForReadID())
             {
                 if (!aligner.Busy)
                 {
@@ -232,7 +232,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         bool AlignWafer()
         {
-            if (check1())
+            if (NeedAlignForReadID())
             {
                 var isSuccess = aligner.Align(_fReadLaserNotch, out string err);
                 if (isSuccess)
@@ -252,7 +252,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         bool AlignerMoveUp1()
         {
-            if (check2())
+            if (NeedAlignToNotch())
             {
                 var isSuccess = aligner.LiftUp(out string err);
                 if (isSuccess)
@@ -272,7 +272,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         bool ReleaseAlign1()
         {
-            if (check2())
+            if (NeedAlignToNotch())
             {
                 var isSuccess = aligner.Release(Hand.AutoMapBlade2, out string err);
                 if (isSuccess)
@@ -292,7 +292,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         bool CheckAlignReady1()
         {
-            if (check2())
+            if (NeedAlignToNotch())
             {
                 if (!aligner.Busy)
                 {
@@ -311,7 +311,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         bool AlignWafer1()
         {
-            if (check2())
+            if (NeedAlignToNotch())
             {
                 var isSuccess = aligner.Align(Notch, out string err);
                 if (isSuccess)
@@ -333,20 +333,20 @@ namespace briteDor.Modules.EFEMs.Routine
         {
         }
 
-        bool check2()
+        bool NeedAlignToNotch()
         {
-            return (!flag || Math.Abs(Notch - _fReadLaserNotch) > 0.01);
+            return (!_alignedForReadID || Math.Abs(Notch - _fReadLaserNotch) > 0.01);
         }
-        bool check1()
+        bool NeedAlignForReadID()
         {
             if (((int)Option & (int)MoveOption.AlignOption1) == (int)MoveOption.AlignOption1 || ((int)Option & (int)MoveOption.AlignOption2) == (int)MoveOption.AlignOption2)
             {
-                flag = true;
+                _alignedForReadID = true;
                 return true;
             }
             else
             {
-                flag = false;
+                _alignedForReadID = false;
                 return false;
             }
         }
