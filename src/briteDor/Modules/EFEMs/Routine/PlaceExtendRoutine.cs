@@ -203,7 +203,7 @@ namespace briteDor.Modules.EFEMs.Routine
                     break;
                 case Hand.Blade2:
                 default:
-                    bool t = true;
+                    bool robotHasWafers = true;
                     int first = Blade == Hand.Blade2 ? (int)Hand.Blade2 : 0;//Blade2 用机械手槽 1..Blade2Slots, 双臂用槽 0..Blade2Slots
                     for (int i = 0; i < robot.Blade2Slots + 1 - first; i++)
                     {
@@ -211,14 +211,14 @@ namespace briteDor.Modules.EFEMs.Routine
                         {
                             return false;
                         }
-                        t &= WaferManager.Instance.CheckWafer(ModuleName.Robot, first + i, WaferStatus.Normal);
+                        robotHasWafers &= WaferManager.Instance.CheckWafer(ModuleName.Robot, first + i, WaferStatus.Normal);
                         //检查机械手光纤
                         if (!CheckSensorHasWafer(ModuleName.Robot, first + i))
                         {
                             return false;
                         }
                     }
-                    if (!t)
+                    if (!robotHasWafers)
                     {
                         return false;
                     }

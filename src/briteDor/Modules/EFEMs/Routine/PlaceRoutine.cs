@@ -315,10 +315,10 @@ namespace briteDor.Modules.EFEMs.Routine
 
         private bool PlaceWafer()
         {
-            var b = OffsetX != 0 || OffsetY != 0 || OffsetZ != 0 ?
+            var placed = OffsetX != 0 || OffsetY != 0 || OffsetZ != 0 ?
                 robot.PlaceEx(Blade, Station.ToString(), Slot, OffsetX, OffsetY, OffsetZ, 0) :
                 robot.Place(Blade, Station.ToString(), Slot);
-            if (b)
+            if (placed)
             {
                 LogObject.Info("Place", $"执行成功:{Station}-{Slot}");
                 return true;
@@ -357,7 +357,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
                 case Hand.Blade2:
                 default:
-                    bool bl2 = true;
+                    bool robotHasWafers = true;
                     int first = Blade == Hand.Blade2 ? (int)Hand.Blade2 : 0;//Blade2 用机械手槽 1..Blade2Slots, 双臂用槽 0..Blade2Slots
                     for (int s = 0; s < robot.Blade2Slots + 1 - first; s++)
                     {
@@ -365,13 +365,13 @@ namespace briteDor.Modules.EFEMs.Routine
                         {
                             return false;
                         }
-                        bl2 &= Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, first + s, WaferStatus.Normal);
+                        robotHasWafers &= Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, first + s, WaferStatus.Normal);
                         if (!CheckSensorHasWafer(ModuleName.Robot, first + s))
                         {
                             return false;
                         }
                     }
-                    if (!bl2)
+                    if (!robotHasWafers)
                     {
                         return false;
                     }
@@ -384,10 +384,10 @@ namespace briteDor.Modules.EFEMs.Routine
             EV.PostWarningLog(this.Station.ToString(), "Can not place wafer to buffer, buffer isn't pick position.");
             return false;
         }
-        private bool CheckSensorHasWafer(ModuleName robot, int slot)
+        private bool CheckSensorHasWafer(ModuleName chamber, int slot)
         {
-            if (SC.GetValue<bool>("System.IsSimulatorMode") || robot != ModuleName.Robot)
-                return Singleton<WaferManager>.Instance.CheckHasWafer(robot, slot);
+            if (SC.GetValue<bool>("System.IsSimulatorMode") || chamber != ModuleName.Robot)
+                return Singleton<WaferManager>.Instance.CheckHasWafer(chamber, slot);
             return slot == 0 ? this.robot.IsWaferPresenceOnBlade1 : this.robot.IsWaferPresenceOnBlade2;
         }
         private bool CheckBladeWaferIsExist()
