@@ -19,6 +19,7 @@ using System.Reflection;
 using System.Threading;
 using static briteDor.Modules.FLP.FlipperEntity;
 using briteDor.Modules.FLP;
+using briteDor.Modules.PM;
 using briteDor.tool;
 using EV = briteDor.tool.EV;
 
@@ -187,7 +188,7 @@ namespace briteDor.Modules.EFEMs.Routine
                     {
                         LogObject.Error("Robot", "Wafer Is Still Detected on blade1 After Place!");
                         if (ModuleHelper.IsLoadPort(Station))
-                            Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(268435443);
+                            Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(EnumEFEMMSG.AbortRequest);
                         EV.PostMessage(ModuleName.System.ToString(), EventEnum.DefaultAlert);
                         return false;
                     }
@@ -200,7 +201,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         {
                             LogObject.Error("Robot", "Wafer Is Still Detected on blade2 After Place!");
                             if (ModuleHelper.IsLoadPort(Station))
-                                Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(268435443);
+                                Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(EnumEFEMMSG.AbortRequest);
                             EV.PostMessage(ModuleName.System.ToString(), EventEnum.DefaultAlert);
                             return false;
                         }
@@ -213,7 +214,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         if (!CheckSensorNoWafer(ModuleName.Robot, s))
                         {
                             if (ModuleHelper.IsLoadPort(Station))
-                                Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(268435443);
+                                Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(EnumEFEMMSG.AbortRequest);
                             EV.PostMessage(ModuleName.System.ToString(), EventEnum.DefaultAlert);
                             return false;
                         }
@@ -466,7 +467,7 @@ namespace briteDor.Modules.EFEMs.Routine
             {
                 reason = "robot is error.";
                 if (ModuleHelper.IsLoadPort(Station))
-                    Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(268435443);
+                    Singleton<RouteManager1>.Instance.GetLP(Station).PostMsg(EnumEFEMMSG.AbortRequest);
                 return false;
             }
             else if (!robot.IsReady())
