@@ -237,7 +237,7 @@ namespace briteDor.Modules.EFEMs.Routine
             {
                 if (MultiWaferSize)
                 {
-                    if (WaferManager.Instance.GetWaferSize(ModuleName.Robot, 0) != ((LoadPort)DEVICE.GetDevice<OpenStageWithWaferSizeLoadPort>(Station.ToString())).Size)
+                    if (WaferManager.Instance.GetWaferSize(ModuleName.Robot, 0) != DEVICE.GetDevice<OpenStageWithWaferSizeLoadPort>(Station.ToString()).Size)
                     {
                         return false;
                     }
