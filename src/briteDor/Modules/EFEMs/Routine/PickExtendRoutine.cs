@@ -222,13 +222,13 @@ namespace briteDor.Modules.EFEMs.Routine
                     }
                     break;
                 case Hand.Blade2:
-                    bool isNeedCheck = true;
+                    bool sourceHasWafers = true;
                     for (int i = 0; i < robot.Blade2Slots; i++)
                     {
                         if (ModuleHelper.IsLoadLock(Source) && Singleton<EfemEntity>.Instance.IsOnlineMode)
                             Singleton<WaferManager>.Instance.CreateWafer(Source, Slot + i, WaferStatus.Arrived, WaferType.Normal);
                         else
-                            isNeedCheck &= Singleton<WaferManager>.Instance.CheckWafer(Source, Slot + i, WaferStatus.Arrived);
+                            sourceHasWafers &= Singleton<WaferManager>.Instance.CheckWafer(Source, Slot + i, WaferStatus.Arrived);
 
                         if (!Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, (int)Hand.Blade2 + i, WaferStatus.NoWafer))
                         {
@@ -243,8 +243,8 @@ namespace briteDor.Modules.EFEMs.Routine
 
                         if (ModuleHelper.IsBuffer(Source))
                         {
-                            isNeedCheck = CheckSensorHasWafer(Source, Slot + i);
-                            if (!isNeedCheck)
+                            sourceHasWafers = CheckSensorHasWafer(Source, Slot + i);
+                            if (!sourceHasWafers)
                             {
                                 EV.PostWarningLog(Source.ToString(), $"Can not pick wafer from buffer, Buffer slot has no wafer.");
                                 return false;
@@ -252,20 +252,20 @@ namespace briteDor.Modules.EFEMs.Routine
                         }
 
                     }
-                    if (!isNeedCheck)
+                    if (!sourceHasWafers)
                     {
                         EV.PostMessage(ModuleName.System.ToString(), EventEnum.NoWaferInTarget, string.Format("target {0}{1:D2}", Source.ToString(), Slot+1));
                         return false;
                     }
                     break;
                 default:
-                    bool ischeck = true;
+                    bool allSlotsHaveWafers = true;
                     for (int i = 0; i < robot.Blade2Slots+1; i++)
                     {
                         if (ModuleHelper.IsLoadLock(Source) && Singleton<EfemEntity>.Instance.IsOnlineMode)
                             Singleton<WaferManager>.Instance.CreateWafer(Source, Slot + i, WaferStatus.Arrived, WaferType.Normal);
                         else
-                            ischeck &= Singleton<WaferManager>.Instance.CheckWafer(Source, Slot + i, WaferStatus.Arrived);
+                            allSlotsHaveWafers &= Singleton<WaferManager>.Instance.CheckWafer(Source, Slot + i, WaferStatus.Arrived);
                         if (!Singleton<WaferManager>.Instance.CheckWafer(ModuleName.Robot, i, WaferStatus.NoWafer))
                         {
                             EV.PostMessage(ModuleName.System.ToString(), EventEnum.HasWaferInRobot);
@@ -278,8 +278,8 @@ namespace briteDor.Modules.EFEMs.Routine
                         }
                         if (ModuleHelper.IsBuffer(Source)&&Blade==Hand.Dual)
                         {
-                            ischeck &= CheckSensorHasWafer(Source, Slot+i);
-                            if (!ischeck)
+                            allSlotsHaveWafers &= CheckSensorHasWafer(Source, Slot+i);
+                            if (!allSlotsHaveWafers)
                             {
                                 EV.PostWarningLog(Source.ToString(), $"Can not pick wafer from buffer, Buffer slot has no wafer.");
                                 return false;
@@ -287,7 +287,7 @@ namespace briteDor.Modules.EFEMs.Routine
                         }
 
                     }
-                    if (!ischeck)
+                    if (!allSlotsHaveWafers)
                     {
                         EV.PostMessage(ModuleName.System.ToString(), EventEnum.NoWaferInTarget, string.Format("target {0}{1:D2}", Source.ToString(), Slot+1));
                         return false;
