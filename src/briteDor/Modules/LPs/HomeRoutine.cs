@@ -60,8 +60,7 @@ namespace briteDor.Modules.LPs
             string reason = string.Empty;
             if (SC.GetValue<bool>("System.LPRobotActionIntervene") == true) 
             { 
-                bool isLpRobotDoing= CheckLoadportMotionInterlock();
-                if (!isLpRobotDoing) { return RState.Failed; }
+                if (!CheckLoadportMotionInterlock()) { return RState.Failed; }
             }
 
             if (_chamber == ModuleName.LP1)
@@ -91,9 +90,7 @@ namespace briteDor.Modules.LPs
 
         public bool LoadportInit()
         {
-            bool isFinish = false;
-            isFinish = _device.Home(out _reason);
-            return isFinish;
+            return _device.Home(out _reason);
         }
 
         public bool LoadportMotion()

@@ -304,8 +304,7 @@ namespace briteDor.Modules.LPs
             if (!fsm.FindTransition(fsm.State, (int)msg))
             {
                 Trace.WriteLine("当前状态不能接受消息：" + msg.ToString());
-                var errorMsg = string.Format("当前状态{0}不能接受消息：{1}", fsm.State, msg);
-                LogObject.Error(_chamber.ToString(), errorMsg);
+                LogObject.Error(_chamber.ToString(), string.Format("当前状态{0}不能接受消息：{1}", fsm.State, msg));
                 return false;
 
             }

@@ -552,8 +552,7 @@ namespace briteDor.Modules.EFEMs.Routine
 
         private bool fcheckRobotState()
         {
-            var rb = robot;
-            if (!rb.IsBusy && rb.RobotState != RobotStateEnum.Alarm && rb.RobotState == RobotStateEnum.Idle)
+            if (!robot.IsBusy && robot.RobotState != RobotStateEnum.Alarm && robot.RobotState == RobotStateEnum.Idle)
             {
                 LogObject.Info("Robot", "CheckRobotState end");
                 return true;

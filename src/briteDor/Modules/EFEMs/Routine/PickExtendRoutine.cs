@@ -189,8 +189,7 @@ namespace briteDor.Modules.EFEMs.Routine
         private bool CheckBeforePick()
         {
             string reason;
-            bool checkRobotResult = CheckRobotMotionInterlock(Source, Slot, out reason);
-            if (checkRobotResult == false)
+            if (CheckRobotMotionInterlock(Source, Slot, out reason) == false)
             {
                 return false;
             }
