@@ -132,14 +132,14 @@ namespace briteDor.Modules.EFEMs.Routine
 
         private bool fCheckLoadportAllInit()
         {
-           var busyCheck= LPs.Any(lp=>lp.CurrentState==LoadPortStateEnum.ERROR);
-           var errorCheck = LPs.Any(lp=> lp.IsHomed==false);
-            if (busyCheck)
+           var anyError= LPs.Any(lp=>lp.CurrentState==LoadPortStateEnum.ERROR);
+           var anyNotHomed = LPs.Any(lp=> lp.IsHomed==false);
+            if (anyError)
             {
                 LogObject.Error("LPs","LP中存在错误");
                 return false;
             }
-            if (errorCheck)
+            if (anyNotHomed)
             {
                 return false;
             }
@@ -160,8 +160,8 @@ namespace briteDor.Modules.EFEMs.Routine
 
         private bool fCheckLoadportAllReset()
         {
-            var errorCheck= LPs.Any((lp) =>lp.IsBusy);
-            if (errorCheck)
+            var anyBusy= LPs.Any((lp) =>lp.IsBusy);
+            if (anyBusy)
             {
                 LogObject.Error("LPs", "尚有LP未脱离busy状态");
                 return false;
@@ -330,7 +330,7 @@ namespace briteDor.Modules.EFEMs.Routine
                 return true;
         }
 
-        private bool fCheckCooingbufferHome2()
+        private bool fCheckCoolingBufferHome2()
         {
             if (DeviceDefineManager.Instance.GetValue<bool>("CoolingBufferInstalled") == true)
             {
@@ -352,7 +352,7 @@ namespace briteDor.Modules.EFEMs.Routine
             return true;
         }
 
-        private bool fCooingbufferHome2()
+        private bool fCoolingBufferHome2()
         {
             if (DeviceDefineManager.Instance.GetValue<bool>("CoolingBufferInstalled") == true)
             {
@@ -361,7 +361,7 @@ namespace briteDor.Modules.EFEMs.Routine
             return true;
         }
 
-        private bool fCheckCooingbufferHome1()
+        private bool fCheckCoolingBufferHome1()
         {
             if (DeviceDefineManager.Instance.GetValue<bool>("CoolingBufferInstalled") == true)
             {
@@ -383,7 +383,7 @@ namespace briteDor.Modules.EFEMs.Routine
             return true;
         }
 
-        private bool fCooingbufferHome1()
+        private bool fCoolingBufferHome1()
         {
             if (DeviceDefineManager.Instance.GetValue<bool>("CoolingBufferInstalled") == true)
             {
