@@ -70,7 +70,7 @@ namespace briteDor.Modules.EFEMs.Routine
         private int _offsetZPick;
         private int _offsetXPlace;
         private int _offsetYPlace;
-        private int _offsetZPLace;
+        private int _offsetZPlace;
 
         private int _existInterval = SC.GetValue<int>("Robot.Robot.ExistInterval");
 
@@ -223,8 +223,8 @@ namespace briteDor.Modules.EFEMs.Routine
                 if(!ModuleHelper.IsCoolingBuffer(Source))
                 {
                     bool ret;
-                    if (_offsetXPlace != 0 || _offsetYPlace != 0 || _offsetZPLace != 0)
-                        ret = robot.PlaceEx(PlaceBlade, Source.ToString(), Slot, _offsetXPlace, _offsetYPlace, _offsetZPLace);
+                    if (_offsetXPlace != 0 || _offsetYPlace != 0 || _offsetZPlace != 0)
+                        ret = robot.PlaceEx(PlaceBlade, Source.ToString(), Slot, _offsetXPlace, _offsetYPlace, _offsetZPlace);
                     else
                         ret = robot.Place(PlaceBlade, Source.ToString(), Slot);
                     if (ret)
