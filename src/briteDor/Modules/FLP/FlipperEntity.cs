@@ -113,34 +113,34 @@ namespace briteDor.Modules.FLP
 
             Transition(FlipperState.Init, FlipperMSG.Home, fStartHome, FlipperState.Homing);
             Transition(FlipperState.Idle, FlipperMSG.Home, fStartHome, FlipperState.Homing);
-            Transition(FlipperState.Homing, FSM_MSG.TIMER, fHomeTimout, FlipperState.Idle);
+            Transition(FlipperState.Homing, FSM_MSG.TIMER, fHomeTimeout, FlipperState.Idle);
             Transition(FlipperState.Homing, FlipperMSG.Abort, fReset, FlipperState.Idle);
 
             
 
             // 翻转
             Transition(FlipperState.Idle, FlipperMSG.TurnOver, fStartTurnOver, FlipperState.Turning);
-            Transition(FlipperState.Turning, FSM_MSG.TIMER, fTurnOverTimout, FlipperState.Idle);
+            Transition(FlipperState.Turning, FSM_MSG.TIMER, fTurnOverTimeout, FlipperState.Idle);
             Transition(FlipperState.Turning, FlipperMSG.Abort, fReset, FlipperState.Idle);
             
             Transition(FlipperState.Idle, FlipperMSG.manualTurn, fStartTurnJog, FlipperState.TurnOverJog);
-            Transition(FlipperState.TurnOverJog, FSM_MSG.TIMER, fTurnOverJogTimout, FlipperState.TurnOverJog);
+            Transition(FlipperState.TurnOverJog, FSM_MSG.TIMER, fTurnOverJogTimeout, FlipperState.TurnOverJog);
             Transition(FlipperState.TurnOverJog, FlipperMSG.manualTurnStop, fStartTurnJogStop, FlipperState.Idle);
 
             // 夹取
             Transition(FlipperState.Idle, FlipperMSG.Clamp, fStartGrip, FlipperState.Gripping);
-            Transition(FlipperState.Gripping, FSM_MSG.TIMER, fGripTimout, FlipperState.Idle);
+            Transition(FlipperState.Gripping, FSM_MSG.TIMER, fGripTimeout, FlipperState.Idle);
             Transition(FlipperState.Gripping, FlipperMSG.Abort, fReset, FlipperState.Idle);
 
             Transition(FlipperState.Idle, FlipperMSG.UnClamp, fStartUnGrip, FlipperState.UnGripping);
-            Transition(FlipperState.UnGripping, FSM_MSG.TIMER, fUnGripTimout, FlipperState.Idle);
+            Transition(FlipperState.UnGripping, FSM_MSG.TIMER, fUnGripTimeout, FlipperState.Idle);
             Transition(FlipperState.UnGripping, FlipperMSG.Abort, fReset, FlipperState.Idle);
 
             Transition(FlipperState.Idle, FlipperMSG.PrepareTransfer, fStartUnGrip, FlipperState.StartTransfer);
-            Transition(FlipperState.StartTransfer, FSM_MSG.TIMER, fUnGripTimout, FlipperState.TransferState);
+            Transition(FlipperState.StartTransfer, FSM_MSG.TIMER, fUnGripTimeout, FlipperState.TransferState);
 
             Transition(FlipperState.TransferState, FlipperMSG.EndTransfer, fStartGrip, FlipperState.EndTransfer);
-            Transition(FlipperState.EndTransfer, FSM_MSG.TIMER, fGripTimout, FlipperState.Idle);
+            Transition(FlipperState.EndTransfer, FSM_MSG.TIMER, fGripTimeout, FlipperState.Idle);
 
 
             AnyStateTransition(FlipperMSG.Error, null, FlipperState.Error);
@@ -172,7 +172,7 @@ namespace briteDor.Modules.FLP
             }
             return false;
         }
-        bool fGripTimout(object[] param)
+        bool fGripTimeout(object[] param)
         {
             _flipper.Monitor();
             switch (_flipper.State)
@@ -187,7 +187,7 @@ namespace briteDor.Modules.FLP
                     return true;
             }
         }
-        bool fUnGripTimout(object[] param)
+        bool fUnGripTimeout(object[] param)
         {
             _flipper.Monitor();
             
@@ -233,7 +233,7 @@ namespace briteDor.Modules.FLP
             }
             return false;
         }
-        bool fTurnOverTimout(object[] param)
+        bool fTurnOverTimeout(object[] param)
         {
             _flipper.Monitor();
             switch (_flipper.State)
@@ -254,7 +254,7 @@ namespace briteDor.Modules.FLP
             }
         }
 
-        bool fTurnOverJogTimout(object[] param)
+        bool fTurnOverJogTimeout(object[] param)
         {
             _flipper.Monitor();
             return true;
@@ -268,7 +268,7 @@ namespace briteDor.Modules.FLP
             return flipperhomeroutine.Start(param) == FSM.RState.Running;
         }
 
-        bool fHomeTimout(object[] param)
+        bool fHomeTimeout(object[] param)
         {
             var state = flipperhomeroutine.Monitor();
             if (state == FSM.RState.End)
