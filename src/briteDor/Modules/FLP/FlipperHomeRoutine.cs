@@ -52,10 +52,10 @@ namespace briteDor.Modules.FLP
         {
             Runner
                 .Run(FlipperHomeStep.WaitForDevice, fReset, fCheckMotionOver, _WaitTimeout)
-                .Delay(FlipperHomeStep.DeviceWait1,1000)
+                .Delay(FlipperHomeStep.DeviceWait1,_delay_1s)
 
                 .Run(FlipperHomeStep.ClampClose, fClampClose, fIsClampClose, _ClampTimeout)
-                .Delay(FlipperHomeStep.DeviceWait2,1000)
+                .Delay(FlipperHomeStep.DeviceWait2,_delay_1s)
 
 
                 .End(FlipperHomeStep.TurnToHome, fTurnToHome, fCheckMotionOver, _TurnTimeout);
