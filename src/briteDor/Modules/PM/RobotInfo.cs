@@ -16,7 +16,7 @@ namespace briteDor.Modules.PM
 
     public enum EnumEFEMMSG
     {
-        /// <summary>与 PlaceRoutine 同一情形直接投递的数值 268435443 相同</summary>
+        /// <summary>robot 取放中止时投递给载入口的中止请求 (PickRoutine, PlaceRoutine)</summary>
         AbortRequest = 268435443,
     }
 }
